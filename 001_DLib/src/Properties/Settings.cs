@@ -1,0 +1,11 @@
+namespace DLib.Properties {
+    
+    internal sealed partial class Settings {
+        
+        private void SettingChangingEventHandler(object sender, System.Configuration.SettingChangingEventArgs e) {
+        }
+        
+        private void SettingsSavingEventHandler(object sender, System.ComponentModel.CancelEventArgs e) {
+        }
+    }
+}

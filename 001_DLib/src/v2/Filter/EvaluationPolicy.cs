@@ -1,0 +1,9 @@
+namespace DLib.v2.Filter
+{
+    public enum EvaluationPolicy
+    {
+        Reevaluate,
+        EvaluateOnce,
+        Isolated
+    }
+}

@@ -1,0 +1,9 @@
+namespace DLibServer
+{
+    internal static class Program
+    {
+        private static void Main()
+        {
+        }
+    }
+}

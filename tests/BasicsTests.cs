@@ -42,7 +42,9 @@ namespace Tests
 
             using (Process other = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
             {
-                File.WriteAllLines(dir + "db_" + DBLock.LOCK_FILE_NAME, new[] { other.Id.ToString(), other.ProcessName });
+                for (int i = 0; i < 50 && Process.GetProcessById(other.Id).ProcessName != "sleep"; i++)
+                    System.Threading.Thread.Sleep(100); // until the child has exec'd
+                File.WriteAllLines(dir + "db_" + DBLock.LOCK_FILE_NAME, new[] { other.Id.ToString(), "sleep" });
                 Assert.True(dbLock.OtherProcessHasLock());
                 Assert.False(dbLock.Lock());
                 other.Kill();

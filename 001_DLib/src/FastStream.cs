@@ -167,5 +167,17 @@ namespace DLib
                 m_length = length + growthSize;
             }
         }
+
+        /// <summary>
+        /// A FastStream that neither grows nor reserves: appends, short reads and Close pass
+        /// straight to the inner stream.
+        /// </summary>
+        internal class FastSeekStream : FastStream
+        {
+            public FastSeekStream(Stream innerStream)
+                : base(innerStream, 0, 0, false)
+            {
+            }
+        }
     }
 }

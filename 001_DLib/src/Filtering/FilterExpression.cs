@@ -6,8 +6,7 @@ namespace Filtering
 
 	using selmcrmi.FilteringConfig;
 	using DLib.v2;
-	using Common;
-
+	
 
 	public class FilterExpression
 	{
@@ -88,8 +87,7 @@ namespace Filtering
 
 	using selmcrmi.FilteringConfig;
 	using DLib.v2;
-	using Common;
-
+	
 	public class FilterCompoundExpression : FilterExpression
 	{
 		public FilterCompoundExpression(FilterEvaluator evaluator)

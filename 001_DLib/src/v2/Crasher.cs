@@ -1,6 +1,4 @@
 using DLib.Properties;
-using LANDETRODataLogger;
-using MiscUtils;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -28,7 +26,7 @@ namespace DLib.v2
             shouldCrash = false;
             // When the setting is off, no timer is created and no crash is scheduled; threads can
             // still be registered.
-            if (!Settings.Default.Crasher_Enabled)
+            if (!Properties.Settings.Default.Crasher_Enabled)
                 return;
 
             var r = new Random();

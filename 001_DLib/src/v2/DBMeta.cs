@@ -7,7 +7,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 namespace DLib.v2
 {
 	[Serializable]
-	public class DBMeta 
+	public partial class DBMeta 
 	{
 		private List<DTableInfo> m_tablesInfo = new List<DTableInfo>();
 		private Params m_params = new Params();

@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using System.Security.Permissions;
 using System.Threading;
 using System.Globalization;
-using DLib.v2.Export;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Lifetime;
 using DLib.v2.Storage;

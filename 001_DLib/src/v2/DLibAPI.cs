@@ -23,7 +23,7 @@ namespace DLib.v2
 			
 			if (mainDb.Id != MainDbId)
 			{
-				Common.LANDETROLog.LogInfo("Main database changed, resetting cache");
+				LANDETROLog.LogInfo("Main database changed, resetting cache");
 				MainDbId = mainDb.Id;
 				ResetCache();
 			}
@@ -53,7 +53,7 @@ namespace DLib.v2
 			}
 			catch (Exception exc)
 			{
-				Common.LANDETROLog.LogException(exc);
+				LANDETROLog.LogException(exc);
 				throw exc;
 			}
 		}
@@ -85,7 +85,7 @@ namespace DLib.v2
 				}
 				catch (Exception exc)
 				{
-					Common.LANDETROLog.LogExceptionEx("Exception when inserting row, a retry will be made:", exc);
+					LANDETROLog.LogExceptionEx("Exception when inserting row, a retry will be made:", exc);
 					// One retry only; a second failure reaches the outer catch, so the caller sees
 					// false instead of an exception.
 					GetMainDBaseTable(tableName).InsertPacked(Common.Utils.PackRows(rows));
@@ -95,7 +95,7 @@ namespace DLib.v2
 			}
 			catch (Exception exc)
 			{
-				Common.LANDETROLog.LogException(exc);
+				LANDETROLog.LogException(exc);
 				return false;
 			}
 		}

@@ -538,6 +538,7 @@ namespace DLib.v2
 						m_prowsStream.Close();
                         m_dynStream.Close();
 					}
+					m_valuesFile.Close();
                     
 					m_indexFile.CloseFile();
 				}
@@ -784,17 +785,12 @@ namespace DLib.v2
 			out long lpTotalNumberOfFreeBytes);
 
         /// <summary>
-        /// Returns the bytes free to the calling user on the volume holding the table files. The
-        /// call's return value is ignored, so a failed call leaves free at 0 and makes CanInsert
-        /// refuse.
+        /// Returns the bytes free to the calling user on the volume holding the table files.
         /// </summary>
         internal long GetFreeSpace()
 		{
 			long free;
-			long total;
-			long totalfree;
-			GetDiskFreeSpaceEx(Path.GetDirectoryName(m_path),
-				out free, out total, out totalfree);
+			free = new DriveInfo(System.IO.Path.GetDirectoryName(m_path)).AvailableFreeSpace;
 			return free;
 		}
 
@@ -1376,7 +1372,7 @@ namespace DLib.v2
                 if (errorCode != 0)
                 {
                     LANDETROLog.LogError("The invoked query contains syntax errors.");
-					LANDETROLog.LogError(selmcrmi.Utils.ObjectToXMLStr(query));
+					LANDETROLog.LogError(DLib.Settings.ObjectUtils.ObjectToXMLStr(query));
                     return "";
                 }
                 

@@ -93,7 +93,7 @@ namespace DLib.v2
 			short result = short.MaxValue;
 			if (!m_nameToNoMap.TryGetValue(name, out result))
 			{
-				Common.LANDETROLog.LogError("Attempting to get a column index for non existing column {0}", name);
+				LANDETROLog.LogError("Attempting to get a column index for non existing column {0}", name);
 				// short.MaxValue is the not-found result; callers must check for it before
 				// indexing columns.
 				return short.MaxValue;

@@ -132,6 +132,7 @@ namespace DLib.v2
                 string tempPosFile = m_posFileName + ".tmp";
 
                 System.IO.Stream tempStream = m_table.DBase.StreamFactory.CreateFlatNumericPosStream(tempPosFile);
+                StreamFactory.ExtractHeaderStream(tempStream).EnsureIntegrity(tempStream);
 
                 m_posStream.Seek(0, System.IO.SeekOrigin.Begin);
 
@@ -145,6 +146,7 @@ namespace DLib.v2
                     tempStream.Write(buffer, 0, read);
                 }
 
+                StreamFactory.ExtractHeaderStream(tempStream).Commit();
                 tempStream.Close();
 
                 // The streams must be closed before the files are moved, then reopened on the new

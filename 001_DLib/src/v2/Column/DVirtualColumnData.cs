@@ -4,7 +4,6 @@ using System.IO;
 using selmcrmi;
 using DLib.Common;
 using DLib.v2.Filter;
-using DLib.v2.Metrics;
 
 namespace DLib.v2.Column
 {

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Xml.Serialization;
 using DLib.Common;
 using selmcrmi.FilteringConfig;
-using LANDETRO.Logger;
 
 
 namespace DLib.v2.Filter

@@ -1,4 +1,3 @@
-using DLib.Utils;
 
 namespace DLib.v2.Filter
 {

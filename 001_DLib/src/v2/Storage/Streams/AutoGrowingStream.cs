@@ -88,21 +88,21 @@ namespace DLib.v2.Storage.Streams
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            // Rejects rather than shortens a read that would cross the logical end, so padding
-            // bytes are never returned.
-            if (m_innerStream.Position + count > m_reportedLength)
-            {
-                throw new EndOfStreamException(
-                    string.Format("Attempt to read beyond the logical stream length. Logical length = {0}, current position = {1}, bytes required = {2}",
-                    m_reportedLength, m_innerStream.Position, count));
-            }
-
+            // Shortens a read that would cross the logical end, so padding bytes are never
+            // returned.
+            count = (int)System.Math.Max(0, System.Math.Min(count, m_reportedLength - m_innerStream.Position));
             return m_innerStream.Read(buffer, offset, count);
         }
 
         public override long Seek(long offset, SeekOrigin origin)
         {
             long crtPos = m_innerStream.Position;
+            // The end is the logical end, not the physical end with its padding.
+            if (origin == SeekOrigin.End)
+            {
+                offset += m_reportedLength;
+                origin = SeekOrigin.Begin;
+            }
             // Unlike Position, Seek grows the logical length to the new position instead of
             // throwing.
             long newPos = m_innerStream.Seek(offset, origin);
@@ -131,6 +131,15 @@ namespace DLib.v2.Storage.Streams
         {
             m_innerStream.SetLength(value);
             m_reportedLength = m_innerStream.Length;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                m_innerStream.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         public override void Write(byte[] buffer, int offset, int count)

@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+
+namespace selmcrmi
+{
+    /// <summary>
+    /// The product's settings, read from one plain "key = value" file: the file named by the
+    /// environment variable SELMCRMI_SETTINGS, or selmcrmi.ini beside the program. A missing file
+    /// or key gives the default. The file is read again on every lookup, so a change applies at
+    /// once.
+    /// </summary>
+    public static class Config
+    {
+        public const string SETTINGS_VARIABLE = "SELMCRMI_SETTINGS";
+
+        public static string HomeFolder
+        {
+            get { return Path.GetDirectoryName(typeof(Config).Assembly.Location); }
+        }
+
+        public static string SettingsFile
+        {
+            get { return Environment.GetEnvironmentVariable(SETTINGS_VARIABLE) ?? Path.Combine(HomeFolder, "selmcrmi.ini"); }
+        }
+
+        /// <summary>
+        /// The data root: the databases, extended_tags.xml and computers.txt.
+        /// </summary>
+        public static string DataFolder
+        {
+            get { return Get("DataFolder", Path.Combine(HomeFolder, "data")); }
+        }
+
+        public static string DataFolder_OperationalDashboard
+        {
+            get { return Get("DataFolder_OperationalDashboard", Path.Combine(DataFolder, "dashboard")); }
+        }
+
+        public static string DashboardDbName
+        {
+            get { return Get("DashboardDbName", "dashboard_cache.db"); }
+        }
+
+        public static string DashboardBlankDbName
+        {
+            get { return Get("DashboardBlankDbName", "dashboard_cache_blank.db"); }
+        }
+
+        public static string DashboardCacheConnectionString
+        {
+            get { return string.Format("Data Source={0}\\{1};Version=3;FailIfMissing=True", DataFolder_OperationalDashboard, DashboardDbName); }
+        }
+
+        internal static string Get(string key, string defaultValue)
+        {
+            string value;
+            return Read().TryGetValue(key, out value) ? value : defaultValue;
+        }
+
+        internal static bool GetBool(string key, bool defaultValue)
+        {
+            bool value;
+            return bool.TryParse(Get(key, ""), out value) ? value : defaultValue;
+        }
+
+        internal static long GetLong(string key, long defaultValue)
+        {
+            long value;
+            return long.TryParse(Get(key, ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : defaultValue;
+        }
+
+        private static Dictionary<string, string> Read()
+        {
+            Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            string file = SettingsFile;
+            if (File.Exists(file))
+            {
+                foreach (string line in File.ReadAllLines(file))
+                {
+                    int eq = line.IndexOf('=');
+                    if (eq > 0 && !line.TrimStart().StartsWith("#"))
+                        values[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                }
+            }
+            return values;
+        }
+    }
+
+    public static class EncryptionSettings
+    {
+        /// <summary>
+        /// Hide personal fields (setting AnonymizeData).
+        /// </summary>
+        public static bool AnonymizeData
+        {
+            get { return Config.GetBool("AnonymizeData", false); }
+        }
+    }
+}

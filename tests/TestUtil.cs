@@ -12,5 +12,29 @@ namespace Tests
             Directory.CreateDirectory(dir);
             return dir;
         }
+
+        /// <summary>Points the settings (selmcrmi.Config) of this process at a file of these lines in dir.</summary>
+        public static void UseSettings(string dir, params string[] lines)
+        {
+            File.WriteAllLines(dir + "selmcrmi.ini", lines);
+            Environment.SetEnvironmentVariable(selmcrmi.Config.SETTINGS_VARIABLE, dir + "selmcrmi.ini");
+        }
+
+        /// <summary>True when the bytes of text stand in a file of dir.</summary>
+        public static bool OnDisk(string dir, string text)
+        {
+            byte[] needle = System.Text.Encoding.UTF8.GetBytes(text);
+            foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+            {
+                byte[] data = File.ReadAllBytes(file);
+                for (int i = 0; i + needle.Length <= data.Length; i++)
+                {
+                    int j = 0;
+                    while (j < needle.Length && data[i + j] == needle[j]) j++;
+                    if (j == needle.Length) return true;
+                }
+            }
+            return false;
+        }
     }
 }

@@ -119,7 +119,7 @@ namespace DLib.v2
 
                 // Files and directories belonging to a database share the prefix "name_", so e.g.
                 // "events#2_..." matches only database events#2 and not events#20.
-                string[] files = System.IO.Directory.GetFiles(path, name + "_*.*");
+                string[] files = System.IO.Directory.GetFileSystemEntries(path, name + "_*");
 
                 foreach (string fileName in files)
                 {
@@ -250,6 +250,7 @@ namespace DLib.v2
             // The flag is changed before EncryptDecrypt, which presumably converts the data to
             // match it, and SaveMeta persists the new state.
             dbase.Metadata.Encrypted = false;
+            dbase.StreamFactory.DisableDecryption();
             dbase.EncryptDecrypt();
             dbase.SaveMeta();
             dbase.ShutDown();
@@ -265,6 +266,8 @@ namespace DLib.v2
             dbase.Initialize();
 
             dbase.Metadata.Encrypted = true;
+            dbase.Metadata.EncryptTestData();
+            dbase.StreamFactory.EnableEncryption(password);
             dbase.EncryptDecrypt();
             dbase.SaveMeta();
             dbase.ShutDown();

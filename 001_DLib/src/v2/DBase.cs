@@ -39,7 +39,7 @@ namespace DLib.v2 {
 		};
 
 		//Exclude - description might contain keywords in connection with field names but should not be anonymized
-		private static List<string> ANON_EXCLUDE_FIELDS = new List<string>() { "description", "description_id" };
+		private static List<string> ANON_EXCLUDE_FIELDS = new List<string>() { "description", "description id" };
 
 		private StreamFactory m_streamFactory;
 

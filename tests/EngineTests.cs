@@ -56,5 +56,190 @@ namespace Tests
             Assert.Equal("rule 1", ByteConverter.ToString(r6.GetValue("rule name")));
             DBMgr.ShutdownAllDBases();
         }
+
+        [Fact]
+        public void UnfinishedInsertIsRolledBackOnOpen()
+        {
+            string dir = TestUtil.NewFolder();
+            DTable table = DBMgr.GetDatabase(dir, "crash").GetTable("events");
+            Assert.True(table.Insert(MakeRows(table, 4)));
+            DBMgr.ShutdownAllDBases();
+
+            // a crash after the dyn file was committed and before the prows file was
+            string prefix = dir + "crash_events_";
+            long dynSize;
+            using (var dyn = new FileStream(prefix + "dyn.dat", FileMode.Open))
+            {
+                dynSize = dyn.Length - 512;
+                dyn.Seek(0, SeekOrigin.End);
+                dyn.Write(new byte[40], 0, 40);
+                dyn.Seek(8, SeekOrigin.Begin);
+                dyn.Write(BitConverter.GetBytes(dynSize + 40), 0, 8);   // its header committed the new data
+            }
+            File.AppendAllText(prefix + "prows.dat", new string('x', 44));  // not committed
+            var log = new DLib.v2.Storage.TransactionLog(prefix + "log.dat", null);
+            log.BeginTransaction(1);
+            log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.DynFileSize, dynSize);
+            log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.DynFileCommited, 0);
+            log.Close();
+
+            table = DBMgr.GetDatabase(dir, "crash").GetTable("events");
+            Assert.Equal(4, table.RowCount);
+            Assert.False(log.HasUnfinishedTransaction);
+            Assert.True(table.Insert(MakeRows(table, 2, 4)));
+            List<DRow> rows = table.GetRows(0, 5);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4, 5 }.Select(i => "hash-" + i),
+                rows.Select(r => ByteConverter.ToString(r.GetValue("internal hash"))).OrderBy(x => x));
+            Assert.Equal(new[] { 0, 1, 0, 1, 0, 1 }, rows.OrderBy(r => ByteConverter.ToString(r.GetValue("internal hash")))
+                .Select(r => BitConverter.ToInt32(r.GetValue("type"), 0)));
+            DBMgr.ShutdownAllDBases();
+        }
+
+        [Fact]
+        public void EncryptedDatabaseHidesValuesAndNeedsItsPassword()
+        {
+            string dir = TestUtil.NewFolder();
+            selmcrmi.DbConnections.DbConnInfo conn = selmcrmi.DbConnections.DbConnsMgr.LookupOrCreateConnInfo(dir, "secure");
+            conn.EncryptDb = true;
+            conn.EncryptionPassword = "pw1";
+            DTable table = DBMgr.GetDatabase(dir, "secure").GetTable("events");
+            List<DRow> rows = MakeRows(table, 3);
+            rows[0].SetValue("rule name", "SECRETRULE");
+            rows[1].SetValue("internal hash", "SECRETHASH");
+            Assert.True(table.Insert(rows));
+            DBMgr.ShutdownAllDBases();
+            Assert.False(TestUtil.OnDisk(dir, "SECRETRULE"));
+            Assert.False(TestUtil.OnDisk(dir, "SECRETHASH"));
+            Assert.True(DBMgr.DoesDbExists(dir, "secure"));
+            Assert.True(DBUtils.IsDbEncrypted(dir, "secure"));
+            Assert.True(DBMgr.IsPasswordOK(dir, "secure", "pw1"));
+            Assert.False(DBUtils.IsPasswordOK(dir, "secure", "bad"));
+
+            conn.EncryptionPassword = "bad";
+            Assert.Null(DBMgr.GetDatabase(dir, "secure"));
+            DBMgr.ShutdownAllDBases();
+
+            Func<string, List<string>> readBack = name =>
+            {
+                DTable t = DBMgr.GetDatabase(dir, name).GetTable("events");
+                var values = t.GetRows(0, t.RowCount - 1).SelectMany(r => new[] { r.GetValue("rule name"), r.GetValue("internal hash") })
+                    .Select(ByteConverter.ToString).ToList();
+                DBMgr.ShutdownAllDBases();
+                return values;
+            };
+            conn.EncryptionPassword = "pw1";
+            Assert.Contains("SECRETHASH", readBack("secure"));
+
+            DBUtils.DecryptDatabase(dir, "secure", "pw1");
+            Assert.False(DBMgr.IsDbEncrypted(dir, "secure"));
+            Assert.True(TestUtil.OnDisk(dir, "SECRETHASH"));
+            conn.EncryptDb = false;
+            Assert.Contains("SECRETRULE", readBack("secure"));
+
+            DBMgr.EncryptDatabase(dir, "secure", "pw2");
+            Assert.False(TestUtil.OnDisk(dir, "SECRETHASH"));
+            conn.EncryptDb = true;
+            conn.EncryptionPassword = "pw2";
+            Assert.Contains("SECRETHASH", readBack("secure"));
+
+            DBMgr.DecryptDatabase(dir, "secure", "pw2");
+            DBUtils.EncryptDatabase(dir, "secure", "pw3");
+            conn.EncryptionPassword = "pw3";
+            Assert.Contains("SECRETRULE", readBack("secure"));
+        }
+
+        [Fact]
+        public void MainDatabaseRotatesAndOldOnesAreDeleted()
+        {
+            string dir = TestUtil.NewFolder();
+            TestUtil.UseSettings(dir, "DataFolder = " + dir, "MainDbName = main", "Rotation.Enabled = true",
+                "Rotation.RotateOnRecordLimit = true", "Rotation.RecordLimit = 2", "Rotation.Databases = 2", "Rotation.DeleteDatabases = true");
+            try
+            {
+                DBase db = DBMgr.GetMainDatabase();
+                Assert.Equal("main", db.Metadata.Name ?? "main");
+                DTable t = db.GetTable("events");
+                t.Insert(MakeRows(t, 2));
+                db = DBMgr.GetMainDatabase();
+                Assert.Equal(0, db.RowsCount);
+                Assert.Same(db, DBMgr.GetMainDatabase());
+                Assert.True(DBMgr.DoesDbExists(dir, "main#1"));
+                t = db.GetTable("events");
+                t.Insert(MakeRows(t, 2));
+                db = DBMgr.GetMainDatabase();
+                Assert.True(DBMgr.DoesDbExists(dir, "main#2"));
+                Assert.False(DBMgr.DoesDbExists(dir, "main"));
+                Assert.Equal(new[] { "main#1", "main#2" }, selmcrmi.DbConnections.DbConnsMgr.GetExistingDbs(dir, "main").OrderBy(x => x));
+                Assert.Same(db, DBMgr.GetMainDatabase());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(selmcrmi.Config.SETTINGS_VARIABLE, null);
+                DBMgr.ShutdownAllDBases();
+            }
+        }
+
+        [Fact]
+        public void DeleteDatabaseRemovesAllItsFiles()
+        {
+            string dir = TestUtil.NewFolder();
+            DTable t = DBMgr.GetDatabase(dir, "gone").GetTable("events");
+            t.Insert(MakeRows(t, 2));
+            DBMgr.GetDatabase(dir, "kept");
+            Assert.True(DBMgr.DeleteDatabase(dir, "gone"));
+            Assert.Empty(Directory.GetFileSystemEntries(dir, "gone_*"));
+            Assert.NotEmpty(Directory.GetFileSystemEntries(dir, "kept_*"));
+            Assert.Equal(0, DBMgr.GetDatabase(dir, "gone").RowsCount);
+            DBMgr.ShutdownAllDBases();
+        }
+
+        [Fact]
+        public void AnonymizedColumnsAreHidden()
+        {
+            string dir = TestUtil.NewFolder();
+            TestUtil.UseSettings(dir, "AnonymizeData = true");
+            try
+            {
+                DTable t = DBMgr.GetDatabase(dir, "anon").GetTable("events");
+                List<DRow> rows = MakeRows(t, 1);
+                rows[0].SetValue("monitored machine", "PC-42");
+                rows[0].SetValue("description id", 17);
+                t.Insert(rows);
+                DRow row = t.GetRows(0, 0)[0];
+                Assert.Equal("[encrypted]", ByteConverter.ToString(row.GetValue("monitored machine")));
+                Assert.Equal(17, BitConverter.ToInt32(row.GetValue("description id"), 0));
+                Assert.Equal("rule 0", ByteConverter.ToString(row.GetValue("rule name")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(selmcrmi.Config.SETTINGS_VARIABLE, null);
+                DBMgr.ShutdownAllDBases();
+            }
+        }
+
+        [Fact]
+        public void DynamicFlatAndVirtualColumnsReadBack()
+        {
+            string dir = TestUtil.NewFolder();
+            DBase db = DBMgr.GetDatabase(dir, "cols");
+            db.Metadata.Params.FF_THRESHOLD = 5;
+            DTable t = db.GetTable("events");
+            t.AddDynamicColumn("extra", TypeCode.String, false);
+            t.AddVirtualColumn("flag", TypeCode.Byte, DColInfo.SubTypeCode.Flag, true);
+            List<DRow> rows = MakeRows(t, 12);
+            for (int i = 0; i < rows.Count; i++)
+                rows[i].SetValue("extra", "x" + i);      // past FF_THRESHOLD: becomes flat
+            Assert.True(t.Insert(rows));
+            Assert.True(t.Info.Columns[t.Info.GetColNoByName("extra")].IsFlat);
+            Assert.True(t.Insert(MakeRows(t, 1, 12)));
+            DBMgr.ShutdownAllDBases();
+
+            t = DBMgr.GetDatabase(dir, "cols").GetTable("events");
+            List<DRow> back = t.GetRows(0, 12);
+            Assert.Equal(Enumerable.Range(0, 12).Select(i => "x" + i).Concat(new[] { "" }).OrderBy(x => x),
+                back.Select(r => ByteConverter.ToString(r.GetValue("extra"))).OrderBy(x => x));
+            Assert.All(back, r => Assert.Equal((byte)0, r.GetValue("flag")[0]));
+            DBMgr.ShutdownAllDBases();
+        }
     }
 }

@@ -180,8 +180,9 @@ namespace DLib.v2
 
                         // OpenDBase may return null (wrong password or failed Initialize); setting
                         // Id then throws, so nothing is cached and the caller gets null.
-                        m_openDatabases[dbId] = OpenDBase(DbConnsMgr.LookupOrCreateConnInfo(path, name));
-                        m_openDatabases[dbId].Id = dbId;
+                        DBase opened = OpenDBase(DbConnsMgr.LookupOrCreateConnInfo(path, name));
+                        opened.Id = dbId;
+                        m_openDatabases[dbId] = opened;
                     }
                     else
                     {
@@ -266,6 +267,7 @@ namespace DLib.v2
             dbase.Initialize();
 
             dbase.Metadata.Encrypted = true;
+            dbase.Metadata.Password = password;
             dbase.Metadata.EncryptTestData();
             dbase.StreamFactory.EnableEncryption(password);
             dbase.EncryptDecrypt();

@@ -15,6 +15,9 @@ namespace DLib.v2.Storage
         private const int BLOCK = Const.ENCRYPTED_STREAM_BLOCK_SIZE;
         private static readonly byte[] SALT = Encoding.ASCII.GetBytes("DLib.v2.EncryptedStream");
 
+        // keys already derived, by password: every table file opens its own stream
+        private static readonly System.Collections.Generic.Dictionary<string, byte[]> m_keys = new System.Collections.Generic.Dictionary<string, byte[]>();
+
         private readonly Stream m_inner;
         private readonly byte[] m_key;
         private readonly ICryptoTransform m_blockCipher;
@@ -22,8 +25,15 @@ namespace DLib.v2.Storage
         public EncryptedStream(Stream inner, string password)
         {
             m_inner = inner;
-            using (Rfc2898DeriveBytes derive = new Rfc2898DeriveBytes(password ?? "", SALT, 1000))
-                m_key = derive.GetBytes(32);
+            lock (m_keys)
+            {
+                if (!m_keys.TryGetValue(password ?? "", out m_key))
+                {
+                    using (Rfc2898DeriveBytes derive = new Rfc2898DeriveBytes(password ?? "", SALT, 1000))
+                        m_key = derive.GetBytes(32);
+                    m_keys[password ?? ""] = m_key;
+                }
+            }
             Aes aes = Aes.Create();
             aes.Mode = CipherMode.ECB;
             aes.Padding = PaddingMode.None;

@@ -61,10 +61,30 @@ namespace DLib
         {
             if (!IsServerRunning())
             {
-                ProcessStartInfo pInfo = new ProcessStartInfo(Config.HomeFolder + "\\" + SERVER_EXE_NAME);
+                ProcessStartInfo pInfo = new ProcessStartInfo(System.IO.Path.Combine(Config.HomeFolder, SERVER_EXE_NAME));
                 pInfo.UseShellExecute = false;
                 pInfo.WindowStyle = ProcessWindowStyle.Minimized;
                 Process.Start(pInfo);
+                // wait (10 s at most) until the new server accepts connections
+                for (int i = 0; i < 100 && !IsPortOpen(); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+        }
+
+        private static bool IsPortOpen()
+        {
+            try
+            {
+                using (TcpClient client = new TcpClient("localhost", SERVER_PORT))
+                {
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
             }
         }
 

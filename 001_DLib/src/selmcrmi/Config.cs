@@ -17,7 +17,8 @@ namespace selmcrmi
 
         public static string HomeFolder
         {
-            get { return Path.GetDirectoryName(typeof(Config).Assembly.Location); }
+            // the assembly's own folder, also when it runs from a shadow copy
+            get { return Path.GetDirectoryName(new Uri(typeof(Config).Assembly.CodeBase).LocalPath); }
         }
 
         public static string SettingsFile

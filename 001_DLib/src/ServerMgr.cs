@@ -46,6 +46,9 @@ namespace DLib
                         break;
                     }
                 }
+                // Under Mono other processes see the server as "mono": a listener on its port
+                // tells that it runs.
+                running = running || IsPortOpen();
             }
             catch (Exception x)
             {

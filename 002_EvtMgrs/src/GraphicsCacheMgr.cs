@@ -8,7 +8,6 @@ using System.Threading;
 using System.Net;
 using System.Globalization;
 using selmcrmi;
-using selmcrmi.SqlCe;
 using selmcrmi.ComputersSettings;
 using System.Xml.Xsl;
 
@@ -95,9 +94,8 @@ namespace EvtMgrs
                         Config.DataFolder_OperationalDashboard + "\\" + Config.DashboardDbName);
 
                     conn = new SqlCeConnection(Config.DashboardCacheConnectionString);
-                    // After recovery cmd is never created, so the purge in MaintainCaches has no
-                    // command object in that case.
                     conn.Open();
+                    cmd = conn.CreateCommand();
                 }
                 catch (Exception ex1)
                 {
@@ -120,6 +118,7 @@ namespace EvtMgrs
                 cacheObjects["cache_netfiltering"] = new GraphicsCacheObject("cache_netfiltering", conn);
                 LANDETROLog.LogInfo("GraphicsCacheMgr ctor 4.");
                 cacheObjects["cache_services"] = new GraphicsCacheObject("cache_services", conn);
+                cacheObjects["cache_checks"] = new GraphicsCacheObject("cache_checks", conn);
                 LANDETROLog.LogInfo("GraphicsCacheMgr ctor - Cache rowsets created");
 
                 // Started only when a connection exists; it runs until StopCache clears
@@ -135,6 +134,7 @@ namespace EvtMgrs
             cacheObjects["cache_critical_events"] = null;
             cacheObjects["cache_netfiltering"] = null;
             cacheObjects["cache_services"] = null;
+            cacheObjects["cache_checks"] = null;
             LANDETROLog.LogInfo("GraphicsCacheMgr ctor - since a database connection could not be created, cache objects will be null and no maintenance thread is required.");
         }
 
@@ -238,8 +238,7 @@ namespace EvtMgrs
         }
 
         /// <summary>
-        /// Writes one logon row for the listed event IDs; the return value is always false, even
-        /// after a row is written.
+        /// Writes one logon row for the listed event IDs; returns true when a row was written.
         /// </summary>
         public bool AddLogonEvent(int _eventID, DateTime _eventTime, string _computer, bool _inWorkHours, List<string> _extTags)
         {
@@ -333,6 +332,7 @@ namespace EvtMgrs
                     DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute, _eventTime.Second);
                     dataRow["EVENT_DATE"] = eventDate;
                     dataRow["EVENT_TIME"] = eventTime;
+                    result = true;
                     
                 }
             }
@@ -345,7 +345,7 @@ namespace EvtMgrs
         }
 
         /// <summary>
-        /// Writes one row per event; the return value is always false.
+        /// Writes one row per event; returns true when a row was written.
         /// </summary>
         public bool AddImportantEvent(int _eventID, DateTime _eventTime, string _computer, string _ruleName,
             string _tableSource, int _securityLevel)
@@ -403,6 +403,7 @@ namespace EvtMgrs
                     DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute, _eventTime.Second);
                     dataRow["EVENT_DATE"] = eventDate;
                     dataRow["EVENT_TIME"] = eventTime;
+                    result = true;
                 }
             }
             catch (Exception ex)
@@ -463,6 +464,7 @@ namespace EvtMgrs
                     DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute, _eventTime.Second);
                     dataRow["EVENT_DATE"] = eventDate;
                     dataRow["EVENT_TIME"] = eventTime;
+                    result = true;
                     
                 }
             }
@@ -476,7 +478,7 @@ namespace EvtMgrs
 
         /// <summary>
         /// Maps service event IDs to a state; unknown IDs leave serviceName empty, so no row is
-        /// written. The return value is always false.
+        /// written. Returns true when a row was written.
         /// </summary>
         public bool AddServiceEvent(int _eventID, DateTime _eventTime, string _computer,
             List<string> _relExtTags)
@@ -558,6 +560,7 @@ namespace EvtMgrs
                             _eventTime.Second);
                         dataRow["EVENT_DATE"] = eventDate;
                         dataRow["EVENT_TIME"] = eventTime;
+                        result = true;
                         
                     }
                 }
@@ -580,8 +583,6 @@ namespace EvtMgrs
             bool result = false;
             try
             {
-                // No "cache_checks" entry is created in the constructor, so this lookup returns
-                // null and the method returns false.
                 GraphicsCacheObject cache = (GraphicsCacheObject)cacheObjects["cache_checks"];
 
                 if (cache == null)

@@ -36,7 +36,8 @@ namespace selmcrmi
 
         public static string DataFolder_OperationalDashboard
         {
-            get { return Get("DataFolder_OperationalDashboard", Path.Combine(DataFolder, "dashboard")); }
+            // by default the program's folder, where the build puts the blank cache database
+            get { return Get("DataFolder_OperationalDashboard", HomeFolder); }
         }
 
         public static string DashboardDbName
@@ -51,7 +52,7 @@ namespace selmcrmi
 
         public static string DashboardCacheConnectionString
         {
-            get { return string.Format("Data Source={0}\\{1};Version=3;FailIfMissing=True", DataFolder_OperationalDashboard, DashboardDbName); }
+            get { return string.Format("Data Source={0}\\{1}", DataFolder_OperationalDashboard, DashboardDbName); }
         }
 
         internal static string Get(string key, string defaultValue)

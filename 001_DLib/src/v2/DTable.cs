@@ -116,9 +116,9 @@ namespace DLib.v2
 			{
 				foreach (string filePath in cacheMetaFiles)
 				{
-					// GetFiles returns full paths starting with the cache directory, so cutting
-					// its length leaves only the file name.
-					string fileName = filePath.Remove(0, m_queryCacheDir.Length);
+					// The file name alone: the separator GetFiles puts after the directory varies
+					// by platform.
+					string fileName = System.IO.Path.GetFileName(filePath);
 					string queryID = fileName.Remove(fileName.Length - m_metaFileSuffix.Length, m_metaFileSuffix.Length);
 
 					DQuery query = null;

@@ -399,7 +399,8 @@ namespace DLib.v2
 
         /// <summary>
         /// Appends one record and returns its index. One id is stored inline as a negative row
-        /// number; several ids are stored as a non-negative offset into the ids file.
+        /// number less one (row 0 is -1); several ids are stored as a non-negative offset into the
+        /// ids file.
         /// </summary>
         public uint AddValue(List<long> ids, byte[] val)
         {
@@ -412,7 +413,7 @@ namespace DLib.v2
                 if (ids.Count == 1)
                 {
                     // a single id, set this value to be a simple pointer of the position in the table file
-                    this.WriteValue(-(ids[0]) / m_table.PseudoRowSize, val);
+                    this.WriteValue(-(ids[0]) / m_table.PseudoRowSize - 1, val);
                 }
                 else
                 {
@@ -504,10 +505,10 @@ namespace DLib.v2
         public List<Int64> ReadIds(Int64 idsPos)
         {
             // A negative position is an inline single row number written by AddValue, so its
-            // negation is the row and the ids file is not read.
+            // negation less one is the row and the ids file is not read.
             if (idsPos < 0)
             {
-                return new List<long>() { -idsPos };
+                return new List<long>() { -idsPos - 1 };
             }
             lock (m_idsStream)
             {
@@ -550,7 +551,7 @@ namespace DLib.v2
         {
             if (idsPos < 0)
             {
-                return new long[] { -idsPos };
+                return new long[] { -idsPos - 1 };
             }
             lock (m_idsStream)
             {

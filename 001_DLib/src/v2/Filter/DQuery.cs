@@ -926,6 +926,17 @@ namespace DLib.v2.Filter
 			List<long> ret = null;
 			if(m_browseableResult != null && !m_browseableResult.Empty)
 			{
+				long entCount  = m_browseableResult.Count;
+				if(last >= entCount)
+				{
+					last = entCount - 1;
+				}
+
+				if(first < 0)
+				{
+					first = 0;
+				}
+
 				long from = first;
 				long to   = last;
 
@@ -934,17 +945,6 @@ namespace DLib.v2.Filter
 
 				if(shouldReverse)
 				{
-					long entCount  = m_browseableResult.Count;
-					if(last >= entCount)
-					{
-						last = entCount - 1;
-					}
-
-					if(first < 0)
-					{
-						first = 0;
-					}
-
 					from = entCount - last  - 1;
 					to   = entCount - first - 1;
 				}

@@ -27,11 +27,12 @@ namespace selmcrmi
         }
 
         /// <summary>
-        /// The data root: the databases, extended_tags.xml and computers.txt.
+        /// The data root: the databases, extended_tags.xml and computers.txt. The databases
+        /// lower-case their paths, so it is a lower-case path (by default ~/.local/share/dlib).
         /// </summary>
         public static string DataFolder
         {
-            get { return Get("DataFolder", Path.Combine(HomeFolder, "data")); }
+            get { return Get("DataFolder", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dlib")); }
         }
 
         public static string DataFolder_OperationalDashboard

@@ -111,6 +111,11 @@ namespace Tests
             set.ListValue = new List<string> { "4601", "4605", "4699" };
             Assert.Equal(2, Count(set));
             Assert.Equal(20, Count(Line("type", FieldOperator.EQUALS, "1")));
+            var occured = Line("date", FieldOperator.OCCURED, null);       // dates of 2024
+            occured.IntervalValue = TimeInterval.NOW;
+            Assert.Equal(ROWS, Count(occured));
+            occured.IntervalValue = TimeInterval.LAST_WEEK;
+            Assert.Equal(0, Count(occured));
 
             string first = Run(new List<FilterLine> { Line("importance", FieldOperator.EQUALS, "1") });
             Assert.Equal(first, Run(new List<FilterLine> { Line("importance", FieldOperator.EQUALS, "1") }));

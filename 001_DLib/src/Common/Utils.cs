@@ -680,6 +680,10 @@ namespace DLib.Common
             {
                 return ByteConverter.GreaterThan(value, pattern, crtTypeCode);
             }
+            else if (fieldOperator == FilteringConfig.FieldOperator.LESS_THAN_OR_EQUAL)
+            {
+                return !ByteConverter.GreaterThan(value, pattern, crtTypeCode);
+            }
             else if (fieldOperator == FilteringConfig.FieldOperator.fopCONTAINS)
             {
                 return Contains(pattern, value, crtTypeCode);

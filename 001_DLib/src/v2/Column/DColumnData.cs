@@ -220,6 +220,19 @@ namespace DLib.v2.Column
                     filterColumnData.m_columnType, ref resultKeys);
             }
 
+            if ((FilteringConfig.FieldOperator)7 == fieldOperator)
+            {
+                // less than or equal: every value that is not greater
+                SortedDictionary<uint, byte[]> greaterKeys = new SortedDictionary<uint, byte[]>();
+                bool result = Utils.GreaterThanFromList(filterVal, testDict, filterColumnData.m_columnType, ref greaterKeys);
+                foreach (KeyValuePair<uint, byte[]> keyValue in testDict)
+                {
+                    if (!greaterKeys.ContainsKey(keyValue.Key))
+                        resultKeys.Add(keyValue.Key, keyValue.Value);
+                }
+                return result;
+            }
+
             return false;
         }
 

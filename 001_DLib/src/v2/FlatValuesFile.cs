@@ -169,18 +169,7 @@ namespace DLib.v2
         {
             lock (this)
             {
-                string tempFile = m_valuesFileName + ".tmp";
-                using (Stream temp = m_table.DBase.StreamFactory.CreateValuesStream(tempFile))
-                {
-                    HeaderStream tempHeader = StreamFactory.ExtractHeaderStream(temp);
-                    tempHeader.EnsureIntegrity(temp);
-                    m_valuesStream.Seek(0, SeekOrigin.Begin);
-                    m_valuesStream.CopyTo(temp);
-                    tempHeader.Commit();
-                }
-                m_valuesStream.Close();
-                File.Delete(m_valuesFileName);
-                File.Move(tempFile, m_valuesFileName);
+                m_table.DBase.StreamFactory.RewriteValuesFile(m_valuesStream, m_valuesFileName);
                 OpenValues();
             }
             m_positions.EncryptDecrypt();

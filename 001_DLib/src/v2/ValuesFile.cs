@@ -121,18 +121,7 @@ namespace DLib.v2
 		{
             lock (this)
             {
-			string tempFile = m_fileName + ".tmp";
-			using (Stream temp = m_table.DBase.StreamFactory.CreateValuesStream(tempFile))
-			{
-				HeaderStream tempHeader = StreamFactory.ExtractHeaderStream(temp);
-				tempHeader.EnsureIntegrity(temp);
-				m_stream.Seek(0, SeekOrigin.Begin);
-				m_stream.CopyTo(temp);
-				tempHeader.Commit();
-			}
-			Close();
-			File.Delete(m_fileName);
-			File.Move(tempFile, m_fileName);
+			m_table.DBase.StreamFactory.RewriteValuesFile(m_stream, m_fileName);
 			Open();
             }
 		}

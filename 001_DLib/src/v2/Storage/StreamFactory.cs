@@ -50,6 +50,26 @@ namespace DLib.v2.Storage
             return Create(fileName, Const.AUTOGROW_SIZE_SMALL, true);
         }
 
+        /// <summary>
+        /// Copies an open values file into a new one under the current encryption setting, closes
+        /// the old stream and puts the new file in its place.
+        /// </summary>
+        public void RewriteValuesFile(Stream current, string fileName)
+        {
+            string tempFile = fileName + ".tmp";
+            using (Stream temp = CreateValuesStream(tempFile))
+            {
+                HeaderStream tempHeader = ExtractHeaderStream(temp);
+                tempHeader.EnsureIntegrity(temp);
+                current.Seek(0, SeekOrigin.Begin);
+                current.CopyTo(temp);
+                tempHeader.Commit();
+            }
+            current.Close();
+            File.Delete(fileName);
+            File.Move(tempFile, fileName);
+        }
+
         public static HeaderStream ExtractHeaderStream(Stream stream)
         {
             EncryptedStream encrypted = stream as EncryptedStream;

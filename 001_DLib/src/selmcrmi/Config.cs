@@ -8,7 +8,7 @@ namespace selmcrmi
     /// <summary>
     /// The product's settings, read from one plain "key = value" file: the file named by the
     /// environment variable SELMCRMI_SETTINGS, or selmcrmi.ini beside the program. A missing file
-    /// or key gives the default. The file is read again on every lookup, so a change applies at
+    /// or key gives the default. The file is read again when it changes, so a change applies at
     /// once.
     /// </summary>
     public static class Config
@@ -74,20 +74,37 @@ namespace selmcrmi
             return long.TryParse(Get(key, ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : defaultValue;
         }
 
+        // the last file read, with its time and size, and its values
+        private static string m_readFile;
+        private static DateTime m_readTime;
+        private static long m_readLength;
+        private static Dictionary<string, string> m_values;
+
         private static Dictionary<string, string> Read()
         {
-            Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             string file = SettingsFile;
-            if (File.Exists(file))
+            FileInfo info = new FileInfo(file);
+            long length = info.Exists ? info.Length : -1;
+            lock (typeof(Config))
             {
-                foreach (string line in File.ReadAllLines(file))
+                if (m_values != null && file == m_readFile && info.LastWriteTimeUtc == m_readTime && length == m_readLength)
+                    return m_values;
+                Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                if (info.Exists)
                 {
-                    int eq = line.IndexOf('=');
-                    if (eq > 0 && !line.TrimStart().StartsWith("#"))
-                        values[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                    foreach (string line in File.ReadAllLines(file))
+                    {
+                        int eq = line.IndexOf('=');
+                        if (eq > 0 && !line.TrimStart().StartsWith("#"))
+                            values[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                    }
                 }
+                m_readFile = file;
+                m_readTime = info.LastWriteTimeUtc;
+                m_readLength = length;
+                m_values = values;
+                return values;
             }
-            return values;
         }
     }
 

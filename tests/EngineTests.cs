@@ -42,6 +42,7 @@ namespace Tests
 
             List<DRow> rows = table.GetRows(table.GetPseudoRowsByIds(table.GetRowIds(0, 7)));
             Assert.Equal(8, rows.Count);
+            Assert.Equal(8, db.RowsFromPRows("events", table.GetPseudoRowsByIds(table.GetRowIds(0, 7))).Count);
             var hashes = rows.Select(r => ByteConverter.ToString(r.GetValue("internal hash"))).OrderBy(x => x).ToList();
             Assert.Equal(Enumerable.Range(0, 8).Select(i => "hash-" + i).OrderBy(x => x), hashes);
 

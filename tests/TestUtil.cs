@@ -5,10 +5,31 @@ namespace Tests
 {
     internal static class TestUtil
     {
-        /// <summary>A new empty lower-case folder (the engine lower-cases its paths), ending in a separator.</summary>
+        // the folders of this run; each table pre-grows an index of about 128 MiB
+        private static readonly string m_root = Path.Combine(Path.GetTempPath(), "dlibtests", Guid.NewGuid().ToString("N"));
+
+        static TestUtil()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Delete(m_root);
+        }
+
+        private static void Delete(string dir)
+        {
+            try { Directory.Delete(dir, true); }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+        }
+
+        /// <summary>
+        /// A new empty lower-case folder (the engine lower-cases its paths), ending in a separator;
+        /// the folders of the tests before go (tests run one at a time).
+        /// </summary>
         public static string NewFolder()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "dlibtests", Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            if (Directory.Exists(m_root))
+                foreach (string old in Directory.GetDirectories(m_root))
+                    Delete(old);
+            string dir = Path.Combine(m_root, Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(dir);
             return dir;
         }

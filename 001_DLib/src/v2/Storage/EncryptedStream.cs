@@ -8,7 +8,8 @@ namespace DLib.v2.Storage
     /// <summary>
     /// Encrypts the stream below it with AES in counter mode: every 16-byte block
     /// (Const.ENCRYPTED_STREAM_BLOCK_SIZE) is ciphered on its own, so any position can be read or
-    /// written, and the data keeps its length. The key is derived from the password alone.
+    /// written, and the data keeps its length. The key is derived from the password alone; the
+    /// counter starts from the nonce in the file header below.
     /// </summary>
     public class EncryptedStream : Stream
     {
@@ -101,7 +102,8 @@ namespace DLib.v2.Storage
                 if (pos / BLOCK != block)
                 {
                     block = pos / BLOCK;
-                    BitConverter.GetBytes(block).CopyTo(counter, 0);
+                    ((HeaderStream)m_inner).Nonce.CopyTo(counter, 0);
+                    BitConverter.GetBytes(block).CopyTo(counter, 8);
                     m_blockCipher.TransformBlock(counter, 0, BLOCK, keyStream, 0);
                 }
                 buffer[offset + i] ^= keyStream[pos % BLOCK];

@@ -5,8 +5,9 @@ namespace DLib.v2.Storage
 {
     /// <summary>
     /// Reserves a fixed header at the start of a file and shows only the data region after it
-    /// (data offset 0 is file offset HEADER_LENGTH). The header holds the committed data length:
-    /// data written after the last Commit is cut at the next open by EnsureIntegrity.
+    /// (data offset 0 is file offset HEADER_LENGTH). The header holds the committed data length
+    /// (data written after the last Commit is cut at the next open by EnsureIntegrity) and the
+    /// file's random nonce for the cipher layer above.
     /// </summary>
     public class HeaderStream : Stream
     {
@@ -14,6 +15,7 @@ namespace DLib.v2.Storage
         private const long SIGNATURE = 0x315244484249_4C44; // "DLIBHDR1"
 
         private readonly Stream m_inner;
+        private byte[] m_nonce;
 
         public HeaderStream(Stream inner)
         {
@@ -21,6 +23,11 @@ namespace DLib.v2.Storage
         }
 
         internal Stream InnerStream { get { return m_inner; } }
+
+        /// <summary>
+        /// 8 random bytes made with the file, known once EnsureIntegrity has run.
+        /// </summary>
+        internal byte[] Nonce { get { return m_nonce; } }
 
         /// <summary>
         /// Reads the committed length from the header (writing an empty header into a new file) and
@@ -34,10 +41,16 @@ namespace DLib.v2.Storage
                 m_inner.Seek(0, SeekOrigin.Begin);
                 BinaryReader reader = new BinaryReader(m_inner);
                 if (reader.ReadInt64() == SIGNATURE)
+                {
                     committed = reader.ReadInt64();
+                    m_nonce = reader.ReadBytes(8);
+                }
             }
-            else
+            if (m_nonce == null)
             {
+                m_nonce = new byte[8];
+                using (System.Security.Cryptography.RandomNumberGenerator random = System.Security.Cryptography.RandomNumberGenerator.Create())
+                    random.GetBytes(m_nonce);
                 m_inner.SetLength(0);
                 WriteHeader(0);
             }
@@ -69,6 +82,7 @@ namespace DLib.v2.Storage
             byte[] header = new byte[HEADER_LENGTH];
             BitConverter.GetBytes(SIGNATURE).CopyTo(header, 0);
             BitConverter.GetBytes(committedLength).CopyTo(header, 8);
+            m_nonce.CopyTo(header, 16);
             m_inner.Seek(0, SeekOrigin.Begin);
             m_inner.Write(header, 0, HEADER_LENGTH);
             m_inner.Flush();

@@ -164,6 +164,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ValuesAddedAfterANegatedSearchReadBackAfterARestart()
+        {
+            Assert.Equal(20, Count(Line("type", FieldOperator.EQUALS, "1", negate: true)));   // dynamic column
+            List<DRow> rows = EngineTests.MakeRows(m_table, 1, ROWS);
+            rows[0].SetValue("type", 7);
+            Assert.True(m_table.Insert(rows));
+            DBMgr.ShutdownAllDBases();
+            m_table = DBMgr.GetDatabase(m_dir, "query").GetTable("events");
+            rows = EngineTests.MakeRows(m_table, 1, ROWS + 1);
+            rows[0].SetValue("type", 8);
+            Assert.True(m_table.Insert(rows));
+            Assert.Equal(new[] { 7, 8 }, m_table.GetRows(ROWS, ROWS + 1).Select(r => BitConverter.ToInt32(r.GetValue("type"), 0)).OrderBy(x => x));
+        }
+
+        [Fact]
         public void CachedQueriesFollowNewRowsAndSurviveARestart()
         {
             // a filter over two columns: its results are kept in the cache files

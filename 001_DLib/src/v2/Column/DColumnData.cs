@@ -121,9 +121,9 @@ namespace DLib.v2.Column
 
                 if (!m_revValues.TryGetValue(val, out result))
                 {
-                    // The next key is the dense count. This relies on no gaps in m_values, and the
-                    // null key inserted by GetComplementKeys would break that.
-                    result = (uint)m_values.Count;
+                    // The next key is the dense count, without the null key that
+                    // GetComplementKeys may have put in m_values.
+                    result = (uint)(m_values.ContainsKey(4294967294u) ? m_values.Count - 1 : m_values.Count);
 
                     m_values[result] = val;
                     m_revValues[val] = result;

@@ -97,6 +97,34 @@ namespace Tests
         }
 
         [Fact]
+        public void InsertCommittedButNotIndexedIsCompletedOnOpen()
+        {
+            string dir = TestUtil.NewFolder();
+            DTable table = DBMgr.GetDatabase(dir, "crash").GetTable("events");
+            Assert.True(table.Insert(MakeRows(table, 3)));
+            short hashColumn = table.Info.GetColNoByName("internal hash");
+            DBMgr.ShutdownAllDBases();
+
+            // the log of that insert as a crash before its index commit leaves it
+            var log = new DLib.v2.Storage.TransactionLog(dir + "crash_events_log.dat", null);
+            log.BeginTransaction(3);
+            log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.DynFileSize, 0);
+            log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.ProwsFileSize, 0);
+            log.WriteTransactedFileInfo(new DLib.v2.Storage.TransactedFlatFilesInfo { fileID = hashColumn, fileType = DLib.v2.Storage.FlatFileType.Positions });
+            log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.ValuesCommited, 0);
+            log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.DynFileCommited, 0);
+            log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.ProwsFileCommited, 0);
+            log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.IndexUpdateStart, 0);
+            log.Close();
+
+            table = DBMgr.GetDatabase(dir, "crash").GetTable("events");
+            Assert.Equal(3, table.RowCount);
+            Assert.Equal(new[] { "hash-0", "hash-1", "hash-2" },
+                table.GetRows(0, 2).Select(r => ByteConverter.ToString(r.GetValue("internal hash"))).OrderBy(x => x));
+            DBMgr.ShutdownAllDBases();
+        }
+
+        [Fact]
         public void EncryptedDatabaseHidesValuesAndNeedsItsPassword()
         {
             string dir = TestUtil.NewFolder();

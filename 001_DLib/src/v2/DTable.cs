@@ -309,9 +309,10 @@ namespace DLib.v2
                             m_transactionLog.EndTransaction();
                             wasUpdated = false;
                         }
-                        else
+                        else if (!wasCommitedProws)
                         {
-                            // Otherwise each flat file touched by the interrupted insert is
+                            // Otherwise, unless its rows were committed (only the index is then
+                            // rebuilt), each flat file touched by the interrupted insert is
                             // restored to its logged state.
                             foreach (TransactedFlatFilesInfo ffi in ffiList)
                             {

@@ -16,15 +16,15 @@ namespace EvtMgrs
             m_categories = new Dictionary<int, string> { { 1, "Check passed" }, { 2, "Check failed" } };
         }
 
-        private static string Field(string description, string name)
+        private static string Field(Dictionary<string, string> fields, string name)
         {
             string value;
-            return LANguardMgr.GetFields(description).TryGetValue(name, out value) ? value : "";
+            return fields.TryGetValue(name, out value) ? value : "";
         }
 
         public string GetComputer(string description)
         {
-            return Field(description, "computer");
+            return Field(LANguardMgr.GetFields(description), "computer");
         }
 
         public string GetDescription(int eventID, int category)
@@ -43,8 +43,9 @@ namespace EvtMgrs
         /// </summary>
         public List<string> GetExtendedTags(int eventID, string description, ref string importantField)
         {
-            importantField = Field(description, "check");
-            return new List<string> { Field(description, "computer"), importantField, Field(description, "result") };
+            Dictionary<string, string> fields = LANguardMgr.GetFields(description);
+            importantField = Field(fields, "check");
+            return new List<string> { Field(fields, "computer"), importantField, Field(fields, "result") };
         }
     }
 }

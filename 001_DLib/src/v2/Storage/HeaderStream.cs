@@ -22,8 +22,6 @@ namespace DLib.v2.Storage
             m_inner = inner;
         }
 
-        internal Stream InnerStream { get { return m_inner; } }
-
         /// <summary>
         /// 8 random bytes made with the file, known once EnsureIntegrity has run.
         /// </summary>

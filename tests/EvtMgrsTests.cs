@@ -97,11 +97,14 @@ namespace Tests
         public void BrokenCacheDatabaseIsReplacedByTheBlankOne()
         {
             InstallBlankDatabase();
-            File.WriteAllText(m_dir + "dashboard_cache.db", "not a database");
-            var mgr = new GraphicsCacheMgr();
-            Assert.True(mgr.AddLogonEvent(528, DateTime.Now, "PC2", false, new List<string> { "alice", "" }));
-            mgr.StopCache();
-            Assert.Equal(0, Count("SELECT count(*) FROM cache_logons"));
+            foreach (string content in new[] { "not a database", "" })
+            {
+                File.WriteAllText(m_dir + "dashboard_cache.db", content);
+                var mgr = new GraphicsCacheMgr();
+                Assert.True(mgr.AddLogonEvent(528, DateTime.Now, "PC2", false, new List<string> { "alice", "" }));
+                mgr.StopCache();
+                Assert.Equal(0, Count("SELECT count(*) FROM cache_logons"));
+            }
         }
 
         [Fact]

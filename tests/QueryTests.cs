@@ -92,6 +92,15 @@ namespace Tests
             int matching = all.Count(r => evaluator.IsMatch(r.GetDataRowForEval()));
             Assert.Equal(Count(lines.ToArray()), matching);
             Assert.Equal(10, matching);      // importance 2: 13 rows, less hash-11, hash-14 and hash-17
+
+            var set = Line("importance", FieldOperator.IS_IN_SET, null);
+            set.ListValue = new List<string> { "0", "2" };
+            evaluator = Filtering.FilterApi.InitFilterEvaluator(new List<FilterLine> { set }, m_table);
+            Assert.Equal(27, all.Count(r => evaluator.IsMatch(r.GetDataRowForEval())));
+            var anyColumn = Line("*", FieldOperator.IS_IN_SET, null);
+            anyColumn.ListValue = new List<string> { "rule 1" };
+            evaluator = Filtering.FilterApi.InitFilterEvaluator(new List<FilterLine> { anyColumn }, m_table);
+            Assert.Equal(Count(anyColumn), all.Count(r => evaluator.IsMatch(r.GetDataRowForEval())));
         }
 
         [Fact]
@@ -110,6 +119,8 @@ namespace Tests
             var set = Line("event id", FieldOperator.IS_IN_SET, null);
             set.ListValue = new List<string> { "4601", "4605", "4699" };
             Assert.Equal(2, Count(set));
+            set.ListValue = new List<string> { "4600", "4601", "4602" };
+            Assert.Equal(3, Count(set));
             Assert.Equal(20, Count(Line("type", FieldOperator.EQUALS, "1")));
             var occured = Line("date", FieldOperator.OCCURED, null);       // dates of 2024
             occured.IntervalValue = TimeInterval.NOW;
@@ -119,6 +130,14 @@ namespace Tests
 
             string first = Run(new List<FilterLine> { Line("importance", FieldOperator.EQUALS, "1") });
             Assert.Equal(first, Run(new List<FilterLine> { Line("importance", FieldOperator.EQUALS, "1") }));
+        }
+
+        [Fact]
+        public void CountsThroughTheIndexAreKeptByRebuildIndex()
+        {
+            long before = Count(Line("rule name", FieldOperator.EQUALS, "rule 1"));
+            m_table.RebuildIndex();
+            Assert.Equal(before, Count(Line("rule name", FieldOperator.EQUALS, "rule 1")));
         }
 
         [Fact]

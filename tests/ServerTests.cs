@@ -50,13 +50,16 @@ namespace Tests
         {
             // the README's start command
             var start = new ProcessStartInfo("mono", "\"" + selmcrmi.Config.HomeFolder + "/DLibServer.exe\"") { UseShellExecute = false };
-            using (Process server = Process.Start(start))
-            {
-                WaitForPort(true);
-                ServerMgr.GetServerInterface().Ping();
-                ServerMgr.GetServerInterface().Stop();
-                Assert.True(server.WaitForExit(10000));
-            }
+            for (int run = 0; run < 3; run++)      // a fault at exit may show in one run of two
+                using (Process server = Process.Start(start))
+                {
+                    WaitForPort(true);
+                    ServerMgr.GetServerInterface().Ping();
+                    ServerMgr.GetServerInterface().Stop();
+                    Assert.True(server.WaitForExit(10000));
+                    Assert.Equal(0, server.ExitCode);
+                    WaitForPort(false);
+                }
             // no server: the client starts one
             ServerMgr.GetServerInterface().Ping();
             Assert.True(PortOpen());

@@ -31,11 +31,11 @@ namespace System.Data.SqlServerCe
         public ConnectionState State => Inner.State;
 
         /// <summary>
-        /// Like SQL Server Compact, fails when the database file is missing or is no database.
+        /// Like SQL Server Compact, fails when the database file is missing, empty or is no database.
         /// </summary>
         public void Open()
         {
-            if (!File.Exists(m_file))
+            if (!File.Exists(m_file) || new FileInfo(m_file).Length == 0)
                 throw new InvalidOperationException("The database file cannot be found: " + m_file);
             Inner.Open();
             using (SqliteCommand check = new SqliteCommand("SELECT count(*) FROM sqlite_master", Inner))

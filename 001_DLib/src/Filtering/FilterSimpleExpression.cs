@@ -121,6 +121,7 @@ namespace Filtering
                         // Set members are lower-cased to match the lower-cased row value in
                         // Evaluate. A null list leaves an empty set, which matches nothing.
                         m_setVal = new List<string>();
+                        m_value = "";   // the "*" search reads m_value
                         if (null != line.ListValue)
                         {
                             for (int i = 0; i < line.ListValue.Count; i++)
@@ -333,7 +334,7 @@ namespace Filtering
                     }
                     break;
                 case FilteringConfig.FieldOperator.InSet:
-                    ret = m_setVal.Contains(((string)val).ToLowerInvariant());
+                    ret = m_setVal.Contains(val.ToString().ToLowerInvariant());
                     break;
                 case FilteringConfig.FieldOperator.Unknown:
                 default:

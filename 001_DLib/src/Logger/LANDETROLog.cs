@@ -38,7 +38,9 @@ namespace Logger
                 try { File.AppendAllText(LogFile, line + Environment.NewLine); }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
-                Console.Error.WriteLine(line);
+                try { Console.Error.WriteLine(line); }
+                catch (NotSupportedException) { }   // stderr is closed at process exit
+                catch (IOException) { }
             }
         }
     }

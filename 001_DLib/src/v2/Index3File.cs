@@ -141,12 +141,13 @@ namespace DLib.v2
         }
 
         /// <summary>
-        /// Must follow a successful Open, since it reuses the file names set there; m_keys is not
-        /// cleared here, so LoadFiles adds the chains again on top of the entries already held.
+        /// Must follow a successful Open, since it reuses the file names set there; the chains are
+        /// loaded anew from the files.
         /// </summary>
         public void ReOpen()
         {
             CloseFile();
+            m_keys.Clear();
 
             m_keyStream = new FastStream(
                     new FileStream(keyFileName, FileMode.OpenOrCreate),

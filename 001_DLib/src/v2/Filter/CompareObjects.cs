@@ -198,7 +198,12 @@ namespace DLib.v2.Filter
             {
                 return -1;
             }
-            // Both types are equal at this point, so utype1 serves for both values.
+            // Both types are equal at this point, so utype1 serves for both values; a set value is
+            // the text of the set.
+            if (filterColumnData1.m_fieldOperator == FilteringConfig.FieldOperator.Set)
+            {
+                utype1 = TypeCode.String;
+            }
             if (ByteConverter.LessThan(filterColumnData1.m_val, filterColumnData2.m_val, utype1))
             {
                 return -1;

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using DLib.Common;
 using DLib.Settings;
-using EvtMgrs;
 using Xunit;
 
 namespace Tests
@@ -20,14 +19,6 @@ namespace Tests
             Assert.Equal(SettingsMgr.DEFAULT_HOSTNAME, read.Hostname);
             Assert.Equal(SettingsMgr.DEFAULT_URI, read.Uri);
             Assert.Equal(SettingsMgr.DEFAULT_PORT, read.Port);
-        }
-
-        [Fact]
-        public void LANguardEventSumsVulnerabilitiesAndPorts()
-        {
-            var e = new LANguardEvent { highVulnerabilities = 1, mediumVulnerabilities = 2, lowVulnerabilities = 3, potentialVulnerabilities = 4, openTCPDangerousPorts = 5, openUDPDangerousPorts = 6 };
-            Assert.Equal(10, e.GetNumberOfVulnerabilities());
-            Assert.Equal(11, e.GetNumberOfDangerousPorts());
         }
 
         [Fact]

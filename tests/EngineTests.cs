@@ -83,6 +83,7 @@ namespace Tests
             log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.DynFileSize, dynSize);
             log.WriteValue(DLib.v2.Storage.TransactionLog.ValueType.DynFileCommited, 0);
             log.Close();
+            File.AppendAllText(prefix + "log.dat", "xx");            // a torn entry
 
             table = DBMgr.GetDatabase(dir, "crash").GetTable("events");
             Assert.Equal(4, table.RowCount);
@@ -185,18 +186,15 @@ namespace Tests
                 "Rotation.RotateOnRecordLimit = true", "Rotation.RecordLimit = 2", "Rotation.Databases = 2", "Rotation.DeleteDatabases = true");
             try
             {
+                // ServerTests follows one rotation through the server; here the oldest goes
                 DBase db = DBMgr.GetMainDatabase();
-                Assert.Equal("main", db.Metadata.Name ?? "main");
-                DTable t = db.GetTable("events");
-                t.Insert(MakeRows(t, 2));
-                db = DBMgr.GetMainDatabase();
-                Assert.Equal(0, db.RowsCount);
-                Assert.Same(db, DBMgr.GetMainDatabase());
-                Assert.True(DBMgr.DoesDbExists(dir, "main#1"));
-                t = db.GetTable("events");
-                t.Insert(MakeRows(t, 2));
-                db = DBMgr.GetMainDatabase();
-                Assert.True(DBMgr.DoesDbExists(dir, "main#2"));
+                Assert.EndsWith("_main", db.Id);
+                for (int i = 0; i < 2; i++)
+                {
+                    DTable t = db.GetTable("events");
+                    t.Insert(MakeRows(t, 2));
+                    db = DBMgr.GetMainDatabase();
+                }
                 Assert.False(DBMgr.DoesDbExists(dir, "main"));
                 Assert.Equal(new[] { "main#1", "main#2" }, selmcrmi.DbConnections.DbConnsMgr.GetExistingDbs(dir, "main").OrderBy(x => x));
                 Assert.Same(db, DBMgr.GetMainDatabase());

@@ -71,6 +71,9 @@ namespace Tests
             var tags = new List<string> { "", "", "", "", "", "bob", "CORP", "" };
             Assert.True(mgr.AddLogonEvent(4624, now, "PC1", true, tags));
             Assert.True(mgr.AddImportantEvent(1, now, "pc1.corp.example", "rule", "security", 3));
+            // the first group lookup of a process refreshes the cache and answers ""
+            Assert.True(mgr.AddImportantEvent(1, now, "PC1", "rule", "security", 2));
+            Assert.True(mgr.AddImportantEvent(1, now, "PC1", "rule", "security", 2));
             Assert.True(mgr.AddNetworkEvent(5156, now, "PC1", "bob", new List<string> { "", "app.exe", "Inbound", "10.0.0.1", "", "10.0.0.2", "443", "6" }));
             Assert.True(mgr.AddServiceEvent(7036, now, "PC1", new List<string> { "Spooler", "Running" }));
             Assert.True(mgr.AddCheckData(5, 4, 1, now, "PC1", "Servers", ""));
@@ -84,6 +87,7 @@ namespace Tests
                 Thread.Sleep(1000);
             Assert.Equal(1, Count("SELECT count(*) FROM cache_logons WHERE USERNAME = 'CORP\\bob' AND CATEGORY = 1 AND EVENT_DATE > '2029-01-01'"));
             Assert.Equal(1, Count("SELECT count(*) FROM cache_critical_events WHERE COMPUTER_NAME = 'pc1' AND PC_ALERT_LEVEL = 3"));
+            Assert.NotEqual(0, Count("SELECT count(*) FROM cache_critical_events WHERE COMPUTER_NAME = 'PC1' AND COMPUTER_GROUP = 'Servers'"));
             Assert.Equal(1, Count("SELECT count(*) FROM cache_netfiltering WHERE DIRECTION = 0 AND PORT = 443 AND APPNAME = 'app.exe'"));
             Assert.Equal(1, Count("SELECT count(*) FROM cache_services"));
             Assert.Equal(1, Count("SELECT count(*) FROM cache_services WHERE FLAGS = 1 AND SERVICENAME = 'Spooler'"));

@@ -176,7 +176,8 @@ namespace Tests
             Assert.Equal(0, Count(Line("importance", FieldOperator.EQUALS, "1")));
 
             string other = Run(new List<FilterLine> { Line("importance", FieldOperator.EQUALS, "2") });
-            m_table.StopQuery(other);
+            m_table.StopQuery(other);        // a finished query is not stopped: it keeps its rows
+            Assert.Equal(13, m_table.GetResultsCountForQuery(other));
             m_table.RemoveQuery(other);
             Assert.True(m_table.GetResultsCountForQuery(other) < 0);
             Assert.True(m_table.DeleteData("no such query") > 0);

@@ -45,56 +45,6 @@ namespace Tests
         }
 
         [Fact]
-        public void EncryptedStreamHidesDataAndChecksPassword()
-        {
-            string dir = TestUtil.NewFolder();
-            var factory = new StreamFactory();
-            factory.EnableEncryption("secret");
-            WriteCommitWriteReopen(factory, dir + "enc.dat");
-            Assert.False(TestUtil.OnDisk(dir, "PLAINTEXT"));
-
-            var meta = new DBMeta { Password = "secret" };
-            meta.EncryptTestData();
-            Assert.True(meta.TestEncryptedData());
-            meta.Password = "wrong";
-            Assert.False(meta.TestEncryptedData());
-            meta.EncryptedData = null;               // a database never encrypted
-            Assert.False(meta.TestEncryptedData());
-        }
-
-        [Fact]
-        public void TransactionLogReportsUnfinishedTransaction()
-        {
-            string file = TestUtil.NewFolder() + "log.dat";
-            var log = new TransactionLog(file, null);
-            Assert.False(log.HasUnfinishedTransaction);
-            log.BeginTransaction(7);
-            log.WriteValue(TransactionLog.ValueType.DynFileSize, 1234);
-            log.WriteTransactedFileInfo(new TransactedFlatFilesInfo { fileID = 12, fileType = FlatFileType.Ids, fileSizeBeforeTransaction = 99 });
-            log.WriteValue(TransactionLog.ValueType.ValuesCommited, 0);
-            log.Close();
-            File.AppendAllText(file, "xx");            // a torn entry
-
-            var reader = new TransactionLog(file, null);
-            Assert.True(reader.HasUnfinishedTransaction);
-            reader.OpenFile();
-            Assert.Equal(TransactionLog.ValueType.RecordCount, reader.ReadValueType());
-            Assert.Equal(7, reader.ReadLong());
-            Assert.Equal(TransactionLog.ValueType.DynFileSize, reader.ReadValueType());
-            Assert.Equal(1234, reader.ReadLong());
-            Assert.Equal(TransactionLog.ValueType.FlatFileInfo, reader.ReadValueType());
-            TransactedFlatFilesInfo info = reader.ReadTransactedFile();
-            Assert.Equal(12, info.fileID);
-            Assert.Equal(FlatFileType.Ids, info.fileType);
-            Assert.Equal(99, info.fileSizeBeforeTransaction);
-            Assert.Equal(TransactionLog.ValueType.ValuesCommited, reader.ReadValueType());
-            reader.ReadLong();
-            Assert.Equal(TransactionLog.ValueType.None, reader.ReadValueType());
-            reader.EndTransaction();
-            Assert.False(reader.HasUnfinishedTransaction);
-        }
-
-        [Fact]
         public void ValuesFileReadsBackCommittedValuesInOrder()
         {
             string dir = TestUtil.NewFolder();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DLib.v2;
 
 namespace DLib
 {

@@ -12,11 +12,15 @@ namespace System.Data.SqlServerCe
 {
     public enum CommitMode { Deferred, Immediate }
 
-    public class SqlCeConnection : IDisposable
+    public class SqlCeConnection
     {
         private readonly string m_file;
+        private readonly SqliteConnection m_inner;
 
-        internal SqliteConnection Inner { get; }
+        internal SqliteConnection Inner
+        {
+            get { return m_inner; }
+        }
 
         /// <summary>
         /// connectionString: "Data Source=file" (other keys are ignored).
@@ -25,10 +29,13 @@ namespace System.Data.SqlServerCe
         {
             Match m = Regex.Match(connectionString, @"Data Source\s*=\s*([^;]+)", RegexOptions.IgnoreCase);
             m_file = m.Success ? m.Groups[1].Value.Trim() : "";
-            Inner = new SqliteConnection("Data Source=" + m_file + ";Version=3;FailIfMissing=True");
+            m_inner = new SqliteConnection("Data Source=" + m_file + ";Version=3;FailIfMissing=True");
         }
 
-        public ConnectionState State => Inner.State;
+        public ConnectionState State
+        {
+            get { return m_inner.State; }
+        }
 
         /// <summary>
         /// Like SQL Server Compact, fails when the database file is missing, empty or is no database.
@@ -37,18 +44,25 @@ namespace System.Data.SqlServerCe
         {
             if (!File.Exists(m_file) || new FileInfo(m_file).Length == 0)
                 throw new InvalidOperationException("The database file cannot be found: " + m_file);
-            Inner.Open();
-            using (SqliteCommand check = new SqliteCommand("SELECT count(*) FROM sqlite_master", Inner))
+            m_inner.Open();
+            using (SqliteCommand check = new SqliteCommand("SELECT count(*) FROM sqlite_master", m_inner))
                 check.ExecuteScalar();
         }
 
-        public void Close() => Inner.Close();
+        public void Close()
+        {
+            m_inner.Close();
+        }
 
-        public void Dispose() => Inner.Dispose();
+        public SqlCeCommand CreateCommand()
+        {
+            return new SqlCeCommand(m_inner.CreateCommand());
+        }
 
-        public SqlCeCommand CreateCommand() => new SqlCeCommand(Inner.CreateCommand());
-
-        public SqlCeTransaction BeginTransaction(IsolationLevel level) => new SqlCeTransaction(Inner.BeginTransaction(level));
+        public SqlCeTransaction BeginTransaction(IsolationLevel level)
+        {
+            return new SqlCeTransaction(m_inner.BeginTransaction(level));
+        }
     }
 
     public class SqlCeCommand
@@ -88,23 +102,40 @@ namespace System.Data.SqlServerCe
             m_inner = inner;
         }
 
-        public void Commit(CommitMode mode) => m_inner.Commit();
+        public void Commit(CommitMode mode)
+        {
+            m_inner.Commit();
+        }
 
-        public void Rollback() => m_inner.Rollback();
+        public void Rollback()
+        {
+            m_inner.Rollback();
+        }
     }
 
     public class SqlCeDataAdapter
     {
-        internal SqliteDataAdapter Inner { get; }
+        private readonly SqliteDataAdapter m_inner;
 
         public SqlCeDataAdapter(string selectCommandText, SqlCeConnection connection)
         {
-            Inner = new SqliteDataAdapter(selectCommandText, connection.Inner);
+            m_inner = new SqliteDataAdapter(selectCommandText, connection.Inner);
         }
 
-        public DataTable[] FillSchema(DataSet dataSet, SchemaType schemaType) => Inner.FillSchema(dataSet, schemaType);
+        internal SqliteDataAdapter Inner
+        {
+            get { return m_inner; }
+        }
 
-        public int Update(DataSet dataSet) => Inner.Update(dataSet);
+        public DataTable[] FillSchema(DataSet dataSet, SchemaType schemaType)
+        {
+            return m_inner.FillSchema(dataSet, schemaType);
+        }
+
+        public int Update(DataSet dataSet)
+        {
+            return m_inner.Update(dataSet);
+        }
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ namespace Filtering
 
 	using selmcrmi.FilteringConfig;
 	using DLib.v2;
-	
+
 
 	public class FilterExpression
 	{
@@ -87,7 +87,7 @@ namespace Filtering
 
 	using selmcrmi.FilteringConfig;
 	using DLib.v2;
-	
+
 	public class FilterCompoundExpression : FilterExpression
 	{
 		public FilterCompoundExpression(FilterEvaluator evaluator)

@@ -37,8 +37,8 @@ namespace DLib
         {
             byte[] data;
             // One slot more than the ids, for the terminator: 2 ids give 12 bytes, and bytes 8..11
-            // keep the 255 fill.
-            uint blockSize = (uint)((Ids.Count + 1) * 4);
+            // keep the 255 fill. A full block has no room for the terminator and gets none.
+            uint blockSize = (uint)(Math.Min(Ids.Count + 1, MaxIdCount) * 4);
 
             data = new byte[blockSize];
 

@@ -69,9 +69,9 @@ namespace DLib {
 
 		public uint AddValue(byte[] val) {
 			try {
-				// Locking on the type serialises AddValue across every column of every table, and
-				// this uses a different lock from the lock(this) in GetValue.
-				lock (typeof(DColumn)) {
+				// Locking on the type serialises AddValue across every column of every table; the
+				// lock(this) also keeps GetValue and GetValues of this column out meanwhile.
+				lock (typeof(DColumn)) lock (this) {
 					// A null value is stored as the library's null marker, so nulls share a single
 					// value index.
 					if (val == null)
@@ -134,43 +134,45 @@ namespace DLib {
 
 		public List<byte[]> GetValues(List<uint> indexes) {
 			try {
-				LANDETROLog.LogInfo("Getting values from column {0} for {1} indexes", m_no, indexes.Count);
-				if (m_isFlat) {
-					LANDETROLog.LogInfo("Column is flat");
-					LANDETROLog.LogInfo("Preparing indexes to fetch");
-					List<uint> indexesToFetch = new List<uint>();
-					foreach (uint key in indexes) {
-						if (!m_values.ContainsKey(key) && !indexesToFetch.Contains(key)) {
-							indexesToFetch.Add(key);
+				lock (this) {
+					LANDETROLog.LogInfo("Getting values from column {0} for {1} indexes", m_no, indexes.Count);
+					if (m_isFlat) {
+						LANDETROLog.LogInfo("Column is flat");
+						LANDETROLog.LogInfo("Preparing indexes to fetch");
+						List<uint> indexesToFetch = new List<uint>();
+						foreach (uint key in indexes) {
+							if (!m_values.ContainsKey(key) && !indexesToFetch.Contains(key)) {
+								indexesToFetch.Add(key);
+							}
+						}
+						LANDETROLog.LogInfo("Fetching values");
+						Dictionary<uint, byte[]> vals = m_valuesFile.GetValuesForIndexes(indexesToFetch);
+						// This assumes the file returns every requested index. If it returns fewer,
+						// the positional loop skips the later indexes.
+						for (int i = 0; i < vals.Count; i++) {
+							m_values[indexesToFetch[i]] = vals[indexesToFetch[i]];
+							m_cachedValues.Enqueue(indexesToFetch[i]);
 						}
 					}
-					LANDETROLog.LogInfo("Fetching values");
-					Dictionary<uint, byte[]> vals = m_valuesFile.GetValuesForIndexes(indexesToFetch);
-					// This assumes the file returns every requested index. If it returns fewer,
-					// the positional loop skips the later indexes.
-					for (int i = 0; i < vals.Count; i++) {
-						m_values[indexesToFetch[i]] = vals[indexesToFetch[i]];
-						m_cachedValues.Enqueue(indexesToFetch[i]);
-					}
-				}
 
-				LANDETROLog.LogInfo("Getting values");
-				List<byte[]> resultVals = new List<byte[]>();
-				foreach (uint ind in indexes) {
-					int index = (int)ind;
-					byte[] val;
-					if (m_values.TryGetValue((uint)index, out val)) {
-						resultVals.Add(val);
+					LANDETROLog.LogInfo("Getting values");
+					List<byte[]> resultVals = new List<byte[]>();
+					foreach (uint ind in indexes) {
+						int index = (int)ind;
+						byte[] val;
+						if (m_values.TryGetValue((uint)index, out val)) {
+							resultVals.Add(val);
+						}
+						else {
+							LANDETROLog.LogError("Value not found for index {0} in column {1}, table {2} - adding null", index, m_no, m_table.Name);
+							// A missing value yields an empty array, so the result keeps one entry per
+							// requested index, in order.
+							resultVals.Add(new byte[0]);
+						}
 					}
-					else {
-						LANDETROLog.LogError("Value not found for index {0} in column {1}, table {2} - adding null", index, m_no, m_table.Name);
-						// A missing value yields an empty array, so the result keeps one entry per
-						// requested index, in order.
-						resultVals.Add(new byte[0]);
-					}
+					AdjustCache();
+					return resultVals;
 				}
-				AdjustCache();
-				return resultVals;
 			}
 			catch (Exception e) {
 				LANDETROLog.LogException(e);

@@ -51,7 +51,7 @@ namespace DLib
 
         public byte[] GetValue(String colName)
         {
-            return GetValue(m_table.Info.GetColNoByName(colName));
+            return GetValue(m_table.Info.GetColNoByName(colName.ToLower(CultureInfo.InvariantCulture)));
         }
 
         /// <summary>

@@ -52,6 +52,7 @@ namespace DLib
         DBase m_dBase;
         DTableInfo m_tableInfo = null;
         long m_rowCount = -1;
+        volatile bool m_storeFailed;
         #endregion
 
         #region Init
@@ -270,9 +271,9 @@ namespace DLib
                     List<Thread> threads = new List<Thread>();
                     // Starts one thread per fixed column and stores each column's values in
                     // parallel. Each thread writes only its own ColValNo slot, so threads do not
-                    // share output. The colIndex < 0 branch in StoreColumnValue, which handles
-                    // dynamic values, is never reached from this loop.
-                    for (int i = 0; i < NumFixedCols; i++)
+                    // share output. The thread of colIndex -1 stores the dynamic values.
+                    m_storeFailed = false;
+                    for (int i = -1; i < NumFixedCols; i++)
                     {
                         StoreColumnValueTP tp;
                         tp.pRows = pRows;
@@ -284,6 +285,14 @@ namespace DLib
                     }
                     foreach (Thread thr in threads)
                         thr.Join();
+                    // AddValue reports a failure as uint.MaxValue: no row is written then.
+                    foreach (PseudoRow pRow in pRows)
+                        m_storeFailed |= Array.IndexOf(pRow.ColValNo, uint.MaxValue) >= 0 || pRow.DynColValNo.ContainsValue(uint.MaxValue);
+                    if (m_storeFailed)
+                    {
+                        pRows = null;
+                        throw new IOException("Storing column values failed for table " + m_name);
+                    }
 
                     LANDETROLog.LogInfo("Flushing after insert for table {0}", m_name);
                     // Value files are flushed before the row records that point into them are
@@ -334,8 +343,8 @@ namespace DLib
 
         /// <summary>
         /// Thread body for Insert: stores one column's value for every row and records the returned
-        /// value number. Exceptions are logged on this thread only, so Insert still goes on to
-        /// write the row records.
+        /// value number. Exceptions are logged on this thread and stop Insert before it writes the
+        /// row records.
         /// </summary>
         private void StoreColumnValue(object obj)
         {
@@ -360,6 +369,7 @@ namespace DLib
             catch (Exception ex)
             {
                 LANDETROLog.LogException(ex);
+                m_storeFailed = true;
             }
 
         }

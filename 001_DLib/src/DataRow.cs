@@ -25,9 +25,17 @@ namespace DLib
 
             public void AddValue(DataValue val, Int64 colNo, string colName)
             {
-                m_colNameToValuesMap[colName] = m_values.Count;
-                m_colNoToValuesMap[colNo] = m_values.Count;
-                m_values.Add(val);
+                // A column added again takes the new value in its old place, so that both maps
+                // keep one entry per value (Write and Read rely on it).
+                int at;
+                if (!m_colNoToValuesMap.TryGetValue(colNo, out at) && !m_colNameToValuesMap.TryGetValue(colName, out at))
+                {
+                    at = m_values.Count;
+                    m_values.Add(val);
+                }
+                m_values[at] = val;
+                m_colNameToValuesMap[colName] = at;
+                m_colNoToValuesMap[colNo] = at;
             }
 
             public DataValue GetValue(Int64 colNo)

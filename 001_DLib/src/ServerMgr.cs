@@ -96,10 +96,10 @@ namespace DLib
             LANDETROLog.LogInfo("Registering channel");
             BinaryClientFormatterSinkProvider clientProvider = null;
             BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
-            serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
+            serverProvider.TypeFilterLevel = TypeFilterLevel.Low;
             IDictionary props = new Hashtable();
             props["port"] = SERVER_PORT;
-            props["typeFilterLevel"] = TypeFilterLevel.Full;
+            props["typeFilterLevel"] = TypeFilterLevel.Low;
             props["name"] = Guid.NewGuid().ToString();
             props["includeVersions"] = false;
             props["strictBinding"] = false;
@@ -142,10 +142,10 @@ namespace DLib
             StartServer();
             BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
             BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
-            serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
+            serverProvider.TypeFilterLevel = TypeFilterLevel.Low;
             IDictionary props = new Hashtable();
             props["port"] = 0;
-            props["typeFilterLevel"] = TypeFilterLevel.Full;
+            props["typeFilterLevel"] = TypeFilterLevel.Low;
             props["name"] = Guid.NewGuid().ToString();
             props["includeVersions"] = false;
             props["strictBinding"] = false;

@@ -198,7 +198,7 @@ namespace DLib.Common
         }
 
         /// <summary>
-        /// The real number in the bytes; 4 bytes of a Double column (a filled-in default) read as an integer.
+        /// The real number in the bytes; 4 bytes of a Double column read as an integer.
         /// </summary>
         public static double ToReal(TypeCode t, byte[] v)
         {

@@ -299,11 +299,11 @@ namespace DLib.Common
             if (patternData.m_fieldOp == FieldOperator.Less || patternData.m_fieldOp == FieldOperator.Greater)
             {
                 int result = String.Compare(patternData.m_stringVal, columnValue, true);
-                if (result == 0)
+                if (result == 0 || patternData.m_stringVal.StartsWith(columnValue, StringComparison.OrdinalIgnoreCase))
                     return QuickEvalResult.Uncertain;
-                else if (result < 0 && patternData.m_fieldOp == FieldOperator.Less)
+                else if (result > 0 && patternData.m_fieldOp == FieldOperator.Less)
                     return QuickEvalResult.Yes;
-                else if (result > 0 && patternData.m_fieldOp == FieldOperator.Greater)
+                else if (result < 0 && patternData.m_fieldOp == FieldOperator.Greater)
                     return QuickEvalResult.Yes;
                 return QuickEvalResult.No;
             }
@@ -323,7 +323,7 @@ namespace DLib.Common
 
                     return QuickEvalResult.No;
                 }
-                if (patternData.m_byteArray.Length == crtLen)
+                if (patternData.m_byteArray.Length == crtLen && patternData.m_stringVal.Length <= columnValue.Length)
                     return QuickEvalResult.Yes;
             }
             if (patternData.m_fieldOp == FieldOperator.ValuesInSet)

@@ -530,12 +530,13 @@ namespace DLib.Common
             if ((patternData.m_fieldOp == FilteringConfig.FieldOperator.fopLESS) || (patternData.m_fieldOp == FilteringConfig.FieldOperator.fopGREATER))
             {
                 int compRes = string.Compare(patternData.m_stringVal, crtFirst, true);
-                if (compRes == 0)
+                // a pattern that starts with the whole prefix leaves the rest of the string undecided
+                if ((compRes == 0) || patternData.m_stringVal.StartsWith(crtFirst, StringComparison.OrdinalIgnoreCase))
                 {
                     return QuickEvalResult.Uncertain;
                 }
-                if (((compRes < 0) && (patternData.m_fieldOp == FilteringConfig.FieldOperator.fopLESS)) ||
-                    ((compRes > 0) && (patternData.m_fieldOp == FilteringConfig.FieldOperator.fopGREATER)))
+                if (((compRes > 0) && (patternData.m_fieldOp == FilteringConfig.FieldOperator.fopLESS)) ||
+                    ((compRes < 0) && (patternData.m_fieldOp == FilteringConfig.FieldOperator.fopGREATER)))
                 {
                     return QuickEvalResult.Yes;
                 }
@@ -568,8 +569,8 @@ namespace DLib.Common
                     iter++;
                 }
 
-                // the whole string fits in this case
-                if (patternData.m_byteArray.Length == crtLen)
+                // the whole string fits in this case, once the whole pattern was compared
+                if ((patternData.m_byteArray.Length == crtLen) && (iter == patternData.m_stringVal.Length))
                 {
                     return QuickEvalResult.Yes;
                 }

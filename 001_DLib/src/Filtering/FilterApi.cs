@@ -172,9 +172,9 @@ namespace Filtering
                     case TimeInterval.LAST_MONTH:
                         var firstDay = new DateTime(now.Year, now.Month, 1, 12, 0, 0);
                         var lastDayOfPreviousMonth2 = firstDay.AddDays(-1.0);
-                        // For 2010-05-20 this gives a range greater than 2010-03-30 and less than
+                        // For 2010-05-20 this gives a range greater than 2010-03-31 and less than
                         // 2010-05-01, both at noon.
-                        var p_monthTime = lastDayOfPreviousMonth2.AddMonths(-1);
+                        var p_monthTime = firstDay.AddMonths(-1).AddDays(-1.0);
                         // When negated, each child is negated too, so the pair must be joined with
                         // OR to give the opposite range.
                         tree.m_expressionType = line.NegateResult ? LineLinkOperator.OR : LineLinkOperator.AND;

@@ -100,7 +100,7 @@ namespace Filtering
 			try
 			{
 				lines = Filter.CloneLines(lines);
-				m_filterLines = lines;
+				m_filterLines = Filter.CloneLines(lines);
 				for (int i = 0; i < lines.Count; i++)
 				{
 					// A line opening no bracket is a single condition; otherwise the lines up to
@@ -127,7 +127,7 @@ namespace Filtering
 						}
 						// The outer bracket pair is removed before recursing so the nested call
 						// sees only inner brackets; the lines are clones, so the caller's lines
-						// are untouched.
+						// and m_filterLines are untouched.
 						compoundLines[0].OpenedBracketsCount--;
 						compoundLines[compoundLines.Count - 1].ClosedBracketsCount--;
 						FilterCompoundExpression exp = new FilterCompoundExpression(this.Evaluator);

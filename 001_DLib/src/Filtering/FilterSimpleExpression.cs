@@ -347,8 +347,8 @@ namespace Filtering
             if (m_fieldName == "*" && m_value.IsString)
             {
                 long val_i = 0;
-                // The parsed number val_i is not read anywhere below.
-                long.TryParse((string)m_value, out val_i);
+                // A value that is a number is compared with the integer columns as that number.
+                bool isNumber = long.TryParse((string)m_value, out val_i);
 
                 foreach (var col in row.ColNameToValuesMap.Keys)
                 {
@@ -368,11 +368,9 @@ namespace Filtering
                                 temp_val = ((string)temp_val).ToLowerInvariant();
                                 ret = temp_val == m_value;
                             }
-                            // An integer column returns straight away, match or not. This skips
-                            // the remaining columns and the negation step.
                             if (temp_val.IsInteger)
                             {
-                                return temp_val == m_value;
+                                ret = isNumber && (long)temp_val == val_i;
                             }
                             break;
 

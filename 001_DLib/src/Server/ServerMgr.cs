@@ -23,17 +23,18 @@ namespace DLib.Server
             LANDETROLog.LogInfo("Registering channel");
             BinaryClientFormatterSinkProvider clientProvider = null;
             BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
-            // Had problem when uploading dll types
-            serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
+            // Only the types of plain remoting calls are deserialized from clients
+            serverProvider.TypeFilterLevel = TypeFilterLevel.Low;
 
             IDictionary props = new Hashtable();
             props["port"] = SERVER_PORT;
-            props["typeFilterLevel"] = TypeFilterLevel.Full;
+            props["typeFilterLevel"] = TypeFilterLevel.Low;
             props["name"] = Guid.NewGuid().ToString(); // must give random name for the channel
             props["includeVersions"] = false;  // don't verify versions
             props["strictBinding"] = false;    // don't verify protocol
             props["secure"] = false;           // don't use encryption
             props["authorizedGroup"] = "Everyone";
+            props["rejectRemoteRequests"] = true; // this machine's clients only
 
             RemotingConfiguration.CustomErrorsMode = CustomErrorsModes.Off;
 

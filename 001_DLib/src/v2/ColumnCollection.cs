@@ -154,10 +154,15 @@ namespace DLib.v2 {
         public int AbsCount { get { return StandardColumns.Count; } }
 
         /// <summary>
-        /// Counts standard columns only. TotalCount includes the virtual ones.
+        /// Counts standard columns only. TotalCount includes the virtual ones, and is the count
+        /// that the collection interface (a List or an array filled through CopyTo) sees.
         /// </summary>
         public int Count {
             get { return StandardColumns.Count; }
+        }
+
+        int ICollection<T>.Count {
+            get { return TotalCount; }
         }
 
         public int TotalCount {

@@ -132,8 +132,8 @@ namespace DLib.v2
                 }
                 var r = new Random();
                 // Random.Next's upper bound is exclusive, so the delay is at least 1 ms and below
-                // the duration recorded for the first registered key.
-                int durationToCrash = r.Next(1, (int)duration);
+                // the duration recorded for the first registered key; without one it is 1 ms.
+                int durationToCrash = duration > 1 ? r.Next(1, (int)duration) : 1;
                 var timer = new Timer(durationToCrash);
                 LANDETROLog.LogInfo("CRASHER - ThreadsToAbort_CollectionChanged ------Duration until crashing established at {0} milliseconds", (durationToCrash));
                 timer.Elapsed += (senderTimer, eTimer) =>

@@ -144,7 +144,10 @@ namespace DLib.v2 {
 			// The table info is added and persisted before DTable is built, since DTable.Init
 			// reads its own entry from Metadata.TablesInfo.
 			Metadata.TablesInfo.Add(tableInfo);
-			SaveMeta();
+			if (!SaveMeta()) {
+				Metadata.TablesInfo.Remove(tableInfo);
+				return null;
+			}
 			// Create and init the table
 			t = new DTable(name, this);
 			m_tables[name] = t;
@@ -156,16 +159,14 @@ namespace DLib.v2 {
 		internal void LoadMeta() {
 			lock (this) {
 				DBMeta tempMeta = null;
+				String metaPathTemp = m_metaPath + ".tmp";
+				// A crash between the delete and the move in SaveMeta leaves only meta.xml.tmp,
+				// which is then taken as meta.xml.
+				if (!File.Exists(m_metaPath) && File.Exists(metaPathTemp)) {
+					File.Move(metaPathTemp, m_metaPath);
+				}
 				if (File.Exists(m_metaPath)) {
 					try {
-						String metaPathTemp = m_metaPath + ".tmp";
-						// The rename of a leftover .tmp file sits inside File.Exists(m_metaPath),
-						// so it can never run. A crash between the delete and the move in SaveMeta
-						// leaves only meta.xml.tmp, and this method then starts with empty
-						// metadata.
-						if (!File.Exists(m_metaPath) && File.Exists(metaPathTemp)) {
-							File.Move(metaPathTemp, m_metaPath);
-						}
 						XmlSerializer serializer = new XmlSerializer(typeof(DBMeta));
 						FileStream fs = new FileStream(m_metaPath, FileMode.Open);
 						tempMeta = (DBMeta)serializer.Deserialize(fs);
@@ -187,7 +188,7 @@ namespace DLib.v2 {
 			}
 		}
 
-		internal void SaveMeta() {
+		internal bool SaveMeta() {
 			lock (this) {
 				try {
 					if (m_metadata == null) {
@@ -210,18 +211,18 @@ namespace DLib.v2 {
 
 					// Move the new file to meta.xml
 					File.Move(metaPathTemp, m_metaPath);
+					return true;
 				}
 				catch (Exception e) {
 					LANDETROLog.LogInfo("Unexpected exception: {0}", new object[] { e.Message });
+					return false;
 				}
 			}
 		}
 
 		internal void SaveMetaIfChanged() {
-			if (m_metadata.IsChanged()) {
-				SaveMeta();
-				// The change flag is cleared even if SaveMeta swallowed an exception, so a failed
-				// save is not retried here.
+			// The change flag stays after a failed save, so the next call tries again.
+			if (m_metadata.IsChanged() && SaveMeta()) {
 				m_metadata.ClearChangeFlag();
 			}
 		}

@@ -8,6 +8,8 @@ using DLib.v2.Filter;
 namespace DLib.v2 {
 	public class DColumn {
 		private DColumnData m_columnData;
+		// ConvertToFlat replaces m_columnData, so the column locks on an object that stays.
+		private readonly object m_lock = new object();
 
 		private DTable m_table;
 		private Int16 m_no;
@@ -70,7 +72,7 @@ namespace DLib.v2 {
 		}
 
 		public UInt32 AddValue(byte[] val, Int64 id) {
-			lock(m_columnData) {
+			lock(m_lock) {
 				if (IsFlat) {
 					return FlatColData.AddValue(val, id);
 				} else {
@@ -84,18 +86,18 @@ namespace DLib.v2 {
 		public UInt32 AddValue(byte[] val) {
 			UInt32 valIndex = UInt32.MaxValue;
 			try {
-				if (IsStandard) {
-					lock(m_columnData) {
+				lock(m_lock) {
+					if (IsStandard) {
 						valIndex = StdColData.AddValue(val);
 						// The check runs inside the same lock as the add, so no other writer sees
 						// the column half-converted.
 						if (StdColData.ShoudConvertToFlat()) {
 							ConvertToFlat();
 						}
-					}
 
-				} else {
-					LANDETROLog.LogError("Attempted to write simple value in non standard column!!!");
+					} else {
+						LANDETROLog.LogError("Attempted to write simple value in non standard column!!!");
+					}
 				}
 			}
 			catch (Exception e) {
@@ -106,7 +108,7 @@ namespace DLib.v2 {
 
 		public List<byte[]> GetValues(List<uint> indexes) {
 			try {
-				lock (m_columnData) {
+				lock(m_lock) {
 					return m_columnData.GetValues(indexes);
 				}
 			}
@@ -123,7 +125,7 @@ namespace DLib.v2 {
 				complementKeys = new SortedDictionary<uint, byte[]>();
 				return false;
 			}
-			lock(m_columnData) {
+			lock(m_lock) {
 				return StdColData.GetComplementKeys(keys, out complementKeys, currentSubset);
 			}
 		}
@@ -146,7 +148,7 @@ namespace DLib.v2 {
 				LANDETROLog.LogError("DColumn.GetConditionBitFieldForFlatColumn does not apply to non-flat columns.");
 				return false;
 			}
-			lock (m_columnData) {
+			lock(m_lock) {
 				if (IsVirtual) {
 					return VirtColData.GetConditionBitFieldForFlatColumn(filterColumnData, out resultBitField, progress);
 				} else {
@@ -158,7 +160,7 @@ namespace DLib.v2 {
 		// returns true if successfull
 		private bool GetKeysFromLists(DLib.v2.Filter.FilterColumnData filterColumnData, SortedDictionary<uint, byte[]> valuesToTest, out SortedDictionary<uint, byte[]> resultKeys) {
 			if (IsStandard) {
-				lock(m_columnData) {
+				lock(m_lock) {
 					return StdColData.GetKeysFromLists(filterColumnData, valuesToTest, out resultKeys);
 				}
 			} else {
@@ -173,7 +175,7 @@ namespace DLib.v2 {
 				LANDETROLog.LogWarning("GetAllMultipliedNotNullKeysForNonFlat does not apply to flat columns.");
 				return new List<uint>();
 			}
-			lock(m_columnData) {
+			lock(m_lock) {
 				return StdColData.GetAllMultipliedNotNullKeysForNonFlat();
 			}
 		}
@@ -185,7 +187,7 @@ namespace DLib.v2 {
 				orderedKeys = new List<uint>();
 				return;
 			}
-			lock(m_columnData) {
+			lock(m_lock) {
 				StdColData.GetSortedKeys(direction, out orderedKeys);
 			}
 		}
@@ -257,13 +259,13 @@ namespace DLib.v2 {
 		}
 
 		public void Commit(TransactionLog transactionLog) {
-			lock(m_columnData) {
+			lock(m_lock) {
 				m_columnData.Commit(transactionLog);
 			}
 		}
 
 		public void Close() {
-			lock(m_columnData) {
+			lock(m_lock) {
 				m_columnData.Close();
 			}
 		}
@@ -271,7 +273,7 @@ namespace DLib.v2 {
 		public Int16 No { set { m_no = value; } get { return m_no; } }
 
 		public void EncryptDecrypt() {
-			lock(m_columnData) {
+			lock(m_lock) {
 				m_columnData.EncryptDecrypt();
 			}
 		}
@@ -307,7 +309,7 @@ namespace DLib.v2 {
 				// MaxValue - 1 is kept distinct from the MaxValue failure code used by AddValue.
 				return UInt32.MaxValue - 1;
 			}
-			lock(m_columnData) {
+			lock(m_lock) {
 				return StdColData.GetValueIndex(val);
 			}
 		}

@@ -21,11 +21,15 @@ namespace DLib.v2
 		{
 			DBase mainDb = ServerMgr.GetServerInterface().GetMainDBase();
 			
-			if (mainDb.Id != MainDbId)
+			// the lock of MainDBaseGetRow, which uses the cache meanwhile
+			lock (typeof(DLibAPI))
 			{
-				LANDETROLog.LogInfo("Main database changed, resetting cache");
-				MainDbId = mainDb.Id;
-				ResetCache();
+				if (mainDb.Id != MainDbId)
+				{
+					LANDETROLog.LogInfo("Main database changed, resetting cache");
+					MainDbId = mainDb.Id;
+					ResetCache();
+				}
 			}
 
 			return mainDb;
@@ -110,6 +114,8 @@ namespace DLib.v2
 			// same cached row.
 			lock (typeof(DLibAPI))
 			{
+				// Runs the main database check first, so rows of an older main database go.
+				GetMainDBase();
 				if (!m_rowCache.TryGetValue(tableName, out rows))
 				{
 					// A missing or drained list is refilled with ROWS_CHUNK (10000) fresh rows

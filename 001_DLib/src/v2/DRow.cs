@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
 using DLib.Common;
@@ -14,8 +15,8 @@ namespace DLib.v2
     public class DRow
     {
         /// <summary>
-        /// One SHA-1 instance is shared by all rows, so calls to ComputeHash on different rows
-        /// share the same hash object.
+        /// One SHA-1 instance is shared by all rows; ComputeHash takes it under its lock, since it
+        /// serves one caller at a time.
         /// </summary>
         private static SHA1 m_sha1 = SHA1.Create();
         private DRowData m_data;
@@ -66,7 +67,10 @@ namespace DLib.v2
                 sb.Append(dr.GetValue(key).ToString());
             }
             // A SHA-1 digest is 20 bytes, which Base64 turns into a 28 character string.
-            return Convert.ToBase64String(m_sha1.ComputeHash(ByteConverter.ToByteArray(sb.ToString())));
+            lock (m_sha1)
+            {
+                return Convert.ToBase64String(m_sha1.ComputeHash(ByteConverter.ToByteArray(sb.ToString())));
+            }
         }
 
         public bool HasValue(string colName)
@@ -245,15 +249,17 @@ namespace DLib.v2
                         var colInfo = m_tableInfo.Columns[i];
                         if(TypeUtils.IsInteger(colInfo.Type))
                         {
-                            // A missing integer value is filled with -1 in the row itself, so
-                            // building the data row also changes the stored values.
-                            if(Values[i] == null) Values[i] = ByteConverter.ToByteArray(-1);
+                            // A missing integer value is filled with -1 (all bits set, in the
+                            // column's size) in the row itself, so building the data row also
+                            // changes the stored values.
+                            if(Values[i] == null) Values[i] = ByteConverter.ToByteArray(-1L).Take(ByteConverter.GetTypeSize(colInfo.Type)).ToArray();
                             dataRow.AddValue(TypeUtils.ToInteger(colInfo.Type, Values[i]), i, colInfo.Name);
                         }
                         else if(TypeUtils.IsReal(colInfo.Type))
                         {
-                            // A missing real value is filled with 0 in the row itself.
-                            if(Values[i] == null) Values[i] = ByteConverter.ToByteArray(0);
+                            // A missing real value is filled with 0 (in the column's size) in the
+                            // row itself.
+                            if(Values[i] == null) Values[i] = new byte[ByteConverter.GetTypeSize(colInfo.Type)];
                             dataRow.AddValue((double)TypeUtils.ToReal(colInfo.Type, Values[i]), i, colInfo.Name);
                         }
                         else if(TypeCode.DateTime == colInfo.Type)
@@ -315,8 +321,8 @@ namespace DLib.v2
             {
                 if (m_evalDataRow != null)
                     return m_evalDataRow;
-                //start by creating a normal data row
-                DataRow dataRow = this.ToDataRow();
+                //start by creating a normal data row; a copy, so that the cached one keeps no virtual values
+                DataRow dataRow = this.ToDataRow().Clone();
                 foreach (short key in DynValues.Keys)
                 {
                     DColInfo colInfo = m_tableInfo.Columns[key];
@@ -355,8 +361,8 @@ namespace DLib.v2
         }
 
         /// <summary>
-        /// The lock and cache reset keep ToDataRow from returning values from before this load; the
-        /// cached eval row is not cleared here.
+        /// The lock and cache reset keep ToDataRow and GetDataRowForEval from returning values from
+        /// before this load.
         /// </summary>
         public void FromDataRow(DataRow row, DTableInfo tableInfo, DTable table)
         {
@@ -364,6 +370,7 @@ namespace DLib.v2
             {
                 // row data has changed reset data row
                 m_dataRow = null;
+                m_evalDataRow = null;
 
                 var cols = row.ColNameToValuesMap;
                 foreach (var col in cols)
@@ -372,8 +379,9 @@ namespace DLib.v2
                     // check if target row has the column from the source row
                     if (!tableInfo.HasCol(col.Key))
                     {
-                        // new dynamic column has to be added
-                        table.AddDynamicColumn(col.Key, TypeCode.String, false);
+                        // new dynamic column has to be added, of the value's own type
+                        table.AddDynamicColumn(col.Key, dataValue.IsInteger ? TypeCode.Int64 : dataValue.IsReal ? TypeCode.Double :
+                            dataValue.IsDateTime ? TypeCode.DateTime : TypeCode.String, false);
                         // update table info to include the new col
                         tableInfo = table.Info;
                     }
@@ -395,13 +403,21 @@ namespace DLib.v2
                     {
                         SetValue(col.Key, ByteConverter.ToByteArray((Int64)dataValue));
                     }
+                    else if (colInfo.Type == TypeCode.Int16)
+                    {
+                        SetValue(col.Key, ByteConverter.ToByteArray((Int16)dataValue));
+                    }
+                    else if (colInfo.Type == TypeCode.Double)
+                    {
+                        SetValue(col.Key, ByteConverter.ToByteArray((double)dataValue));
+                    }
                     else if (colInfo.Type == TypeCode.DateTime)
                     {
                         SetValue(col.Key, ByteConverter.ToByteArray((DateTime)dataValue));
                     }
                     else if (colInfo.Type == TypeCode.String)
                     {
-                        // Column types not listed here, such as Double or Int16, are skipped and
+                        // Column types not listed here, such as Single or UInt32, are skipped and
                         // their values are not copied.
                         SetValue(col.Key, ByteConverter.ToByteArray((string)dataValue));
                     }

@@ -105,8 +105,7 @@ namespace DLib.v2
                 // Any length of 0 or less becomes null, mirroring how Write encodes null.
                 if (len > 0)
                 {
-                    byte[] buf = new byte[len];
-                    reader.Read(buf, 0, buf.Length);
+                    byte[] buf = reader.ReadBytes(len);
                     m_values.Add(buf);
                 }
                 else
@@ -120,8 +119,7 @@ namespace DLib.v2
             for (int c = 0; c < numDyn; c++)
             {
                 short key = reader.ReadInt16();
-                byte[] val = new byte[reader.ReadInt32()];
-                reader.Read(val, 0, val.Length);
+                byte[] val = reader.ReadBytes(reader.ReadInt32());
 
                 // A repeated key in the stream keeps the last value.
                 m_dynValues[key] = val;

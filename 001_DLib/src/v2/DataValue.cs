@@ -108,7 +108,7 @@ namespace DLib.v2
         public static implicit operator Int64(DataValue val) { return (long)val.m_integerVal; }
         public static implicit operator DataValue(Int64 val) { return new DataValue((long)val); }
 
-        public static implicit operator UInt64(DataValue val) { return (ulong)val.m_integerVal; }
+        public static implicit operator UInt64(DataValue val) { return val.IsReal ? (ulong)val.m_realVal : (ulong)val.m_integerVal; }
         /// <summary>
         /// UInt64 is stored as a real, because values above long.MaxValue do not fit in the integer
         /// field.
@@ -224,7 +224,8 @@ namespace DLib.v2
             }
             else if (IsDateTime)
             {
-                return m_dateTimeVal.GetHashCode();
+                // whole milliseconds, as == compares them
+                return (m_dateTimeVal.Ticks / TimeSpan.TicksPerMillisecond).GetHashCode();
             }
             else if (IsReal)
             {

@@ -37,7 +37,7 @@ namespace DLib.v2
 
             int indColumnIDSeparator = _partialPath.LastIndexOf('_', indFlat - 1);
 
-            if (indColumnIDSeparator < 2)
+            if (indColumnIDSeparator < 0)
             {
                 LANDETROLog.LogWarning("Processing column id 0 from {0}", _partialPath);
                 return 0;

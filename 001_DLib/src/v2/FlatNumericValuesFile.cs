@@ -96,14 +96,17 @@ namespace DLib.v2
         public FlatNumericValuesFile(byte _sizeOfTheValueType, string _partialPath, DTable _table, int _columnID)
         {
 			sizeOfTheValueType = _sizeOfTheValueType;
-            // An unsupported size is only logged; isTypeSupported is never set to true here, so
-            // IsOpened returns false for every instance.
+            // An unsupported size is only logged, and IsOpened then returns false.
             if (sizeOfTheValueType == 0 ||
                 sizeOfTheValueType % 2 == 1 ||
                 sizeOfTheValueType > 8)
             {
                 //set is not supported
                 LANDETROLog.LogError("ERROR: sizeof of the value type not supported: {0}", _sizeOfTheValueType);
+            }
+            else
+            {
+                isTypeSupported = true;
             }
 
             m_posFileName = _partialPath + "_pos.dat";

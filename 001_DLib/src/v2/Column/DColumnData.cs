@@ -121,9 +121,8 @@ namespace DLib.v2.Column
 
                 if (!m_revValues.TryGetValue(val, out result))
                 {
-                    // The next key is the dense count, without the null key that
-                    // GetComplementKeys may have put in m_values.
-                    result = (uint)(m_values.ContainsKey(4294967294u) ? m_values.Count - 1 : m_values.Count);
+                    // The next key is the dense count. This relies on no gaps in m_values.
+                    result = (uint)m_values.Count;
 
                     m_values[result] = val;
                     m_revValues[val] = result;
@@ -315,8 +314,8 @@ namespace DLib.v2.Column
             // this column that are not defined.
             if (currentSubset == null && m_table.Info.Columns[m_no].Dynamic)
             {
-                // This writes into the column's own value map, so later calls also see the null
-                // key until something removes it.
+                // A copy takes the null key, so the column's own value map keeps its dense keys.
+                localDict = new SortedDictionary<uint, byte[]>(localDict);
                 localDict[4294967294u] = new byte[0];
             }
 

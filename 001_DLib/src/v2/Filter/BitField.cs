@@ -450,11 +450,12 @@ namespace DLib.v2.Filter
 			if (newArrayLength > 0)
 				((CBitArray)m_data[m_data.Count - 1]).Length = this.Length % BIT_FIELD_PART_SIZE;
 
-			// Resolves an unknown count first, or the increment would be added to -1.
+			// An unknown count is counted over the grown data, which holds the new bits already;
+			// a known one takes the increment.
 			if (m_cachedCount < 0)
 				m_cachedCount = this.Count;
-
-			m_cachedCount += (fillValue)?increment:0;
+			else
+				m_cachedCount += (fillValue)?increment:0;
 			m_maxCount = m_cachedCount;
 		}
 
@@ -652,7 +653,9 @@ namespace DLib.v2.Filter
 				}
 				crtStartValue += BIT_FIELD_PART_SIZE;
 			}
-			m_maxCount = m_cachedCount = sortedSet.Count;
+			// only a set of the set bits is their count
+			if (valueToAdd)
+				m_maxCount = m_cachedCount = sortedSet.Count;
 			return sortedSet;
 		}
 

@@ -217,6 +217,7 @@ namespace DLib.v2.Filter
 						if (!File.Exists(tmpFileName))
 						{
 							LANDETROLog.LogWarning("File {0} to load bitfield not found.", bitFieldFileName);
+							Empty();
 							return false;
 						}
 						else
@@ -451,6 +452,7 @@ namespace DLib.v2.Filter
 					_elemCount += increment;
 					if (fillValue)
 					{
+						_cachedRows = null;
 						// Every new position is added one by one, so filling a large increment in
 						// the sparse form costs one set insert per position.
 						for (long i = prevVal; i < _elemCount; )
@@ -497,6 +499,8 @@ namespace DLib.v2.Filter
 		{
 			lock (this)
 			{
+				// the rows kept by EvaluateSmallCollection are those of the set before the change
+				_cachedRows = null;
 				if (_bitField != null)
 				{
 					if (position >= _bitField.Length)
@@ -527,6 +531,7 @@ namespace DLib.v2.Filter
 			{
 				lock (other)
 				{
+					_cachedRows = null;
 					// Both operands are padded to the same length first; note this also grows the
 					// other operand.
 					long maxLength = Math.Max(Length, other.Length);
@@ -612,6 +617,7 @@ namespace DLib.v2.Filter
 			{
 				lock (other)
 				{
+					_cachedRows = null;
 					long maxLength = Math.Max(Length, other.Length);
 					IncreaseSize(maxLength - Length, false);
 					other.IncreaseSize(maxLength - other.Length, false);
@@ -683,6 +689,7 @@ namespace DLib.v2.Filter
 		{
 			lock (this)
 			{
+				_cachedRows = null;
 				if (_bitField != null)
 				{
 					// Conversion is decided on the count of cleared bits, which become the set

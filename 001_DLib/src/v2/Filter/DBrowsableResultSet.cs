@@ -119,6 +119,7 @@ namespace DLib.v2.Filter
         /// </summary>
         public void Refresh(DQueryProgressNode queryProgress)
         {
+            m_queryProgress = queryProgress;
             DQueryProgressNode queryEvaluation;
             queryEvaluation = new DQueryProgressNode(DQueryOperationType.QueryEvaluation, 1, m_queryProgress);
             m_queryProgress.Start();

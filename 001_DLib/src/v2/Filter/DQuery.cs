@@ -662,20 +662,19 @@ namespace DLib.v2.Filter
 		}
 
 		/// <summary>
-		/// Spins under lock(this) until progress reaches 1, which also holds back Evaluate and
-		/// EvaluationStop from other callers meanwhile.
+		/// Spins until progress reaches 1, outside lock(this), so that Evaluate and EvaluationStop
+		/// from other callers go on meanwhile.
 		/// </summary>
 		internal int GetCachedBitfield(out BitFieldEx recordsToDelete)
 		{
 			recordsToDelete = null;
 			int ret = 0;
+			while(m_queryProgress.GetProgress() < 1 )
+			{
+				Thread.Sleep(0);
+			}
 			lock(this)
 			{
-				while(m_queryProgress.GetProgress() < 1 )
-				{
-					Thread.Sleep(0);
-				}
-
 				ret = GetResultsBitField(out recordsToDelete);
 			}
 			return ret;
@@ -690,7 +689,9 @@ namespace DLib.v2.Filter
 			var doStop = false;
 			lock(this)
 			{
-				Interlocked.Increment(ref m_stopRequestsCount);
+				// A stop while no client is enlisted counts for nothing.
+				if(m_enlistedClientsCount > 0)
+					Interlocked.Increment(ref m_stopRequestsCount);
 
 				doStop = m_enlistedClientsCount > 0 && (m_stopRequestsCount >= m_enlistedClientsCount);
 			}

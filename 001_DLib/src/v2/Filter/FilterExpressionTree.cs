@@ -164,6 +164,8 @@ namespace DLib.v2.Filter
                         // of them must hold, so a negated search becomes AND and a plain one
                         // becomes OR.
                         m_expressionType = m_filterColumnData.m_negation ? LineLinkOperator.AND : LineLinkOperator.OR;
+                        // a -5 of the last column tried is no failure of the search
+                        retVal = Constants.DRES_OK;
                     }
                 }
                 else
@@ -767,7 +769,8 @@ namespace DLib.v2.Filter
             for (int exprIndex = 0; exprIndex < expressionsList.Count; exprIndex++)
             {
                 SortedDictionary<uint, byte[]> subCurrent;
-                retVal = expressionsList[exprIndex].EvaluateSingleColumnCondition(valuesToTest, out subCurrent, expressionProgressInfo.m_subOperations[2 * exprIndex]);
+                // the union stands when any child succeeded; a failed child adds no keys
+                retVal |= expressionsList[exprIndex].EvaluateSingleColumnCondition(valuesToTest, out subCurrent, expressionProgressInfo.m_subOperations[2 * exprIndex]);
                 
                 expressionProgressInfo.m_subOperations[2 * exprIndex + 1].Start();
                 if (subCurrent != null && subCurrent.Count > 0)

@@ -716,7 +716,7 @@ namespace DLib.v2.Query
 				SortedDictionary<uint, byte[]> keys;
 				// Each child is tested against the same valuesToTest, not against the growing
 				// union.
-				result = expressionsList[k].EvaluateSingleColumnCondition(valuesToTest, out keys, expressionProgressInfo.m_subOperations[2 * k]); // Yes, not 2 * k - 1: First we have to evaluate, only then the union can be computed
+				result |= expressionsList[k].EvaluateSingleColumnCondition(valuesToTest, out keys, expressionProgressInfo.m_subOperations[2 * k]); // Yes, not 2 * k - 1: First we have to evaluate, only then the union can be computed
 				
 				expressionProgressInfo.m_subOperations[2 * k + 1].Start(); // Useful to track time consumption, even for small sets
 
@@ -736,8 +736,7 @@ namespace DLib.v2.Query
 			expressionProgressInfo.IncrementFilterCompletedCount(expressionsList.Count - 1);
 			expressionProgressInfo.Stop();
 			
-			// Only the last child's success flag decides the outcome, so a failure in the last
-			// child discards the union of the earlier ones.
+			// The union stands when any child succeeded; a failed child adds no keys.
 			if(!result)
 				resultKeys = null;
 		

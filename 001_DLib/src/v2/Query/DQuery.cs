@@ -720,14 +720,14 @@ namespace DLib.v2.Query
         {
             recordsToDelete = null;
             int errorCode = 0;
+            // Spins until evaluation reports full progress, outside this object's lock, so that
+            // Evaluate and EvaluationStop go on meanwhile.
+            while (m_queryProgress.GetProgress() < 1)
+            {
+                Thread.Sleep(0);
+            }
             lock (this)
             {
-                // Spins until evaluation reports full progress while holding this object's lock.
-                // Evaluate and EvaluationStop therefore block for the whole wait.
-                while (m_queryProgress.GetProgress() < 1)
-                {
-                    Thread.Sleep(0);
-                }
                 errorCode = GetResultsBitField(out recordsToDelete);
             }
             return errorCode;
@@ -747,7 +747,9 @@ namespace DLib.v2.Query
             bool shouldStopEvaluation = false;
             lock (this)    //What happens here should be a synchronous operation not disturbed by other threads.
             {
-                Interlocked.Increment(ref m_stopRequestsCount);
+                // A stop while no client is enlisted counts for nothing.
+                if (m_enlistedClientsCount > 0)
+                    Interlocked.Increment(ref m_stopRequestsCount);
                 // Evaluation is stopped only when every enlisted client has asked to stop.
                 // Example: with 3 enlisted clients, the third stop request triggers the abort and
                 // the first two only count.
@@ -789,8 +791,14 @@ namespace DLib.v2.Query
         public void ShutDown()
         {
             EvaluationStop();
-            // Stop is requested first, so closing the cache does not race a running evaluation.
-            // The lock also blocks a concurrent re-evaluation request.
+            // Stop is requested first, so closing the cache does not race a running evaluation;
+            // one that other enlisted clients keep running is ended here. The lock also blocks
+            // a concurrent re-evaluation request.
+            if (null != m_evaluationThread && m_evaluationThread.IsAlive)
+            {
+                m_evaluationThread.Abort();
+                m_evaluationThread.Join();
+            }
             lock (this)   //Closing cache and re-evaluation request can interfere. Those are asynchronous requests.
             {
                 if (null != m_browseableResult && !m_browseableResult.Empty)

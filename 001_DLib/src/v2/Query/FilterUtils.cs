@@ -143,14 +143,24 @@ namespace DLib.v2.Query
                 now = new DateTime(now.Year, now.Month, now.Day, 12, 0, 0);
                 switch (line.IntervalValue)
                 {
-                    // Only a lower bound is set, so today and yesterday match any later time as
-                    // well.
+                    // Only a lower bound is set, so today matches any later time as well.
                     case TimeInterval.OccuredToday:
                         tree.m_filterColumnData = new FilterColumnData(line.NegateResult, ByteConverter.ToByteArray(now), FieldOperator.OpGreaterOrEqual, line.FieldName);
                         break;
                     case TimeInterval.OccuredYesterday:
                         DateTime yesterday = now.Subtract(new TimeSpan(1, 0, 0, 0));
-                        tree.m_filterColumnData = new FilterColumnData(line.NegateResult, ByteConverter.ToByteArray(yesterday), FieldOperator.OpGreaterOrEqual, line.FieldName);
+                        // Yesterday ends where today starts: the two bounds are joined as for last
+                        // month below.
+                        tree.m_expressionType = line.NegateResult ? LineLinkOperator.OpOR : LineLinkOperator.OpAND;
+                        FilterExpressionTree yesterdayFrom = new FilterExpressionTree();
+                        yesterdayFrom.m_expressionType = LineLinkOperator.OpUndefined;
+                        yesterdayFrom.m_filterColumnData = new FilterColumnData(line.NegateResult, ByteConverter.ToByteArray(yesterday), FieldOperator.OpGreaterOrEqual, line.FieldName);
+                        FilterExpressionTree yesterdayTo = new FilterExpressionTree();
+                        yesterdayTo.m_expressionType = LineLinkOperator.OpUndefined;
+                        yesterdayTo.m_filterColumnData = new FilterColumnData(!line.NegateResult, ByteConverter.ToByteArray(now), FieldOperator.OpGreaterOrEqual, line.FieldName);
+                        tree.m_subExpressions = new List<FilterExpressionTree>();
+                        tree.m_subExpressions.Add(yesterdayFrom);
+                        tree.m_subExpressions.Add(yesterdayTo);
                         break;
                     case TimeInterval.OccuredInLast7Days:
                         DateTime sevenDaysBefore = now.Subtract(new TimeSpan(7, 0, 0, 0));
@@ -174,11 +184,11 @@ namespace DLib.v2.Query
                         DateTime theDayBeforeIt = lastMonthFirst.AddDays(-1);
                         // For a date in March: bounds are noon of the last day of January
                         // (exclusive) and noon of 1 March (inclusive).
-                        DateTime aMonthBeforeIt = theDayBeforeIt.AddMonths(-1);
+                        DateTime aMonthBeforeIt = lastMonthFirst.AddMonths(-1).AddDays(-1);
 
-                        // Each leaf carries the negate flag; with negation the leaves are ANDed
-                        // and otherwise ORed, as De Morgan requires for the negated pair.
-                        tree.m_expressionType = line.NegateResult ? LineLinkOperator.OpAND : LineLinkOperator.OpOR;
+                        // Each leaf carries the negate flag; with negation the leaves are ORed
+                        // and otherwise ANDed, as De Morgan requires for the negated pair.
+                        tree.m_expressionType = line.NegateResult ? LineLinkOperator.OpOR : LineLinkOperator.OpAND;
                         FilterExpressionTree subTree1 = new FilterExpressionTree();
                         subTree1.m_expressionType = LineLinkOperator.OpUndefined;
                         subTree1.m_filterColumnData = new FilterColumnData(line.NegateResult, ByteConverter.ToByteArray(aMonthBeforeIt), FieldOperator.OpGreaterThan, line.FieldName);

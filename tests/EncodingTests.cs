@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using DLib.Common;
+using DLib.v2;
 using DLib.v2.Filter;
+using selmcrmi.FilteringConfig;
 using Xunit;
 
 namespace Tests
@@ -29,6 +32,61 @@ namespace Tests
             SortedDictionary<TypeCode, byte[]> ints = ByteConverter.ConvertToIntegers(ByteConverter.ToByteArray("70000"));
             Assert.False(ints.ContainsKey(TypeCode.Int16));
             Assert.Equal(70000L, TypeUtils.ToInteger(TypeCode.Int32, ints[TypeCode.Int32]));
+
+            Assert.Equal(5000000000UL, (ulong)(DataValue)5000000000UL);
+            var when5ms = new DateTime(2024, 1, 1, 10, 0, 0, 5);
+            DataValue at = when5ms, sameMillisecond = when5ms.AddTicks(3);
+            Assert.True(at == sameMillisecond);
+            Assert.Equal(at.GetHashCode(), sameMillisecond.GetHashCode());
+
+            // a column added twice to a row keeps one entry, in the stream too
+            var row = new DataRow();
+            row.AddValue(1L, 0, "a");
+            row.AddValue("x", 1, "b");
+            row.AddValue(2L, 0, "a");
+            var stream = new MemoryStream();
+            row.Write(new BinaryWriter(stream));
+            stream.Position = 0;
+            var read = new DataRow();
+            read.Read(new BinaryReader(stream));
+            Assert.Equal("x", (string)read.GetValue("b"));
+            Assert.Equal(2L, (long)read.GetValue(0));
+
+            // a full block of ids takes the block's size, with no terminator
+            var block = new DLib.BlockData();
+            for (uint i = 0; i < block.MaxIdCount; i++)
+                block.Ids.Add(i);
+            byte[] bytes = block.ToByteArray();
+            Assert.Equal((int)DLib.Params.Instance.BLOCK_SIZE, bytes.Length);
+            block.FromByteArray(bytes);
+            Assert.Equal((int)block.MaxIdCount, block.Ids.Count);
+        }
+
+        [Fact]
+        public void QuickStringEvaluationDecidesOnlyWhatThePrefixShows()
+        {
+            Func<string, FieldOperator, Utils.SearchPatternData> pattern = (text, op) =>
+                new Utils.SearchPatternData(new FilterColumnData(false, ByteConverter.ToByteArray(text), op, "rule name"));
+            System.Collections.BitArray unused;
+            Assert.Equal(Utils.QuickEvalResult.Yes, Utils.QuickStringEval(pattern("m", FieldOperator.fopLESS), 5, 0, ByteConverter.ToByteArray("apple"), out unused));
+            Assert.Equal(Utils.QuickEvalResult.No, Utils.QuickStringEval(pattern("m", FieldOperator.fopLESS), 5, 0, ByteConverter.ToByteArray("zebra"), out unused));
+            Assert.Equal(Utils.QuickEvalResult.Yes, Utils.QuickStringEval(pattern("m", FieldOperator.fopGREATER), 5, 0, ByteConverter.ToByteArray("zebra"), out unused));
+            // "abc" may go on as "abcz", after "abcd"
+            Assert.Equal(Utils.QuickEvalResult.Uncertain, Utils.QuickStringEval(pattern("abcd", FieldOperator.fopLESS), 4, 0, ByteConverter.ToByteArray("abc"), out unused));
+            Assert.Equal(Utils.QuickEvalResult.Uncertain, Utils.QuickStringEval(pattern("abcd", FieldOperator.fopLIKE), 4, 0, ByteConverter.ToByteArray("ab"), out unused));
+            Assert.Equal(Utils.QuickEvalResult.Yes, Utils.QuickStringEval(pattern("ab", FieldOperator.fopLIKE), 2, 0, ByteConverter.ToByteArray("ab"), out unused));
+        }
+
+        [Fact]
+        public void BitFieldCountFollowsItsChanges()
+        {
+            var bits = new BitField(10, false);
+            bits.Set(2, true);
+            bits.Or(new BitField(10, false));      // forgets the count
+            bits.IncreaseSize(5, true);
+            Assert.Equal(6, bits.Count);
+            Assert.Equal(9, bits.ToSortedSet(false).Count);
+            Assert.Equal(6, bits.Count);
         }
 
         [Fact]

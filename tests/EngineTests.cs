@@ -38,6 +38,8 @@ namespace Tests
             Assert.True(table.Insert(MakeRows(table, 5)));
             Assert.True(table.InsertPacked(Utils.PackRows(MakeRows(table, 3, 5))));
             Assert.Equal(8, table.RowCount);
+            // a packed insert takes more rows than a client gets from CreateNRows at once
+            Assert.Equal(10001, Utils.RowsDataToRows(Enumerable.Range(0, 10001).Select(i => table.NewRow().Data).ToList(), table).Count);
             Assert.Equal(8, db.RowsCount);
 
             List<DRow> rows = table.GetRows(table.GetPseudoRowsByIds(table.GetRowIds(0, 7)));
@@ -198,6 +200,14 @@ namespace Tests
                 Assert.False(DBMgr.DoesDbExists(dir, "main"));
                 Assert.Equal(new[] { "main#1", "main#2" }, selmcrmi.DbConnections.DbConnsMgr.GetExistingDbs(dir, "main").OrderBy(x => x));
                 Assert.Same(db, DBMgr.GetMainDatabase());
+
+                // a limit of zero keeps every database
+                TestUtil.UseSettings(dir, "DataFolder = " + dir, "MainDbName = main", "Rotation.Enabled = true",
+                    "Rotation.RotateOnRecordLimit = true", "Rotation.RecordLimit = 2", "Rotation.Databases = 0", "Rotation.DeleteDatabases = true");
+                DTable last = db.GetTable("events");
+                last.Insert(MakeRows(last, 2));
+                Assert.NotSame(db, DBMgr.GetMainDatabase());
+                Assert.Equal(new[] { "main#1", "main#2", "main#3" }, selmcrmi.DbConnections.DbConnsMgr.GetExistingDbs(dir, "main").OrderBy(x => x));
             }
             finally
             {
@@ -259,10 +269,15 @@ namespace Tests
             Assert.True(t.Insert(rows));
             Assert.True(t.Info.Columns[t.Info.GetColNoByName("extra")].IsFlat);
             Assert.True(t.Insert(MakeRows(t, 1, 12)));
+            Assert.Equal(t.Info.Columns.TotalCount, t.Info.Columns.ToList().Count);
             DBMgr.ShutdownAllDBases();
+            // a crash between the delete of the metadata and the move of its new copy
+            File.Move(dir + "cols_meta.xml", dir + "cols_meta.xml.tmp");
 
             t = DBMgr.GetDatabase(dir, "cols").GetTable("events");
             List<DRow> back = t.GetRows(0, 12);
+            Assert.True(back[0].GetDataRowForEval().HasCol("flag"));
+            Assert.False(back[0].ToDataRow().HasCol("flag"));
             Assert.Equal(Enumerable.Range(0, 12).Select(i => "x" + i).Concat(new[] { "" }).OrderBy(x => x),
                 back.Select(r => ByteConverter.ToString(r.GetValue("extra"))).OrderBy(x => x));
             Assert.All(back, r => Assert.Equal((byte)0, r.GetValue("flag")[0]));

@@ -70,10 +70,8 @@ namespace Tests
             DateTime now = new DateTime(2030, 1, 15, 14, 15, 7);
             var tags = new List<string> { "", "", "", "", "", "bob", "CORP", "" };
             Assert.True(mgr.AddLogonEvent(4624, now, "PC1", true, tags));
+            Assert.True(mgr.AddImportantEvent(1, now, "PC1", "rule", "security", 2));
             Assert.True(mgr.AddImportantEvent(1, now, "pc1.corp.example", "rule", "security", 3));
-            // the first group lookup of a process refreshes the cache and answers ""
-            Assert.True(mgr.AddImportantEvent(1, now, "PC1", "rule", "security", 2));
-            Assert.True(mgr.AddImportantEvent(1, now, "PC1", "rule", "security", 2));
             Assert.True(mgr.AddNetworkEvent(5156, now, "PC1", "bob", new List<string> { "", "app.exe", "Inbound", "10.0.0.1", "", "10.0.0.2", "443", "6" }));
             Assert.True(mgr.AddServiceEvent(7036, now, "PC1", new List<string> { "Spooler", "Running" }));
             Assert.True(mgr.AddCheckData(5, 4, 1, now, "PC1", "Servers", ""));
@@ -87,7 +85,8 @@ namespace Tests
                 Thread.Sleep(1000);
             Assert.Equal(1, Count("SELECT count(*) FROM cache_logons WHERE USERNAME = 'CORP\\bob' AND CATEGORY = 1 AND EVENT_DATE > '2029-01-01'"));
             Assert.Equal(1, Count("SELECT count(*) FROM cache_critical_events WHERE COMPUTER_NAME = 'pc1' AND PC_ALERT_LEVEL = 3"));
-            Assert.NotEqual(0, Count("SELECT count(*) FROM cache_critical_events WHERE COMPUTER_NAME = 'PC1' AND COMPUTER_GROUP = 'Servers'"));
+            // the first group lookup of a process, which also refreshes the cache, finds the group too
+            Assert.Equal(1, Count("SELECT count(*) FROM cache_critical_events WHERE COMPUTER_NAME = 'PC1' AND COMPUTER_GROUP = 'Servers'"));
             Assert.Equal(1, Count("SELECT count(*) FROM cache_netfiltering WHERE DIRECTION = 0 AND PORT = 443 AND APPNAME = 'app.exe'"));
             Assert.Equal(1, Count("SELECT count(*) FROM cache_services"));
             Assert.Equal(1, Count("SELECT count(*) FROM cache_services WHERE FLAGS = 1 AND SERVICENAME = 'Spooler'"));
@@ -109,6 +108,25 @@ namespace Tests
                 mgr.StopCache();
                 Assert.Equal(0, Count("SELECT count(*) FROM cache_logons"));
             }
+        }
+
+        [Fact]
+        public void RowRefusedByTheDatabaseDoesNotBlockLaterSaves()
+        {
+            InstallBlankDatabase();
+            File.Copy(m_dir + "blank.db", m_dir + "dashboard_cache.db");
+            var conn = new System.Data.SqlServerCe.SqlCeConnection(selmcrmi.Config.DashboardCacheConnectionString);
+            conn.Open();
+            System.Data.SqlServerCe.SqlCeCommand create = conn.CreateCommand();
+            create.CommandText = "CREATE TABLE cache_small (EVENTID INT CHECK (EVENTID < 100))";
+            create.ExecuteNonQuery();
+            var cache = new GraphicsCacheObject("cache_small", conn);
+            cache.AddRow()["EVENTID"] = 500;
+            Assert.False(cache.SaveData());
+            cache.AddRow()["EVENTID"] = 5;
+            Assert.True(cache.SaveData());
+            conn.Close();
+            Assert.Equal(1, Count("SELECT count(*) FROM cache_small WHERE EVENTID = 5"));
         }
 
         [Fact]
@@ -147,6 +165,12 @@ namespace Tests
             Assert.Equal(new List<string> { "alice" }, back);
             Assert.Empty(ids);
             Assert.Null(tags.GetSysTagsFromRow(new ODBCModuleWrapper.ODBCRowWr(table.Rows[1])));
+            // written back without ids, as the older layout leaves them, it reads back the same
+            string legacyExtTags, legacyRelExtTags;
+            Assert.True(tags.RecomposeExtTags(back, ids, out legacyExtTags, out legacyRelExtTags));
+            table.Rows.Add(legacyExtTags, legacyRelExtTags, "");
+            Assert.True(tags.GetExtTagsFromRow(new ODBCModuleWrapper.ODBCRowWr(table.Rows[2]), out back, out ids));
+            Assert.Equal(new List<string> { "alice" }, back);
 
             var built = new StringBuilder();
             LANDETROEventsMgr.AddReplacementString(built, "bob", "A1B2C3D4");

@@ -73,6 +73,7 @@ namespace Tests
             Assert.Equal(LineLinkOperator.OR, tree.m_expressionType);
             Assert.Equal(2, tree.m_subExpressions.Count);
             Assert.Equal(LineLinkOperator.AND, tree.m_subExpressions[1].m_expressionType);
+            Assert.Equal(1, tree.m_filterLines[1].OpenedBracketsCount);     // the lines of the whole filter keep its brackets
 
             tree = Filtering.FilterApi.ExpressionTreeFromLines(new List<FilterLine> { Line("date", FieldOperator.OCCURED, null) }, m_table, out error);
             Assert.Equal(0, error);
@@ -101,6 +102,8 @@ namespace Tests
             anyColumn.ListValue = new List<string> { "rule 1" };
             evaluator = Filtering.FilterApi.InitFilterEvaluator(new List<FilterLine> { anyColumn }, m_table);
             Assert.Equal(Count(anyColumn), all.Count(r => evaluator.IsMatch(r.GetDataRowForEval())));
+            evaluator = Filtering.FilterApi.InitFilterEvaluator(new List<FilterLine> { Line("*", FieldOperator.EQUALS, "4601") }, m_table);
+            Assert.Equal(1, all.Count(r => evaluator.IsMatch(r.GetDataRowForEval())));     // in the integer column event id
         }
 
         [Fact]
@@ -119,7 +122,7 @@ namespace Tests
             var set = Line("event id", FieldOperator.IS_IN_SET, null);
             set.ListValue = new List<string> { "4601", "4605", "4699" };
             Assert.Equal(2, Count(set));
-            set.ListValue = new List<string> { "4600", "4601", "4602" };
+            set.ListValue = new List<string> { "4600", "4601", "4602", "4601" };
             Assert.Equal(3, Count(set));
             Assert.Equal(20, Count(Line("type", FieldOperator.EQUALS, "1")));
             var occured = Line("date", FieldOperator.OCCURED, null);       // dates of 2024
@@ -127,6 +130,14 @@ namespace Tests
             Assert.Equal(ROWS, Count(occured));
             occured.IntervalValue = TimeInterval.LAST_WEEK;
             Assert.Equal(0, Count(occured));
+            // last month starts after the last day of the month before it
+            List<DRow> rows = EngineTests.MakeRows(m_table, 2, ROWS);
+            var firstOfMonth = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 12, 0, 0);
+            rows[0].SetValue("date", firstOfMonth.AddMonths(-1).AddDays(-1));
+            rows[1].SetValue("date", firstOfMonth.AddMonths(-1));
+            Assert.True(m_table.Insert(rows));
+            occured.IntervalValue = TimeInterval.LAST_MONTH;
+            Assert.Equal(1, Count(occured));
 
             string first = Run(new List<FilterLine> { Line("importance", FieldOperator.EQUALS, "1") });
             Assert.Equal(first, Run(new List<FilterLine> { Line("importance", FieldOperator.EQUALS, "1") }));

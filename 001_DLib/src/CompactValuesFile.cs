@@ -62,6 +62,9 @@ namespace DLib
 
         public void WriteVal(UInt16 colNo, uint valNo, byte[] val)
         {
+            // the record keeps the length in 16 bits: a longer value is refused, not cut
+            if (val.Length > UInt16.MaxValue)
+                throw new ArgumentException("A value of more than 65535 bytes does not fit a values record.");
             lock (this)
             {
                 m_stream.Seek(0, SeekOrigin.End);

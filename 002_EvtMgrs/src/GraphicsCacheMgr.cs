@@ -160,8 +160,8 @@ namespace EvtMgrs
             string aux = "";
             try
             {
-                // When the interval has passed, only computers already in the cache are looked up
-                // again, and a computer not yet cached gets an empty result on this call.
+                // When the interval has passed, the computers already in the cache are looked up
+                // again; a computer not yet cached is then looked up as between refreshes.
                 if ((DateTime.Now - lastCRMICheck).TotalSeconds > CRMI_CACHE_REFRESH_INTERVAL)
                 {
                     string info = "";
@@ -170,11 +170,16 @@ namespace EvtMgrs
                     lastCRMICheck = DateTime.Now;
                     lock (cacheComputerGroupInfo)
                     {
-                        foreach (string computer in cacheComputerGroupInfo.Keys)
+                        // a copy of the keys, as the loop stores the values it refreshes
+                        foreach (string computer in new ArrayList(cacheComputerGroupInfo.Keys))
                         {
                             info = GetComputerInfoFromCRMI(computer);
-                            // On an empty lookup result the previous cached value is returned; the
-                            // stored entries are not updated by this loop.
+                            // On an empty lookup result the previous cached value is kept and
+                            // returned.
+                            if (!string.IsNullOrEmpty(info))
+                            {
+                                cacheComputerGroupInfo[computer] = info;
+                            }
                             if (computer == _computer.ToUpper())
                             {
                                 aux = info;
@@ -186,7 +191,7 @@ namespace EvtMgrs
                         }
                     }
                 }
-                else
+                if (string.IsNullOrEmpty(aux))
                 {
                     // Fast path between refreshes: a cached name is returned without asking
                     // ComputersManager.
@@ -309,31 +314,36 @@ namespace EvtMgrs
                     username = domain + "\\" + username;
                 }
                 // AddRow may return null, and then the event is dropped without an error.
-                DataRow dataRow = cache.AddRow();
-                if (dataRow != null)
+                // The row is added and filled under the cache object's lock, so that a save
+                // does not take it half filled.
+                lock (cache)
                 {
-                    dataRow["EVENTID"] = _eventID;
-                    dataRow["IN_WORK_HOURS"] = _inWorkHours ? 1 : 0;
-                    dataRow["CATEGORY"] = success ? 1 : 0;
-                    dataRow["SCANNED_COMPUTER"] = _computer;
-                    if (username.Length > 0)
+                    DataRow dataRow = cache.AddRow();
+                    if (dataRow != null)
                     {
-                        dataRow["USERNAME"] = username;
-                    }
-                    else
-                    {
-                        dataRow["USERNAME"] = "N/A";
-                    }
-                    // The date part is stored at noon, and the time of day on 1 Jan 1980, so the
-                    // two columns can be grouped apart; for example 2:15:07 PM gives a date at
-                    // 12:00:00 and a time of 1980-01-01 14:15:07.
-                    DateTime eventDate = new DateTime(_eventTime.Year, _eventTime.Month, _eventTime.Day,
-                        12, 0, 0);
-                    DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute, _eventTime.Second);
-                    dataRow["EVENT_DATE"] = eventDate;
-                    dataRow["EVENT_TIME"] = eventTime;
-                    result = true;
+                        dataRow["EVENTID"] = _eventID;
+                        dataRow["IN_WORK_HOURS"] = _inWorkHours ? 1 : 0;
+                        dataRow["CATEGORY"] = success ? 1 : 0;
+                        dataRow["SCANNED_COMPUTER"] = _computer;
+                        if (username.Length > 0)
+                        {
+                            dataRow["USERNAME"] = username;
+                        }
+                        else
+                        {
+                            dataRow["USERNAME"] = "N/A";
+                        }
+                        // The date part is stored at noon, and the time of day on 1 Jan 1980, so the
+                        // two columns can be grouped apart; for example 2:15:07 PM gives a date at
+                        // 12:00:00 and a time of 1980-01-01 14:15:07.
+                        DateTime eventDate = new DateTime(_eventTime.Year, _eventTime.Month, _eventTime.Day,
+                            12, 0, 0);
+                        DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute, _eventTime.Second);
+                        dataRow["EVENT_DATE"] = eventDate;
+                        dataRow["EVENT_TIME"] = eventTime;
+                        result = true;
                     
+                    }
                 }
             }
             catch (Exception ex)
@@ -365,45 +375,48 @@ namespace EvtMgrs
                 }
 
                 LANDETROLog.LogInfo("Processing critical event {0}", _eventID);
-                DataRow dataRow = cache.AddRow();
-                if (dataRow != null)
+                lock (cache)
                 {
-                    dataRow["EVENTID"] = _eventID;
-                    dataRow["PC_ALERT_LEVEL"] = _securityLevel;
-
-                    // Host names with a domain are cut to the first label, for example
-                    // "pc1.corp.local" becomes "pc1"; dotted IP addresses are kept whole.
-                    int dot = _computer.IndexOf('.');
-                    if (dot < 0)
+                    DataRow dataRow = cache.AddRow();
+                    if (dataRow != null)
                     {
-                        dataRow["COMPUTER_NAME"] = _computer;
-                    }
-                    else
-                    {
-                        IPAddress ipAux;
+                        dataRow["EVENTID"] = _eventID;
+                        dataRow["PC_ALERT_LEVEL"] = _securityLevel;
 
-                        if (IPAddress.TryParse(_computer, out ipAux))
+                        // Host names with a domain are cut to the first label, for example
+                        // "pc1.corp.local" becomes "pc1"; dotted IP addresses are kept whole.
+                        int dot = _computer.IndexOf('.');
+                        if (dot < 0)
                         {
                             dataRow["COMPUTER_NAME"] = _computer;
                         }
                         else
                         {
-                            dataRow["COMPUTER_NAME"] = _computer.Substring(0, dot);
-                        }
-                    }
-                    dataRow["TABLE_SOURCE"] = _tableSource;
-                    dataRow["RULE_NAME"] = _ruleName;
+                            IPAddress ipAux;
 
-                    dataRow["COMPUTER_GROUP"] = "N/A";
-                    // Overwrites the "N/A" default; the lookup returns an empty string, not "N/A",
-                    // when no group is found.
-                    dataRow["COMPUTER_GROUP"] = GetComputerGroupForComputer(_computer);
-                    DateTime eventDate = new DateTime(_eventTime.Year, _eventTime.Month, _eventTime.Day,
-                        12, 0, 0);
-                    DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute, _eventTime.Second);
-                    dataRow["EVENT_DATE"] = eventDate;
-                    dataRow["EVENT_TIME"] = eventTime;
-                    result = true;
+                            if (IPAddress.TryParse(_computer, out ipAux))
+                            {
+                                dataRow["COMPUTER_NAME"] = _computer;
+                            }
+                            else
+                            {
+                                dataRow["COMPUTER_NAME"] = _computer.Substring(0, dot);
+                            }
+                        }
+                        dataRow["TABLE_SOURCE"] = _tableSource;
+                        dataRow["RULE_NAME"] = _ruleName;
+
+                        dataRow["COMPUTER_GROUP"] = "N/A";
+                        // Overwrites the "N/A" default; the lookup returns an empty string, not "N/A",
+                        // when no group is found.
+                        dataRow["COMPUTER_GROUP"] = GetComputerGroupForComputer(_computer);
+                        DateTime eventDate = new DateTime(_eventTime.Year, _eventTime.Month, _eventTime.Day,
+                            12, 0, 0);
+                        DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute, _eventTime.Second);
+                        dataRow["EVENT_DATE"] = eventDate;
+                        dataRow["EVENT_TIME"] = eventTime;
+                        result = true;
+                    }
                 }
             }
             catch (Exception ex)
@@ -440,32 +453,35 @@ namespace EvtMgrs
                 }
 
                 LANDETROLog.LogInfo("Processing network event {0}", _eventID);
-                DataRow dataRow = cache.AddRow();
-                if (dataRow != null)
+                lock (cache)
                 {
-                    int value = 0;
-                    dataRow["EVENTID"] = _eventID;
-                    // Direction 0 when the tag starts with "I", 1 otherwise.
-                    dataRow["DIRECTION"] = _relExtTags[2].StartsWith("I") ? 0 : 1;
-                    // A tag that does not parse gives 0, because TryParse sets value to 0 on
-                    // failure.
-                    int.TryParse(_relExtTags[6], out value);
-                    dataRow["PORT"] = value; // destPort
-                    int.TryParse(_relExtTags[7], out value);
-                    dataRow["PROTOCOL"] = value; // protocol
-                    dataRow["COMPUTER"] = _computer;
-                    dataRow["USERNAME"] = _userName;
-                    dataRow["SOURCEADDR"] = _relExtTags[3]; // sourceAddr
-                    dataRow["DESTADDR"] = _relExtTags[5]; // destAddr
-                    dataRow["APPNAME"] = _relExtTags[1]; // appName
+                    DataRow dataRow = cache.AddRow();
+                    if (dataRow != null)
+                    {
+                        int value = 0;
+                        dataRow["EVENTID"] = _eventID;
+                        // Direction 0 when the tag starts with "I", 1 otherwise.
+                        dataRow["DIRECTION"] = _relExtTags[2].StartsWith("I") ? 0 : 1;
+                        // A tag that does not parse gives 0, because TryParse sets value to 0 on
+                        // failure.
+                        int.TryParse(_relExtTags[6], out value);
+                        dataRow["PORT"] = value; // destPort
+                        int.TryParse(_relExtTags[7], out value);
+                        dataRow["PROTOCOL"] = value; // protocol
+                        dataRow["COMPUTER"] = _computer;
+                        dataRow["USERNAME"] = _userName;
+                        dataRow["SOURCEADDR"] = _relExtTags[3]; // sourceAddr
+                        dataRow["DESTADDR"] = _relExtTags[5]; // destAddr
+                        dataRow["APPNAME"] = _relExtTags[1]; // appName
 
-                    DateTime eventDate = new DateTime(_eventTime.Year, _eventTime.Month, _eventTime.Day,
-                        12, 0, 0);
-                    DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute, _eventTime.Second);
-                    dataRow["EVENT_DATE"] = eventDate;
-                    dataRow["EVENT_TIME"] = eventTime;
-                    result = true;
+                        DateTime eventDate = new DateTime(_eventTime.Year, _eventTime.Month, _eventTime.Day,
+                            12, 0, 0);
+                        DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute, _eventTime.Second);
+                        dataRow["EVENT_DATE"] = eventDate;
+                        dataRow["EVENT_TIME"] = eventTime;
+                        result = true;
                     
+                    }
                 }
             }
             catch (Exception ex)
@@ -547,21 +563,24 @@ namespace EvtMgrs
                 // Also skips events whose first tag is an empty name.
                 if (serviceName.Length > 0)
                 {
-                    DataRow dataRow = cache.AddRow();
-                    if (dataRow != null)
+                    lock (cache)
                     {
-                        dataRow["EVENTID"] = _eventID;
-                        dataRow["FLAGS"] = serviceState;
-                        dataRow["SCANNED_COMPUTER"] = _computer;
-                        dataRow["SERVICENAME"] = serviceName;
-                        DateTime eventDate = new DateTime(_eventTime.Year, _eventTime.Month, _eventTime.Day,
-                            12, 0, 0);
-                        DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute,
-                            _eventTime.Second);
-                        dataRow["EVENT_DATE"] = eventDate;
-                        dataRow["EVENT_TIME"] = eventTime;
-                        result = true;
+                        DataRow dataRow = cache.AddRow();
+                        if (dataRow != null)
+                        {
+                            dataRow["EVENTID"] = _eventID;
+                            dataRow["FLAGS"] = serviceState;
+                            dataRow["SCANNED_COMPUTER"] = _computer;
+                            dataRow["SERVICENAME"] = serviceName;
+                            DateTime eventDate = new DateTime(_eventTime.Year, _eventTime.Month, _eventTime.Day,
+                                12, 0, 0);
+                            DateTime eventTime = new DateTime(1980, 1, 1, _eventTime.Hour, _eventTime.Minute,
+                                _eventTime.Second);
+                            dataRow["EVENT_DATE"] = eventDate;
+                            dataRow["EVENT_TIME"] = eventTime;
+                            result = true;
                         
+                        }
                     }
                 }
             }
@@ -591,21 +610,24 @@ namespace EvtMgrs
                     return false;
                 }
 
-                DataRow dataRow = cache.AddRow();
-                if (dataRow != null)
+                lock (cache)
                 {
-                    dataRow["CHECKS_EXECUTED"] = (long)_checks;
-                    dataRow["CHECKS_RESULT"] = (long)_checksResults;
-                    dataRow["FLAGS"] = _flags;
-                    dataRow["COMPUTER"] = _computer;
-                    dataRow["COMPUTER_GROUP"] = _computerGroup;
-                    DateTime eventDate = new DateTime(_checkTime.Year, _checkTime.Month, _checkTime.Day,
-                        12, 0, 0);
-                    DateTime eventTime = new DateTime(1980, 1, 1, _checkTime.Hour, _checkTime.Minute, _checkTime.Second);
-                    dataRow["EVENT_DATE"] = eventDate;
-                    dataRow["EVENT_TIME"] = eventTime;
+                    DataRow dataRow = cache.AddRow();
+                    if (dataRow != null)
+                    {
+                        dataRow["CHECKS_EXECUTED"] = (long)_checks;
+                        dataRow["CHECKS_RESULT"] = (long)_checksResults;
+                        dataRow["FLAGS"] = _flags;
+                        dataRow["COMPUTER"] = _computer;
+                        dataRow["COMPUTER_GROUP"] = _computerGroup;
+                        DateTime eventDate = new DateTime(_checkTime.Year, _checkTime.Month, _checkTime.Day,
+                            12, 0, 0);
+                        DateTime eventTime = new DateTime(1980, 1, 1, _checkTime.Hour, _checkTime.Minute, _checkTime.Second);
+                        dataRow["EVENT_DATE"] = eventDate;
+                        dataRow["EVENT_TIME"] = eventTime;
 
-                    result = true;
+                        result = true;
+                    }
                 }
             }
             catch (Exception ex)
@@ -618,17 +640,17 @@ namespace EvtMgrs
         }
 
         /// <summary>
-        /// Saves every cache in turn; the first failure stops the rest. The return value is always
-        /// false.
+        /// Saves every cache in turn. Returns whether every cache saved its rows.
         /// </summary>
         protected bool SaveEventsIntoDB()
         {
             bool result = false;
             try
             {
+                result = true;
                 foreach (GraphicsCacheObject cache in cacheObjects.Values)
                 {
-                    cache.SaveData();
+                    result &= cache.SaveData();
                 }
                 LANDETROLog.LogInfo("Saved data for all caches");
             }

@@ -66,11 +66,11 @@ namespace EvtMgrs
         /// <summary>
         /// Saves the data.
         /// </summary>
-        /// <returns></returns>
-        public void SaveData()
+        /// <returns>false when the database refused the pending rows</returns>
+        public bool SaveData()
         {
             if (conn == null)
-            { return; }
+            { return true; }
 
             try
             {
@@ -80,7 +80,7 @@ namespace EvtMgrs
                 {
                     // Saves only when rows are pending. After a successful update the DataSet is
                     // rebuilt empty, so saved rows are not sent again. If the update throws, the
-                    // rows stay pending.
+                    // rows stay pending, but for the one that the database refused.
                     if (dataSet.Tables != null && dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows != null && dataSet.Tables[0].Rows.Count > 0)
                     {
                         adapter.Update(dataSet);
@@ -103,6 +103,7 @@ namespace EvtMgrs
                             
                     }
                 }
+                return true;
             }
             catch (Exception e)
             {
@@ -110,6 +111,13 @@ namespace EvtMgrs
                         e.Message,
                         e.InnerException != null ? e.InnerException.Message : "",
                         tableName);
+                // a refused row would block every later save
+                lock (this)
+                {
+                    foreach (DataRow refused in dataSet.Tables[0].GetErrors())
+                        dataSet.Tables[0].Rows.Remove(refused);
+                }
+                return false;
             }
         }
 
@@ -124,8 +132,8 @@ namespace EvtMgrs
                 {
                     if (dataSet != null)
                     {
-                       // The row is added to the table before the caller fills it, so a save that
-                       // runs in between can write an empty row.
+                       // The row is added to the table before the caller fills it: callers fill
+                       // it under this object's lock, so that no save runs in between.
                        DataRow row = dataSet.Tables[0].NewRow();
                        dataSet.Tables[0].Rows.Add(row);
                        return row;

@@ -192,7 +192,8 @@ namespace EvtMgrs
         protected const string TAG_START_SEPARATOR = "~";
         protected const string TAG_END_SEPARATOR = "~%";
 
-        protected const string DEFAULT_ID_PLACEHOLDER = "0";
+        // as long as the ids of EXT_TAGS next to REL_EXT_TAGS, which are read 8 characters each
+        protected const string DEFAULT_ID_PLACEHOLDER = "00000000";
 
         protected Hashtable lstTags;
         protected bool tagsAreLoaded;

@@ -39,9 +39,8 @@ namespace DLib.Common {
 
 		public void RunThreads() {
 			m_runningThreads.Clear();
-			// Fills up to NumThreads slots first; with NumThreads zero or less nothing starts
-			// here.
-			while(m_runningThreads.Count < m_numThreads) {
+			// Fills up to NumThreads slots first; NumThreads zero or less counts as one slot.
+			while(m_runningThreads.Count < Math.Max(m_numThreads, 1)) {
 				if (m_queuedThreads.Count > 0) {
 					Thread t = new Thread(m_queuedThreads.Dequeue());
 					t.Start();

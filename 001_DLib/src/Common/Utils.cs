@@ -113,9 +113,11 @@ namespace DLib.Common
 
         public static List<DRow> RowsDataToRows(List<DRowData> rowsData, DTable table)
         {
-            List<DRow> rows = CreateNRows(rowsData.Count, table, table.Info, table.NumFixedCols);
+            // one row for each, past the cap of CreateNRows
+            List<DRow> rows = new List<DRow>(rowsData.Count);
             for (int i = 0; i < rowsData.Count; i++)
             {
+                rows.Add(new DRow(table, table.Info, table.NumFixedCols));
                 rows[i].Data = rowsData[i];
             }
 
@@ -148,14 +150,14 @@ namespace DLib.Common
                 m_fieldOp = filterColumnData.m_fieldOperator;
                 m_negation = filterColumnData.m_negation;
 
-                if ((m_fieldOp == FilteringConfig.FieldOperator.fopINSET) &&
-                    (null != filterColumnData.m_valList) && (0 < filterColumnData.m_valList.Count))
+                // an in-set filter without values gets empty lists, which match nothing
+                if (m_fieldOp == FilteringConfig.FieldOperator.fopINSET)
                 {
-                    m_valuesInSetStrings = new List<string>(filterColumnData.m_valList.Count);
-                    m_valuesInSetBytes = new List<byte[]>(filterColumnData.m_valList.Count);
-                    m_valuesInSetCheckSums = new List<uint>(filterColumnData.m_valList.Count);
+                    m_valuesInSetStrings = new List<string>();
+                    m_valuesInSetBytes = new List<byte[]>();
+                    m_valuesInSetCheckSums = new List<uint>();
 
-                    foreach (byte[] currVal in filterColumnData.m_valList)
+                    foreach (byte[] currVal in filterColumnData.m_valList ?? new List<byte[]>())
                     {
                         string currString = ByteConverter.ToString(currVal).ToLowerInvariant();
                         byte[] currArray = ByteConverter.ToByteArray(currString);
@@ -413,7 +415,8 @@ namespace DLib.Common
                 uint crtKey;
                 if (revValues.TryGetValue(crtVal, out crtKey))
                 {
-                    resultKeys.Add(crtKey, crtVal);
+                    // a value repeated in the list maps to the key it already has
+                    resultKeys[crtKey] = crtVal;
                 }
             }
 

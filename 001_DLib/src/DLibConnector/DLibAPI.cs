@@ -318,11 +318,15 @@ namespace DLibConnector
         public static DBase GetMainDBase()
         {
             DBase db = DLibAPI.OpenDBase(new DConnectionInfo(DbConnsMgr.MainFileStorage));
-            if (db.Id != MainDbId)
+            // the lock of the cached rows' readers
+            lock (typeof(DLibAPI))
             {
-                LANDETROLog.LogInfo("Main database changed, resetting cache");
-                MainDbId = db.Id;
-                ResetCache();
+                if (db.Id != MainDbId)
+                {
+                    LANDETROLog.LogInfo("Main database changed, resetting cache");
+                    MainDbId = db.Id;
+                    ResetCache();
+                }
             }
             return db;
         }

@@ -49,7 +49,8 @@ namespace DLib.v2
 
                         LANDETROLog.LogInfo("Checking to see if databases should be deleted ...");
 
-                        if (rSettings.DeleteDatabases)
+                        // A limit of zero is unlimited: nothing is deleted then.
+                        if (rSettings.DeleteDatabases && rSettings.Databases > 0)
                         {
                             // The listing is taken again so the database created above is counted
                             // against the limit.
@@ -57,9 +58,7 @@ namespace DLib.v2
                             databaseName);
                             LANDETROLog.LogInfo("Deleting databases ...");
 
-                            // Only runs when rotation fired above. Databases == 0 with
-                            // DeleteDatabases set deletes every database, including the one just
-                            // opened.
+                            // Only runs when rotation fired above.
                             while (existingDbs.Count > rSettings.Databases)
                             {
                                 long smallestDbNumber = DbConnsMgr.GetSmallestDbNumber(existingDbs);

@@ -44,7 +44,9 @@ namespace DLib.v2
             db.LoadMeta();
 
             db.Metadata.Password = password;
-            db.Initialize();
+            // a database that does not open (another process holds it) is left as it is
+            if (!db.Initialize())
+                return false;
             db.Metadata.Encrypted = false;
             db.StreamFactory.DisableDecryption();
             db.EncryptDecrypt();         // decrypt stuff
@@ -59,7 +61,8 @@ namespace DLib.v2
             DBase db = new DBase(path, name);
             db.LoadMeta();
 
-            db.Initialize();
+            if (!db.Initialize())
+                return false;
 
             db.Metadata.Encrypted = true;
             db.Metadata.Password = password;

@@ -787,6 +787,12 @@ namespace DLib.v2
                 this.m_runThreads = false;
                 LANDETROLog.LogInfo("Flat numeric column condition evaluation threads signaled to stop.");
             }
+            finally
+            {
+                // an error or an abort ends the worker and ids threads too
+                this.m_runThreads = false;
+                this.m_runIDThread = false;
+            }
             return true;
         }
 

@@ -167,7 +167,9 @@ namespace DLib.v2
                         255 // blank marker
                     );
 
-            LoadFiles();
+            // files that fail the check stay closed, so no insert writes at a wrong offset
+            if (!LoadFiles())
+                CloseFile();
         }
 
         /// <summary>
@@ -443,6 +445,9 @@ namespace DLib.v2
             int valueCount = values.Count;
             if (0 == valueCount)
                 return true;
+            // 0xFFFFFFFF ends the key file: a key of that value would hide every key after it
+            if (0xFFFFFFFF == key)
+                return false;
 
             /** 
              * logic pseudocode:
@@ -1310,21 +1315,26 @@ namespace DLib.v2
 			// capacity it was created with.
 			if (valuesToInsert.Capacity < valuesToInsert.Count + numberOfBytesToRead / LVL2_POINTER_SIZE)
 			{
+				bool inserted = false;
 				try
 				{
 					// The target index may be shared, so inserts are serialized on it.
 					lock (index3Stream)
 					{
-						index3Stream.InsertValues(valuesToInsert);
+						inserted = index3Stream.InsertValues(valuesToInsert);
 					}
-					insertedRecords += valuesToInsert.Count;
 				}
 				catch (Exception e)
 				{
 					LANDETROLog.LogError("Error writing intersect bit field buffer: {0}", e.ToString());
 				}
-				// The buffer is cleared even after a failed insert, so those records are dropped
-				// and only logged.
+				// Records that the target did not take go back to the bit field, whose leftover
+				// rows are appended at the end of the run.
+				if (inserted)
+					insertedRecords += valuesToInsert.Count;
+				else
+					foreach (var pending in valuesToInsert)
+						bitField.Set(pending.Value / pseudoRowSize, true);
 				valuesToInsert.Clear();
 			}
 
@@ -1348,18 +1358,23 @@ namespace DLib.v2
 			
 			if (emptyBufOnExit)
 			{
+				bool inserted = false;
 				try
 				{
 					lock (index3Stream)
 					{
-						index3Stream.InsertValues(valuesToInsert);
+						inserted = index3Stream.InsertValues(valuesToInsert);
 					}
-					insertedRecords += valuesToInsert.Count;
 				}
 				catch (Exception e)
 				{
 					LANDETROLog.LogError("Error writing intersect bit field buffer: {0}", e.ToString());
 				}
+				if (inserted)
+					insertedRecords += valuesToInsert.Count;
+				else
+					foreach (var pending in valuesToInsert)
+						bitField.Set(pending.Value / pseudoRowSize, true);
 				valuesToInsert.Clear();
 			}
         }

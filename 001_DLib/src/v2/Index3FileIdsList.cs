@@ -95,7 +95,9 @@ namespace DLib.v2
                 m_lvl2Stream = new FastStream(new FileStream(lvl2FileName, FileMode.OpenOrCreate), (int)(LVL2_BLOCK_SIZE * m_reservedKeyEntries), 0xFF);
                 m_rawDataStream = new FastStream(new FileStream(rawDataFileName, FileMode.OpenOrCreate), (int)(REC_ID_BLOCK_SIZE * m_reservedRecIDBlocks), 0xFF);
 
-                LoadFiles();
+                // files that fail the check stay closed, so no insert writes at a wrong offset
+                if (!LoadFiles())
+                    CloseFile();
             }
         }
 
@@ -305,6 +307,9 @@ namespace DLib.v2
             int numOfValues = values.Count;
             if (numOfValues == 0)
                 return true;
+            // 0xFFFFFFFF ends the key file: a key of that value would hide every key after it
+            if (0xFFFFFFFF == key)
+                return false;
 
             if (crtTransactionLog != null)
             {
@@ -996,6 +1001,9 @@ namespace DLib.v2
 
                     for(int i=0; i<lvl2BlockList.Count - 1; ++i)
                     {
+                        // a block that a later load released is loaded again
+                        if (!FillLvl2Content(lvl2BlockList[i]))
+                            return;
                         foreach (long rawBlockIndex in lvl2BlockList[i].m_rawDataBlockIndexList)
                         {
                             IntersectRawBlockWithBitField2(key, rawBlockIndex,
@@ -1014,6 +1022,8 @@ namespace DLib.v2
                     }
 
                     Lvl2Block lastLvl2Block = lvl2BlockList[lvl2BlockList.Count - 1];
+                    if (!FillLvl2Content(lastLvl2Block))
+                        return;
                     List<long> lastLvl2BlockRawDataBlockIndexList = lastLvl2Block.m_rawDataBlockIndexList;
                     for (int i = 0; i < lastLvl2BlockRawDataBlockIndexList.Count - 1; ++i)
                     {
@@ -1071,6 +1081,8 @@ namespace DLib.v2
                     }
 
                     Lvl2Block lastLvl2Block = lvl2BlockList[lvl2BlockList.Count - 1];
+                    if (!FillLvl2Content(lastLvl2Block))
+                        return;
                     List<long> lastLvl2BlockRawDataBlockIndexList = lastLvl2Block.m_rawDataBlockIndexList;
                     for (int i = 0; i < lastLvl2BlockRawDataBlockIndexList.Count - 1; ++i)
                     {

@@ -124,15 +124,17 @@ namespace DLib.v2.Column
                     // The next key is the dense count. This relies on no gaps in m_values.
                     result = (uint)m_values.Count;
 
+                    // written first, so a failed write leaves the maps as they were
+                    m_table.ValFile.WriteVal(m_no, result, val);
+
                     m_values[result] = val;
                     m_revValues[val] = result;
-
-                    m_table.ValFile.WriteVal(m_no, result, val);
                 }
             }
             catch (System.Exception ex)
             {
                 LANDETROLog.LogException(ex);
+                result = uint.MaxValue;
             }
 
             return result;

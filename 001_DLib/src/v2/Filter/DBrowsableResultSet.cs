@@ -1046,8 +1046,8 @@ namespace DLib.v2.Filter
                     LANDETROLog.LogInfo("EVALUATE PHASE O");
                     bool resultValid = false;
                     // The bitfield is written to disk first. The key list is kept only when the
-                    // write succeeds, so memory and the file agree.
-                    if (bf.SaveToFile(m_query.Table.GetQueryCacheBitFieldFileName(m_query.ID)))
+                    // write succeeds, so memory and the file agree; no bitfield fails the same way.
+                    if (null != bf && bf.SaveToFile(m_query.Table.GetQueryCacheBitFieldFileName(m_query.ID)))
                     {
                         LANDETROLog.LogInfo("EVALUATE PHASE P");
                         m_cachedMultipliedIDsList = resultSet.GetMultipliedKeys(m_query.m_sort, (uint)filterEvaluationData.columnNo, out m_unindexedRecordIDs);

@@ -318,8 +318,9 @@ namespace DLib.v2.Filter
             if (subSet != null)
             {
                 // For a small subset, the node's m_filterLines are tested directly against the
-                // subset records rather than evaluating the tree.
-                if (subSet.IsSmallBitField)
+                // subset records rather than evaluating the tree; a node without lines (a copy, or
+                // a column of an any-column search) is evaluated.
+                if (subSet.IsSmallBitField && m_filterLines != null && m_filterLines.Count > 0)
                 {
                     expressionProgressInfo.Start();
 

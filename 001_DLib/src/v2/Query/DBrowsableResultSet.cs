@@ -1327,8 +1327,9 @@ namespace DLib.v2.Query
                     LANDETROLog.LogInfo("EVALUATE PHASE O");
                     bool success                       = false;
                     // The bitfield is saved before the key list is built, so the file is available
-                    // to base query lookups. If saving fails, the evaluation fails as a whole.
-                    if(cachedBitfield.SaveToFile(m_query.Table.GetQueryCacheBitFieldFileName(m_query.ID))) {
+                    // to base query lookups. If saving fails, or there is no bitfield, the
+                    // evaluation fails as a whole.
+                    if(null != cachedBitfield && cachedBitfield.SaveToFile(m_query.Table.GetQueryCacheBitFieldFileName(m_query.ID))) {
                         LANDETROLog.LogInfo("EVALUATE PHASE P");
 
                         m_cachedMultipliedIDsList       = evalResultSet.GetMultipliedKeys(m_query.m_sort,

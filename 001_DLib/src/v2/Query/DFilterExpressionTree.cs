@@ -333,10 +333,11 @@ namespace DLib.v2.Query
 				Prepare(expressionProgressInfo);
 			
 			// With a subset, small bit fields are tested directly against the filter lines;
-			// otherwise the full expression is evaluated and then ANDed with the subset.
+			// otherwise, or when the node has no lines, the full expression is evaluated and then
+			// ANDed with the subset.
 			if(subSet != null)
 			{
-				if(subSet.IsSmallBitField)
+				if(subSet.IsSmallBitField && m_filterLines != null && m_filterLines.Count > 0)
 				{
 					expressionProgressInfo.Start();
 					this.m_evaluationData.evaluationResult = new DOperationalResultSet(m_table, m_evaluationData.columnNo, subSet.EvaluateSmallCollection(this.m_filterLines, this.m_table));

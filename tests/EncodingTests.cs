@@ -75,6 +75,7 @@ namespace Tests
             Assert.Equal(Utils.QuickEvalResult.Uncertain, Utils.QuickStringEval(pattern("abcd", FieldOperator.fopLESS), 4, 0, ByteConverter.ToByteArray("abc"), out unused));
             Assert.Equal(Utils.QuickEvalResult.Uncertain, Utils.QuickStringEval(pattern("abcd", FieldOperator.fopLIKE), 4, 0, ByteConverter.ToByteArray("ab"), out unused));
             Assert.Equal(Utils.QuickEvalResult.Yes, Utils.QuickStringEval(pattern("ab", FieldOperator.fopLIKE), 2, 0, ByteConverter.ToByteArray("ab"), out unused));
+            Assert.Equal(Utils.QuickEvalResult.No, Utils.QuickStringEval(pattern("", FieldOperator.fopINSET), 2, 0, ByteConverter.ToByteArray("ab"), out unused));
         }
 
         [Fact]
@@ -87,6 +88,10 @@ namespace Tests
             Assert.Equal(6, bits.Count);
             Assert.Equal(9, bits.ToSortedSet(false).Count);
             Assert.Equal(6, bits.Count);
+
+            var loaded = new BitFieldEx(4, true);
+            Assert.False(loaded.LoadFromFile(TestUtil.NewFolder() + "no such bitfield"));
+            Assert.Equal(0, loaded.Count);
         }
 
         [Fact]

@@ -178,6 +178,17 @@ namespace Tests
             DBUtils.EncryptDatabase(dir, "secure", "pw3");
             conn.EncryptionPassword = "pw3";
             Assert.Contains("SECRETRULE", readBack("secure"));
+
+            // a database that another process holds is left as it is
+            using (var other = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
+            {
+                for (int i = 0; i < 50 && System.Diagnostics.Process.GetProcessById(other.Id).ProcessName != "sleep"; i++)
+                    System.Threading.Thread.Sleep(100); // until the child has exec'd
+                File.WriteAllLines(dir + "secure_" + DBLock.LOCK_FILE_NAME, new[] { other.Id.ToString(), "sleep" });
+                Assert.False(DBUtils.DecryptDatabase(dir, "secure", "pw3"));
+                other.Kill();
+            }
+            Assert.True(DBMgr.IsDbEncrypted(dir, "secure"));
         }
 
         [Fact]
@@ -278,6 +289,13 @@ namespace Tests
             List<DRow> back = t.GetRows(0, 12);
             Assert.True(back[0].GetDataRowForEval().HasCol("flag"));
             Assert.False(back[0].ToDataRow().HasCol("flag"));
+            // values loaded from a data row, one of them into a new column of its own type
+            var loaded = new DLib.v2.DataRow();
+            loaded.AddValue("changed", 0, "rule name");
+            loaded.AddValue(42L, 1, "new number");
+            back[0].FromDataRow(loaded, t.Info, t);
+            Assert.Equal("changed", (string)back[0].GetDataRowForEval().GetValue("rule name"));
+            Assert.Equal(42L, BitConverter.ToInt64(back[0].GetValue("new number"), 0));
             Assert.Equal(Enumerable.Range(0, 12).Select(i => "x" + i).Concat(new[] { "" }).OrderBy(x => x),
                 back.Select(r => ByteConverter.ToString(r.GetValue("extra"))).OrderBy(x => x));
             Assert.All(back, r => Assert.Equal((byte)0, r.GetValue("flag")[0]));

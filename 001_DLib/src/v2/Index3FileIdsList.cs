@@ -1232,15 +1232,21 @@ namespace DLib.v2
             // flushed to the target index first, so its capacity stays fixed.
             if (valuesToInsert.Capacity < valuesToInsert.Count + byteCount / LVL2_POINTER_SIZE)
             {
+                bool inserted = false;
                 try
                 {
-                    index3Stream.InsertValues(valuesToInsert);
-                    insertedRecords += valuesToInsert.Count;
+                    inserted = index3Stream.InsertValues(valuesToInsert);
                 }
                 catch (Exception ex)
                 {
                     LANDETROLog.LogError("Error writing intersect bit field buffer: {0}", ex);
                 }
+                // records that the target did not take go back to the bit field's leftover rows
+                if (inserted)
+                    insertedRecords += valuesToInsert.Count;
+                else
+                    foreach (var pending in valuesToInsert)
+                        bitField.Set(pending.Value / pseudoRowSize, true);
                 valuesToInsert.Clear();
             }
 
@@ -1268,15 +1274,21 @@ namespace DLib.v2
             // in batches.
             if (emptyBufOnExit)
             {
+                bool inserted = false;
                 try
                 {
-                    index3Stream.InsertValues(valuesToInsert);
-                    insertedRecords += valuesToInsert.Count;
+                    inserted = index3Stream.InsertValues(valuesToInsert);
                 }
                 catch (Exception ex)
                 {
                     LANDETROLog.LogError("Error writing intersect bit field buffer: {0}", ex);
                 }
+                // records that the target did not take go back to the bit field's leftover rows
+                if (inserted)
+                    insertedRecords += valuesToInsert.Count;
+                else
+                    foreach (var pending in valuesToInsert)
+                        bitField.Set(pending.Value / pseudoRowSize, true);
                 valuesToInsert.Clear();
             }
         }

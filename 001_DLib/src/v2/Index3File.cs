@@ -1315,27 +1315,7 @@ namespace DLib.v2
 			// capacity it was created with.
 			if (valuesToInsert.Capacity < valuesToInsert.Count + numberOfBytesToRead / LVL2_POINTER_SIZE)
 			{
-				bool inserted = false;
-				try
-				{
-					// The target index may be shared, so inserts are serialized on it.
-					lock (index3Stream)
-					{
-						inserted = index3Stream.InsertValues(valuesToInsert);
-					}
-				}
-				catch (Exception e)
-				{
-					LANDETROLog.LogError("Error writing intersect bit field buffer: {0}", e.ToString());
-				}
-				// Records that the target did not take go back to the bit field, whose leftover
-				// rows are appended at the end of the run.
-				if (inserted)
-					insertedRecords += valuesToInsert.Count;
-				else
-					foreach (var pending in valuesToInsert)
-						bitField.Set(pending.Value / pseudoRowSize, true);
-				valuesToInsert.Clear();
+				InsertPendingValues(index3Stream, valuesToInsert, bitField, pseudoRowSize, ref insertedRecords);
 			}
 
             for (Int32 recordNoInBlock = 0; recordNoInBlock < recFromRawBlockCount; recordNoInBlock++)
@@ -1358,25 +1338,36 @@ namespace DLib.v2
 			
 			if (emptyBufOnExit)
 			{
-				bool inserted = false;
-				try
-				{
-					lock (index3Stream)
-					{
-						inserted = index3Stream.InsertValues(valuesToInsert);
-					}
-				}
-				catch (Exception e)
-				{
-					LANDETROLog.LogError("Error writing intersect bit field buffer: {0}", e.ToString());
-				}
-				if (inserted)
-					insertedRecords += valuesToInsert.Count;
-				else
-					foreach (var pending in valuesToInsert)
-						bitField.Set(pending.Value / pseudoRowSize, true);
-				valuesToInsert.Clear();
+				InsertPendingValues(index3Stream, valuesToInsert, bitField, pseudoRowSize, ref insertedRecords);
 			}
+        }
+
+        /// <summary>
+        /// Inserts the pending records into the target index and empties the list. Records that
+        /// the target did not take go back to the bit field, whose leftover rows are appended at
+        /// the end of the run.
+        /// </summary>
+        internal static void InsertPendingValues(Index3File index3Stream, List<KeyValuePair<uint, long>> valuesToInsert, DLib.v2.Filter.BitFieldEx bitField, int pseudoRowSize, ref Int64 insertedRecords)
+        {
+            bool inserted = false;
+            try
+            {
+                // The target index may be shared, so inserts are serialized on it.
+                lock (index3Stream)
+                {
+                    inserted = index3Stream.InsertValues(valuesToInsert);
+                }
+            }
+            catch (Exception e)
+            {
+                LANDETROLog.LogError("Error writing intersect bit field buffer: {0}", e.ToString());
+            }
+            if (inserted)
+                insertedRecords += valuesToInsert.Count;
+            else
+                foreach (var pending in valuesToInsert)
+                    bitField.Set(pending.Value / pseudoRowSize, true);
+            valuesToInsert.Clear();
         }
         #endregion
         #region Paranoid check functions

@@ -1232,22 +1232,7 @@ namespace DLib.v2
             // flushed to the target index first, so its capacity stays fixed.
             if (valuesToInsert.Capacity < valuesToInsert.Count + byteCount / LVL2_POINTER_SIZE)
             {
-                bool inserted = false;
-                try
-                {
-                    inserted = index3Stream.InsertValues(valuesToInsert);
-                }
-                catch (Exception ex)
-                {
-                    LANDETROLog.LogError("Error writing intersect bit field buffer: {0}", ex);
-                }
-                // records that the target did not take go back to the bit field's leftover rows
-                if (inserted)
-                    insertedRecords += valuesToInsert.Count;
-                else
-                    foreach (var pending in valuesToInsert)
-                        bitField.Set(pending.Value / pseudoRowSize, true);
-                valuesToInsert.Clear();
+                InsertPendingValues(index3Stream, valuesToInsert, bitField, pseudoRowSize, ref insertedRecords);
             }
 
             for (int i = 0; i < recFromRawBlockCount; ++i)
@@ -1274,22 +1259,7 @@ namespace DLib.v2
             // in batches.
             if (emptyBufOnExit)
             {
-                bool inserted = false;
-                try
-                {
-                    inserted = index3Stream.InsertValues(valuesToInsert);
-                }
-                catch (Exception ex)
-                {
-                    LANDETROLog.LogError("Error writing intersect bit field buffer: {0}", ex);
-                }
-                // records that the target did not take go back to the bit field's leftover rows
-                if (inserted)
-                    insertedRecords += valuesToInsert.Count;
-                else
-                    foreach (var pending in valuesToInsert)
-                        bitField.Set(pending.Value / pseudoRowSize, true);
-                valuesToInsert.Clear();
+                InsertPendingValues(index3Stream, valuesToInsert, bitField, pseudoRowSize, ref insertedRecords);
             }
         }
 #endregion

@@ -212,7 +212,7 @@ namespace DLib.v2 {
 						// Index keys are packed as column number * 131072 (2^17) + value index.
 						// For example, column 3, value 5 gives 393221. This assumes fewer than
 						// 131072 values per column.
-						UInt32 key = (UInt32)(m_no * 131072L + i);
+						UInt32 key = (UInt32)(m_no * Const.KEY_MULTIPLIER + i);
 						List<Int64> rcdsNos;
 						if (Table.IndexFile.GetRecordsForKey(key, out rcdsNos))
 							newVal.AddValue(rcdsNos, StdColData.Values[i]);

@@ -29,12 +29,12 @@ namespace DLib.v2
         /// Record IDs are stored as 5 bytes (low 40 bits, little-endian), so 204 fit in a raw
         /// block.
         /// </summary>
-        private const int REC_IDS_PER_BLOCK = 1024 / 5;
+        private const int REC_IDS_PER_BLOCK = 1024 / Const.REC_ID_SIZE;
         private const int REC_ID_BLOCK_RESERVED_ZONE_SIZE = 4;
         /// <summary>
         /// 204 * 5 + 4 = 1024 bytes per raw block.
         /// </summary>
-        private const int REC_ID_BLOCK_SIZE = REC_IDS_PER_BLOCK * 5 + REC_ID_BLOCK_RESERVED_ZONE_SIZE;
+        private const int REC_ID_BLOCK_SIZE = REC_IDS_PER_BLOCK * Const.REC_ID_SIZE + REC_ID_BLOCK_RESERVED_ZONE_SIZE;
 
         private const int RESERVED_REC_ID_BLOCKS = 1 << 16;
         /// <summary>
@@ -122,19 +122,19 @@ namespace DLib.v2
             m_keyStream = new FastStream(
                         new FileStream(keyFileName, FileMode.OpenOrCreate),
                         KEY_TOTAL_SIZE * m_reservedKeyEntries,
-                        255 // blank marker
+                        Const.PADDING_VALUE // blank marker
                     );
 
             m_lvl2Stream = new FastStream(
                         new FileStream(lvl2FileName, FileMode.OpenOrCreate), 
                         LVL2_BLOCK_SIZE * m_reservedKeyEntries,
-                        255 // blank marker
+                        Const.PADDING_VALUE // blank marker
                     );
 
             m_rawDataStream = new FastStream(
                         new FileStream(rawDataFileName, FileMode.OpenOrCreate), 
                         REC_ID_BLOCK_SIZE * m_reservedRecIDBlocks,
-                        255 // blank marker
+                        Const.PADDING_VALUE // blank marker
                     );
 
             return LoadFiles();
@@ -152,19 +152,19 @@ namespace DLib.v2
             m_keyStream = new FastStream(
                     new FileStream(keyFileName, FileMode.OpenOrCreate),
                     KEY_TOTAL_SIZE * m_reservedKeyEntries,
-                    255 // blank marker
+                    Const.PADDING_VALUE // blank marker
                 );
 
             m_lvl2Stream = new FastStream(
                         new FileStream(lvl2FileName, FileMode.OpenOrCreate),
                         LVL2_BLOCK_SIZE * m_reservedKeyEntries,
-                        255 // blank marker
+                        Const.PADDING_VALUE // blank marker
                     );
 
             m_rawDataStream = new FastStream(
                         new FileStream(rawDataFileName, FileMode.OpenOrCreate),
                         REC_ID_BLOCK_SIZE * m_reservedRecIDBlocks,
-                        255 // blank marker
+                        Const.PADDING_VALUE // blank marker
                     );
 
             // files that fail the check stay closed, so no insert writes at a wrong offset
@@ -240,7 +240,7 @@ namespace DLib.v2
         {
             m_rawDataStream.Seek(0, SeekOrigin.Begin);
             // A blank first record means no raw block has been written yet.
-            if (m_rawDataStream.IsCurrentZoneMarked(5, 255))
+            if (m_rawDataStream.IsCurrentZoneMarked(Const.REC_ID_SIZE, Const.PADDING_VALUE))
             {
                 m_rawDataStream.Seek(0, SeekOrigin.Begin);
                 m_rawDataBlocksCount = 0;
@@ -266,7 +266,7 @@ namespace DLib.v2
             m_rawDataStream.Seek(-REC_ID_BLOCK_SIZE, SeekOrigin.End);
             // When the last block is not blank the file is full up to its end, so every block
             // counts as used.
-            if (!m_rawDataStream.IsCurrentZoneMarked(5, 255)) // case b
+            if (!m_rawDataStream.IsCurrentZoneMarked(Const.REC_ID_SIZE, Const.PADDING_VALUE)) // case b
             {
                 m_rawDataStream.Seek(0, SeekOrigin.End);
                 m_rawDataStream.GrowFile();
@@ -289,11 +289,11 @@ namespace DLib.v2
                     mid = (lo + hi) / 2;
 
                     m_rawDataStream.Seek(mid * REC_ID_BLOCK_SIZE, SeekOrigin.Begin);
-                    bool zoneStarterIsSet = m_rawDataStream.IsCurrentZoneMarked(5, 255);
+                    bool zoneStarterIsSet = m_rawDataStream.IsCurrentZoneMarked(Const.REC_ID_SIZE, Const.PADDING_VALUE);
                     // After reading 5 bytes the stream is at +5, so skipping 1019 lands on the
                     // last 5 bytes: the 4-byte reserved zone plus the final record byte.
-                    m_rawDataStream.Seek(REC_ID_BLOCK_SIZE - 5, SeekOrigin.Current);
-                    bool zoneTerminatorIsSet = m_rawDataStream.IsCurrentZoneMarked(5, 255);
+                    m_rawDataStream.Seek(REC_ID_BLOCK_SIZE - Const.REC_ID_SIZE, SeekOrigin.Current);
+                    bool zoneTerminatorIsSet = m_rawDataStream.IsCurrentZoneMarked(Const.REC_ID_SIZE, Const.PADDING_VALUE);
 
                     // Both ends blank: this block and all before it are seen as filled... the
                     // boundary lies further on.
@@ -333,12 +333,12 @@ namespace DLib.v2
                     // After the search narrows to one block, it and the block before it decide the
                     // count: e.g. lo = 7 blank and block 6 filled gives 7 used blocks.
                     m_rawDataStream.Seek(lo * REC_ID_BLOCK_SIZE, SeekOrigin.Begin);
-                    if (m_rawDataStream.IsCurrentZoneMarked(5, 255))
+                    if (m_rawDataStream.IsCurrentZoneMarked(Const.REC_ID_SIZE, Const.PADDING_VALUE))
                     {
                         // With lo = 0 this seeks to -1024; the case is only reached when block 0
                         // was not blank, which the check at the start already covers.
                         m_rawDataStream.Seek((lo - 1) * REC_ID_BLOCK_SIZE, SeekOrigin.Begin);
-                        if (!m_rawDataStream.IsCurrentZoneMarked(5, 255))
+                        if (!m_rawDataStream.IsCurrentZoneMarked(Const.REC_ID_SIZE, Const.PADDING_VALUE))
                         {
                             m_rawDataBlocksCount = lo;
                         }
@@ -346,8 +346,8 @@ namespace DLib.v2
                     }
                     else
                     {
-                        m_rawDataStream.Seek(REC_ID_BLOCK_SIZE - 5, SeekOrigin.Current);
-                        if (m_rawDataStream.IsCurrentZoneMarked(5, 255))
+                        m_rawDataStream.Seek(REC_ID_BLOCK_SIZE - Const.REC_ID_SIZE, SeekOrigin.Current);
+                        if (m_rawDataStream.IsCurrentZoneMarked(Const.REC_ID_SIZE, Const.PADDING_VALUE))
                         {
                             m_rawDataBlocksCount = lo + 1;
                         }
@@ -446,7 +446,7 @@ namespace DLib.v2
             if (0 == valueCount)
                 return true;
             // 0xFFFFFFFF ends the key file: a key of that value would hide every key after it
-            if (0xFFFFFFFF == key)
+            if (Const.PADDING_VALUE_UINT == key)
                 return false;
 
             /** 
@@ -628,14 +628,14 @@ namespace DLib.v2
                 {
                     for (int k = 0; k < LVL2_BLOCK_RESERVED_ZONE_SIZE; k++)
                     {
-                        rawDataToWrite[writeIndex ++] = 255;
+                        rawDataToWrite[writeIndex ++] = Const.PADDING_VALUE;
                     }
                 }
             }
 
             // complete blocks with 255es
             while (writeIndex < totalBytesToWrite)
-                rawDataToWrite[writeIndex ++] = 255;
+                rawDataToWrite[writeIndex ++] = Const.PADDING_VALUE;
 
 
             Int64 tempBlockCount = m_rawDataBlocksCount;
@@ -720,7 +720,7 @@ namespace DLib.v2
 
                     for (int k = 0; k < LVL2_BLOCK_RESERVED_ZONE_SIZE; k++)
                     {
-                        lvl2BlockIndicesToWrite[indexCountInsideLvl2Bytes ++] = 255;
+                        lvl2BlockIndicesToWrite[indexCountInsideLvl2Bytes ++] = Const.PADDING_VALUE;
                     }
 
 
@@ -831,7 +831,7 @@ namespace DLib.v2
                         // Rebuilds the 5-byte little-endian raw block number; an all-255 pointer
                         // ends the list.
                         rawDataBlockPointer += ((Int64)current) << (8 * j);
-                        if (255 != current)
+                        if (Const.PADDING_VALUE != current)
                         {
                             foundTerminator = false;
                         }
@@ -885,7 +885,7 @@ namespace DLib.v2
                 bool foundTerminator = true;
                 for (int j = 0; j < LVL2_POINTER_SIZE; j++)
                 {
-                    if (255 != localbuf[blockCount * LVL2_POINTER_SIZE + j])
+                    if (Const.PADDING_VALUE != localbuf[blockCount * LVL2_POINTER_SIZE + j])
                     {
                         foundTerminator = false;
                         break;

@@ -8,7 +8,7 @@ namespace DLib
         [Serializable]
         public class PseudoRow
         {
-            private const uint MULTIPLIER_FOR_VAL_KEY = 131072;
+            private const uint MULTIPLIER_FOR_VAL_KEY = Const.KEY_MULTIPLIER;
 
             public PseudoRow(int numFixedCols)
             {

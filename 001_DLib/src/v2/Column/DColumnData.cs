@@ -163,7 +163,7 @@ namespace DLib.v2.Column
             SortedDictionary<byte[], uint> revDict = valuesToTest == null ? m_revValues : null;
 
             // Never do tests with the null value entry
-            testDict.Remove(4294967294u);
+            testDict.Remove(Const.NULL_VALUE_KEY);
             if (testDict.Count == 0)
                 return true;
 
@@ -258,7 +258,7 @@ namespace DLib.v2.Column
             LANDETROLog.LogInfo("Ordered keys - {0} values.", list.Count);
             foreach (KeyValuePair<byte[], uint> keyValue in list)
             {
-                orderedKeys.Add((uint)(m_no * 131072u + keyValue.Value));
+                orderedKeys.Add((uint)(m_no * Const.KEY_MULTIPLIER + keyValue.Value));
             }
         }
 
@@ -297,7 +297,7 @@ namespace DLib.v2.Column
                 return result;
 
             // Values that are not known map to the null key 4294967294.
-            return 4294967294u;
+            return Const.NULL_VALUE_KEY;
         }
 
         /*
@@ -318,7 +318,7 @@ namespace DLib.v2.Column
             {
                 // A copy takes the null key, so the column's own value map keeps its dense keys.
                 localDict = new SortedDictionary<uint, byte[]>(localDict);
-                localDict[4294967294u] = new byte[0];
+                localDict[Const.NULL_VALUE_KEY] = new byte[0];
             }
 
             // With no keys given, the complement is a copy of the whole set.
@@ -350,10 +350,10 @@ namespace DLib.v2.Column
             List<uint> keyList = new List<uint>(m_values.Count);
             foreach (KeyValuePair<uint, byte[]> keyValue in m_values)
             {
-                if (keyValue.Key == 4294967294u)
+                if (keyValue.Key == Const.NULL_VALUE_KEY)
                     continue;
 
-                keyList.Add((uint)(m_no * 131072u + keyValue.Key));
+                keyList.Add((uint)(m_no * Const.KEY_MULTIPLIER + keyValue.Key));
             }
 
             return keyList;

@@ -666,7 +666,7 @@ namespace DLib.v2.Filter
 		/// </summary>
 		public long ToFastStream(FastSeekStream stream, int pseudoRowSize, DQueryProgressNode recordsProcessedProgress, long totalRowCount, out long recordIDsWritten)
 		{
-			const int BUFFER_SIZE = (1 << 20) * 5;
+			const int BUFFER_SIZE = (1 << 20) * Const.REC_ID_SIZE;
 
 			int tmpPosition = 0;
 			byte[] buffer = new byte[BUFFER_SIZE];
@@ -688,7 +688,7 @@ namespace DLib.v2.Filter
 						byte[] b = BitConverter.GetBytes(j * pseudoRowSize);
 						// 5 bytes per entry, so the 5 MB buffer holds exactly 1048576 entries and
 						// always fills evenly.
-						for (int x = 0; x < 5; x++)
+						for (int x = 0; x < Const.REC_ID_SIZE; x++)
 							buffer[tmpPosition++] = b[x];
 						if (BUFFER_SIZE == tmpPosition)
 						{
@@ -700,7 +700,7 @@ namespace DLib.v2.Filter
 								stream.Write(buffer, 0, BUFFER_SIZE);
 							}
 							streamPos += tmpPosition;
-							recordIDsWritten += tmpPosition / 5;
+							recordIDsWritten += tmpPosition / Const.REC_ID_SIZE;
 							tmpPosition = 0;
 						}
 					}
@@ -715,7 +715,7 @@ namespace DLib.v2.Filter
 						if (barr.Get(j))
 						{
 							byte[] b = BitConverter.GetBytes((crtPos + j) * pseudoRowSize);
-							for (int x = 0; x < 5; x++)
+							for (int x = 0; x < Const.REC_ID_SIZE; x++)
 								buffer[tmpPosition++] = b[x];
 							if (BUFFER_SIZE == tmpPosition)
 							{
@@ -725,7 +725,7 @@ namespace DLib.v2.Filter
 									stream.Write(buffer, 0, BUFFER_SIZE);
 								}
 								streamPos += tmpPosition;
-								recordIDsWritten += tmpPosition / 5;
+								recordIDsWritten += tmpPosition / Const.REC_ID_SIZE;
 								tmpPosition = 0;
 							}
 							processedRecords++;
@@ -744,7 +744,7 @@ namespace DLib.v2.Filter
 					stream.Seek(streamPos, SeekOrigin.Begin);
 					stream.Write(buffer, 0, tmpPosition);
 				}
-				recordIDsWritten += tmpPosition / 5;
+				recordIDsWritten += tmpPosition / Const.REC_ID_SIZE;
 			}
 			recordsProcessedProgress.SetFetchRecordsCompletedCount(totalRowCount);
 			if (recordsProcessedProgress.m_executionStatus != DQueryOperationExecutionStatus.Finished)

@@ -773,11 +773,11 @@ namespace DLib.v2.Filter
 				int pos = 0;
 				// Each id is written as its low 5 bytes of the little-endian value, so byte
 				// offsets must stay below 2^40.
-				byte[] buffer = new byte[_rareValues.Count * 5];
+				byte[] buffer = new byte[_rareValues.Count * Const.REC_ID_SIZE];
 				foreach (long val in _rareValues)
 				{
 					byte[] valBytes = BitConverter.GetBytes(val * pseudoRowSize);
-					for (int i = 0; i < 5; )
+					for (int i = 0; i < Const.REC_ID_SIZE; )
 						buffer[pos++] = valBytes[i++];
 				}
 				lock (stream)

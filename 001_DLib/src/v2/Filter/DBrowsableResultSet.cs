@@ -264,10 +264,10 @@ namespace DLib.v2.Filter
                                             max 1M records x 5 bytes
                                      */
                                     const long CONST_MAX_RECS_INCACHE = 1024 * 1024;
-                                    long maxStreamSize = CONST_MAX_RECS_INCACHE * 5;
+                                    long maxStreamSize = CONST_MAX_RECS_INCACHE * Const.REC_ID_SIZE;
                                     long fileSize = fileStream.Length;
 
-                                    if (createNew) Math.Min(minRecCount * 5, maxStreamSize);
+                                    if (createNew) Math.Min(minRecCount * Const.REC_ID_SIZE, maxStreamSize);
                                     else Math.Min(fileSize, maxStreamSize);
 
                                     // create the streams
@@ -277,7 +277,7 @@ namespace DLib.v2.Filter
                                     // length. For example, 500 bytes gives 100 records. A newly
                                     // created file has length 0 and count 0 until ToLinearStream
                                     // fills it.
-                                    m_count = fileSize / 5;
+                                    m_count = fileSize / Const.REC_ID_SIZE;
                                     m_serializedResults = true;
 
                                     // The table row count stored in the query's metadata becomes
@@ -761,7 +761,7 @@ namespace DLib.v2.Filter
         /// </summary>
         private void AppendChunkToFilterNotSortedQueryCache(List<long> matchingNewIds)
         {
-            int totalBytes = matchingNewIds.Count * 5;
+            int totalBytes = matchingNewIds.Count * Const.REC_ID_SIZE;
             byte[] appendBuff = new byte[totalBytes];
 
             int k = 0;
@@ -769,7 +769,7 @@ namespace DLib.v2.Filter
             {
                 byte[] tmpBytes = BitConverter.GetBytes(matchedRecID);
 
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < Const.REC_ID_SIZE; i++)
                 {
                     appendBuff[k++] = tmpBytes[i];
                 }
@@ -1525,7 +1525,7 @@ namespace DLib.v2.Filter
             int len = (int)(last - first + 1);
             List<long> recIDs = new List<long>(len);
 
-            int bytesToRead = len * 5;
+            int bytesToRead = len * Const.REC_ID_SIZE;
             byte[] readBuff = new byte[bytesToRead];
             int bytesRead;
 
@@ -1535,7 +1535,7 @@ namespace DLib.v2.Filter
                 {
                     // Record n starts at byte n * 5. A short read means the file holds fewer
                     // records than Count, so null is returned.
-                    recIDsStream.Seek(first * 5, SeekOrigin.Begin);
+                    recIDsStream.Seek(first * Const.REC_ID_SIZE, SeekOrigin.Begin);
                     bytesRead = recIDsStream.Read(readBuff, 0, bytesToRead);
 
                     if (bytesRead < bytesToRead)
@@ -1554,9 +1554,9 @@ namespace DLib.v2.Filter
             for (int i = 0; i < len; i++)
             {
                 long recId = 0;
-                for (int j = 0; j < 5; j++)
+                for (int j = 0; j < Const.REC_ID_SIZE; j++)
                 {
-                    byte val = readBuff[i * 5 + j];
+                    byte val = readBuff[i * Const.REC_ID_SIZE + j];
                     long valAux = (long)val;
                     // Byte j is shifted left by 8 * j bits, which undoes the little-endian 5-byte
                     // layout written by AppendChunkToFilterNotSortedQueryCache.

@@ -388,7 +388,7 @@ namespace DLib.v2.Filter
                                     long count;
                                     // Index keys are column * 131072 + value key, which keeps each
                                     // column's value keys inside its own 131072-wide range.
-                                    if (!m_table.IndexFile.GetRecordsCountForKey((uint)m_colNo * 131072u + keyValue.Key,
+                                    if (!m_table.IndexFile.GetRecordsCountForKey((uint)m_colNo * Const.KEY_MULTIPLIER + keyValue.Key,
                                             out count))
                                     {
                                         LANDETROLog.LogError("Cannot get record count for key {0}, on column {1}, table {2}.",
@@ -403,7 +403,7 @@ namespace DLib.v2.Filter
                                         long endPos = System.Math.Min(startPos + maxLongArrayLength, count);
 
                                         List<long> records;
-                                        if (!m_table.IndexFile.GetRecordsForKey((uint)m_colNo * 131072u + keyValue.Key,
+                                        if (!m_table.IndexFile.GetRecordsForKey((uint)m_colNo * Const.KEY_MULTIPLIER + keyValue.Key,
                                             startPos, endPos - startPos, out records))
                                         {
                                             LANDETROLog.LogError("Cannot get records for key {0}, on column {1}, table {2}.",
@@ -489,10 +489,10 @@ namespace DLib.v2.Filter
                         {
                             // 4294967294 marks the null value, which has no index entry of its
                             // own.
-                            if (keyValue.Key != 4294967294u)
+                            if (keyValue.Key != Const.NULL_VALUE_KEY)
                             {
                                 long count;
-                                if (m_table.IndexFile.GetRecordsCountForKey((uint)m_colNo * 131072u + keyValue.Key,
+                                if (m_table.IndexFile.GetRecordsCountForKey((uint)m_colNo * Const.KEY_MULTIPLIER + keyValue.Key,
                                         out count))
                                     m_cachedCount += count;
                             }
@@ -516,7 +516,7 @@ namespace DLib.v2.Filter
                             foreach (KeyValuePair<uint, byte[]> keyValue in dict)
                             {
                                 long count;
-                                if (m_table.IndexFile.GetRecordsCountForKey((uint)m_colNo * 131072u + keyValue.Key,
+                                if (m_table.IndexFile.GetRecordsCountForKey((uint)m_colNo * Const.KEY_MULTIPLIER + keyValue.Key,
                                         out count))
                                     countForAll += count;
                             }
@@ -531,7 +531,7 @@ namespace DLib.v2.Filter
                         foreach (KeyValuePair<uint, byte[]> keyValue in sortedDict)
                         {
                             long count;
-                            if (m_table.IndexFile.GetRecordsCountForKey((uint)m_colNo * 131072u + keyValue.Key,
+                            if (m_table.IndexFile.GetRecordsCountForKey((uint)m_colNo * Const.KEY_MULTIPLIER + keyValue.Key,
                                     out count))
                                 m_cachedCount += count;
                         }
@@ -577,8 +577,8 @@ namespace DLib.v2.Filter
                 uint keyval = m_table.Columns[sort.ColumnNo].GetValueIndex(row.GetValue(sort.ColumnNo));
                 // The null key is stored without the column offset, the same way the key lists
                 // keep it.
-                if (keyval != 4294967294u)
-                    keyval += (uint)(sort.ColumnNo * 131072);
+                if (keyval != Const.NULL_VALUE_KEY)
+                    keyval += (uint)(sort.ColumnNo * Const.KEY_MULTIPLIER);
 
                 keyRecords.Add(new KeyValuePair<uint, long>(keyval, row.Id));
             }
@@ -675,7 +675,7 @@ namespace DLib.v2.Filter
                     bool hasZero = false;
                     foreach (KeyValuePair<uint, byte[]> keyValue in keyDict)
                     {
-                        if (keyValue.Key == 4294967294u)
+                        if (keyValue.Key == Const.NULL_VALUE_KEY)
                         {
                             // The null key is kept without the offset, since it has no index range
                             // of its own.
@@ -684,7 +684,7 @@ namespace DLib.v2.Filter
                             continue;
                         }
 
-                        multipliedKeys.Add((uint)(columnNo * 131072u + keyValue.Key));
+                        multipliedKeys.Add((uint)(columnNo * Const.KEY_MULTIPLIER + keyValue.Key));
                     }
 
                     if (hasZero)
@@ -704,7 +704,7 @@ namespace DLib.v2.Filter
 
                     foreach (KeyValuePair<uint, byte[]> keyValue in keyDict)
                     {
-                        if (keyValue.Key == 4294967294u)
+                        if (keyValue.Key == Const.NULL_VALUE_KEY)
                         {
                             hasZero = true;
                             break;
@@ -722,8 +722,8 @@ namespace DLib.v2.Filter
                     // result are kept. The null key is compared as is.
                     foreach (uint keyVal in sortedKeys)
                     {
-                        if (keyDict.ContainsKey(4294967294u == keyVal ?
-                            4294967294u : (keyVal % 131072u)))
+                        if (keyDict.ContainsKey(Const.NULL_VALUE_KEY == keyVal ?
+                            Const.NULL_VALUE_KEY : (keyVal % Const.KEY_MULTIPLIER)))
                         {
                             multipliedKeys.Add(keyVal);
                         }

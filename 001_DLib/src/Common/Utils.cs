@@ -725,43 +725,43 @@ namespace DLib.Common
             string str = "";
             switch (errorCode)
             {
-                case 0:
+                case DLib.v2.Const.QUERY_COMPILE_SUCCESS:
                     str = DLib.Resource.QUERY_COMPILE_SUCCESS;
                     break;
-                case -1:
+                case DLib.v2.Const.QUERY_EXECUTION_IN_PROGRESS:
                     str = DLib.Resource.QUERY_EXECUTION_IN_PROGRESS;
                     break;
-                case -3:
+                case DLib.v2.Const.PROGRESS_OBJECT_NOT_INITIALIZED:
                     str = DLib.Resource.PROGRESS_OBJECT_NOT_INITIALIZED;
                     break;
-                case -5:
+                case DLib.v2.Const.QUERY_ON_ANONYMIZED_FIELD:
                     str = DLib.Resource.QUERY_ON_ANONYMIZED_FIELD;
                     break;
-                case -12:
+                case DLib.v2.Const.QUERY_INVALID_INPUT_VALUE:
                     str = DLib.Resource.QUERY_INVALID_INPUT_VALUE;
                     break;
-                case -7:
+                case DLib.v2.Const.QUERY_WITH_SORT_ON_EMPTY:
                     str = DLib.Resource.QUERY_WITH_SORT_ON_EMPTY;
                     break;
-                case -6:
+                case DLib.v2.Const.QUERY_WITH_SORT_ON_FLAT:
                     str = DLib.Resource.QUERY_WITH_SORT_ON_FLAT;
                     break;
-                case -8:
+                case DLib.v2.Const.QUERY_WITH_NO_TABLE:
                     str = DLib.Resource.QUERY_WITH_NO_TABLE;
                     break;
-                case -10:
+                case DLib.v2.Const.QUERY_NO_COLUMNS_FOR_ANY_SEARCH:
                     str = DLib.Resource.QUERY_NO_COLUMNS_FOR_ANY_SEARCH;
                     break;
-                case -11:
+                case DLib.v2.Const.QUERY_VALUES_IN_SET_NOT_SUPPORTED:
                     str = DLib.Resource.QUERY_VALUES_IN_SET_NOT_SUPPORTED;
                     break;
-                case -9:
+                case DLib.v2.Const.QUERY_INTERNAL_FORMAT_ERROR:
                     str = DLib.Resource.QUERY_INTERNAL_FORMAT_ERROR;
                     break;
-                case -2:
+                case DLib.v2.Const.QUERY_EXECUTION_FAILED:
                     str = DLib.Resource.QUERY_EXECUTION_FAILED;
                     break;
-                case -4:
+                case DLib.v2.Const.QUERY_NOT_FOUND:
                     str = DLib.Resource.QUERY_NOT_FOUND;
                     break;
             }

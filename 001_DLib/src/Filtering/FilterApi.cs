@@ -54,7 +54,7 @@ namespace Filtering
             }
             catch (Exception exc)
             {
-                errorCode = -12;
+                errorCode = Const.QUERY_INVALID_INPUT_VALUE;
                 LANDETROLog.LogException(exc);
                 return null;
             }

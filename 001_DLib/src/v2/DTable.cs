@@ -1642,8 +1642,7 @@ namespace DLib.v2
 			{
 				if (!m_queriesByGUID.TryGetValue(queryID, out query))
 				{
-					// -4 means the query id is unknown.
-					return -4;
+					return Const.QUERY_NOT_FOUND;
 				}
 			}
 			return query.GetRecIDsCount();

@@ -472,7 +472,7 @@ namespace DLib.v2.Filter
 			{
 				if(m_queryProgress.m_executionStatus == DQueryOperationExecutionStatus.Run)
 				{
-					return -1;
+					return Const.QUERY_EXECUTION_IN_PROGRESS;
 				}
 				m_queryProgress.ResetNode("");
 			}
@@ -971,12 +971,12 @@ namespace DLib.v2.Filter
 		{
 			if(m_queryProgress == null)
 			{
-				return -3;
+				return Const.PROGRESS_OBJECT_NOT_INITIALIZED;
 			}
 
 			if(m_queryProgress.GetProgress() < 1 && (m_resultSetType != ResultSetType.FilteredNotSorted))
 			{
-				return -1;
+				return Const.QUERY_EXECUTION_IN_PROGRESS;
 			}
 
 			if(m_browseableResult != null && !m_browseableResult.Empty)
@@ -984,7 +984,7 @@ namespace DLib.v2.Filter
 				return m_browseableResult.Count;
 			}
 
-			return -2;
+			return Const.QUERY_EXECUTION_FAILED;
 		}
 
 		//returns null in case of any error and an error code (empty bitfields are not considered errors, so they are returned with ret code 0)
@@ -994,12 +994,12 @@ namespace DLib.v2.Filter
 
 			if(m_queryProgress == null)
 			{
-				return -3;
+				return Const.PROGRESS_OBJECT_NOT_INITIALIZED;
 			}
 
 			if(m_queryProgress.GetProgress() < 1)
 			{
-				return -1;
+				return Const.QUERY_EXECUTION_IN_PROGRESS;
 			}
 			
 			if(m_browseableResult != null && !m_browseableResult.Empty)
@@ -1009,7 +1009,7 @@ namespace DLib.v2.Filter
 
 			if(resBitfield == null)
 			{
-				return -2;
+				return Const.QUERY_EXECUTION_FAILED;
 			}
 
 			return 0;

@@ -53,7 +53,7 @@ namespace DLib.v2.Filter
             if (m_table == null)
             {
                 LANDETROLog.LogError("Sorting object with unspecified table.");
-                return -8;
+                return Const.QUERY_WITH_NO_TABLE;
             }
             
             // Check if the column is governed by anonymization
@@ -62,7 +62,7 @@ namespace DLib.v2.Filter
                 // ColumnNo is still unresolved here, so the log shows the placeholder number, not
                 // the column.
                 LANDETROLog.LogWarning("Column {0} of table {1} is anonymized. Sorting does not apply.", ColumnNo, m_table.Name);
-                return -5;
+                return Const.QUERY_ON_ANONYMIZED_FIELD;
             }
 
             // Check if the column exists
@@ -71,13 +71,13 @@ namespace DLib.v2.Filter
             if (m_table.Info.Columns[ColumnNo].IsFlat)
             {
                 LANDETROLog.LogWarning("Column {0} of table {1} is flat. Sorting does not apply.", ColumnNo, m_table.Name);
-                return -6;
+                return Const.QUERY_WITH_SORT_ON_FLAT;
             }
             // Check if the column is not empty
             if (m_table.Columns[ColumnNo].ValuesCount == 0)
             {
                 LANDETROLog.LogWarning("Column {0} of table {1} is empty. Sorting does not apply.", ColumnNo, m_table.Name);
-                return -7;
+                return Const.QUERY_WITH_SORT_ON_EMPTY;
             }
 
             return Constants.DRES_OK;

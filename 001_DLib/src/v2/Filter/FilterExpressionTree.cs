@@ -68,12 +68,12 @@ namespace DLib.v2.Filter
                 if (m_subExpressions != null && m_subExpressions.Count > 0)
                 {
                     LANDETROLog.LogError("Cannot have leaf expression with sub-expressions.");
-                    return -9;
+                    return Const.QUERY_INTERNAL_FORMAT_ERROR;
                 }
                 if (m_filterColumnData == null)
                 {
                     LANDETROLog.LogError("Cannot have leaf expression without filter column data.");
-                    return -9;
+                    return Const.QUERY_INTERNAL_FORMAT_ERROR;
                 }
 
                 if (m_filterColumnData.m_columnName == "*")
@@ -133,7 +133,7 @@ namespace DLib.v2.Filter
 
                                 // A result of -5 drops this column silently, while any other
                                 // failure aborts the whole search with that code.
-                                if (retVal != -5)
+                                if (retVal != Const.QUERY_ON_ANONYMIZED_FIELD)
                                 {
                                     if (retVal != Constants.DRES_OK)
                                     {
@@ -154,7 +154,7 @@ namespace DLib.v2.Filter
                         // Fatal error
                         LANDETROLog.LogError("No column was found in table {0} to use in any column search.", m_table.Name);
 
-                        return -10;
+                        return Const.QUERY_NO_COLUMNS_FOR_ANY_SEARCH;
                     }
                     else
                     {
@@ -178,12 +178,12 @@ namespace DLib.v2.Filter
                 if (m_expressionType == LineLinkOperator.UNSPECIFIED)
                 {
                     LANDETROLog.LogError("Uninitialized query operator.");
-                    return -9;
+                    return Const.QUERY_INTERNAL_FORMAT_ERROR;
                 }
                 if (m_subExpressions == null || m_subExpressions.Count == 0)
                 {
                     LANDETROLog.LogError("Cannot have AND/OR node without sub-expressions.");
-                    return -9;
+                    return Const.QUERY_INTERNAL_FORMAT_ERROR;
                 }
                 foreach (FilterExpressionTree ft in m_subExpressions)
                 {

@@ -171,17 +171,16 @@ namespace Filtering
                         break;
                     case TimeInterval.LAST_MONTH:
                         var firstDay = new DateTime(now.Year, now.Month, 1, 12, 0, 0);
-                        var lastDayOfPreviousMonth2 = firstDay.AddDays(-1.0);
                         // For 2010-05-20 this gives a range greater than 2010-03-31 and less than
                         // 2010-05-01, both at noon.
-                        var p_monthTime = firstDay.AddMonths(-1).AddDays(-1.0);
+                        var lastDayBeforePreviousMonth = firstDay.AddMonths(-1).AddDays(-1.0);
                         // When negated, each child is negated too, so the pair must be joined with
                         // OR to give the opposite range.
                         tree.m_expressionType = line.NegateResult ? LineLinkOperator.OR : LineLinkOperator.AND;
                         var child1 = new FilterExpressionTree();
                         child1.m_expressionType = LineLinkOperator.LEAF;
                         child1.m_filterColumnData = new FilterColumnData(line.NegateResult,
-                            ByteConverter.ToByteArray(p_monthTime), FieldOperator.GREATER_THAN, line.FieldName);
+                            ByteConverter.ToByteArray(lastDayBeforePreviousMonth), FieldOperator.GREATER_THAN, line.FieldName);
                         var child2 = new FilterExpressionTree();
                         child2.m_expressionType = LineLinkOperator.LEAF;
                         child2.m_filterColumnData = new FilterColumnData(line.NegateResult,
@@ -192,8 +191,8 @@ namespace Filtering
                         tree.m_subExpressions.Add(child2);
                         break;
                     case TimeInterval.THIS_YEAR:
-                        var firstDay1 = new DateTime(now.Year, 1, 1, 12, 0, 0);
-                        var lastDayOfPreviousYear = firstDay1.Subtract(new TimeSpan(1, 0, 0, 0));
+                        var firstDayOfYear = new DateTime(now.Year, 1, 1, 12, 0, 0);
+                        var lastDayOfPreviousYear = firstDayOfYear.Subtract(new TimeSpan(1, 0, 0, 0));
                         tree.m_filterColumnData = new FilterColumnData(line.NegateResult,
                             ByteConverter.ToByteArray(lastDayOfPreviousYear), FieldOperator.GREATER_THAN, line.FieldName);
                         break;

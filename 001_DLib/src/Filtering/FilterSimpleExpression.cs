@@ -346,42 +346,42 @@ namespace Filtering
             // dereferenced here for every operator, so it must be set.
             if (m_fieldName == "*" && m_value.IsString)
             {
-                long val_i = 0;
+                long intValue = 0;
                 // A value that is a number is compared with the integer columns as that number.
-                bool isNumber = long.TryParse((string)m_value, out val_i);
+                bool isNumber = long.TryParse((string)m_value, out intValue);
 
                 foreach (var col in row.ColNameToValuesMap.Keys)
                 {
-                    DataValue temp_val = row.GetValue(col);
+                    DataValue colValue = row.GetValue(col);
 
                     switch (m_op)
                     {
                         case FilteringConfig.FieldOperator.Contains:
-                            if (temp_val.IsString)
+                            if (colValue.IsString)
                             {
-                                ret = ((string)temp_val).ToLowerInvariant().Contains((string)m_value);
+                                ret = ((string)colValue).ToLowerInvariant().Contains((string)m_value);
                             }
                             break;
                         case FilteringConfig.FieldOperator.Equal:
-                            if (temp_val.IsString)
+                            if (colValue.IsString)
                             {
-                                temp_val = ((string)temp_val).ToLowerInvariant();
-                                ret = temp_val == m_value;
+                                colValue = ((string)colValue).ToLowerInvariant();
+                                ret = colValue == m_value;
                             }
-                            if (temp_val.IsInteger)
+                            if (colValue.IsInteger)
                             {
-                                ret = isNumber && (long)temp_val == val_i;
+                                ret = isNumber && (long)colValue == intValue;
                             }
                             break;
 
                         case FilteringConfig.FieldOperator.Like:
-                            if (temp_val.IsString)
-                                ret = Utils.Like((string)temp_val, (string)m_value);
+                            if (colValue.IsString)
+                                ret = Utils.Like((string)colValue, (string)m_value);
                             break;
                         case FilteringConfig.FieldOperator.InSet:
-                            if (temp_val.IsString)
+                            if (colValue.IsString)
                             {
-                                ret = m_setVal.Contains(((string)temp_val).ToLowerInvariant());
+                                ret = m_setVal.Contains(((string)colValue).ToLowerInvariant());
                             }
                             break;
                     }

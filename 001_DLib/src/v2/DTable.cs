@@ -457,9 +457,9 @@ namespace DLib.v2
                     if (!Columns[(int)colNo].IsFlat)
                     {
                         // The index key packs the column and value key as colNo *
-                        // BitFieldEx.factor + valueKey; e.g. column 2 and value key 7 give 2 *
-                        // factor + 7. Flat columns are never indexed.
-                        uint key = colNo * BitFieldEx.factor + pr.FixedColValKeys[colNo];
+                        // Const.KEY_MULTIPLIER + valueKey; e.g. column 2 and value key 7 give 2 *
+                        // 131072 + 7. Flat columns are never indexed.
+                        uint key = colNo * Const.KEY_MULTIPLIER + pr.FixedColValKeys[colNo];
                         if (!indexes.ContainsKey(key))
                         {
                             indexes[key] = new List<long>();
@@ -471,7 +471,7 @@ namespace DLib.v2
                 {
                     if (!Columns[colNo].IsFlat)
                     {
-                        uint key = (uint)(colNo * BitFieldEx.factor + pr.DynColValKeys[colNo]);
+                        uint key = (uint)(colNo * Const.KEY_MULTIPLIER + pr.DynColValKeys[colNo]);
                         if (!indexes.ContainsKey(key))
                         {
                             indexes[key] = new List<long>();
@@ -582,7 +582,7 @@ namespace DLib.v2
 					{
 						if (!Info.Columns[(int)i].IsFlat)
 						{
-							indexValues.Add(new KeyValuePair<uint, long>((uint)(i * BitFieldEx.factor + r.FixedColValKeys[i]), r.Id));
+							indexValues.Add(new KeyValuePair<uint, long>((uint)(i * Const.KEY_MULTIPLIER + r.FixedColValKeys[i]), r.Id));
 						}
 					}
 					foreach (short colNo in r.DynColValKeys.Keys)
@@ -590,7 +590,7 @@ namespace DLib.v2
 						uint i = (uint)colNo;
 						if (!Info.Columns[(int)i].IsFlat)
 						{
-							indexValues.Add(new KeyValuePair<uint, long>((uint)(i * BitFieldEx.factor + r.DynColValKeys[(short)i]), r.Id));
+							indexValues.Add(new KeyValuePair<uint, long>((uint)(i * Const.KEY_MULTIPLIER + r.DynColValKeys[(short)i]), r.Id));
 						}
 					}
 				}
@@ -1003,7 +1003,7 @@ namespace DLib.v2
                         }
 						if (!(Info.Columns[j].IsFlat))
 						{
-							m_indexValues.Add(new KeyValuePair<uint, long>((uint)(j * BitFieldEx.factor + pr.FixedColValKeys[j]),r.Id));
+							m_indexValues.Add(new KeyValuePair<uint, long>((uint)(j * Const.KEY_MULTIPLIER + pr.FixedColValKeys[j]),r.Id));
 						}
 					}
 					foreach (short j in r.DynValues.Keys)
@@ -1021,7 +1021,7 @@ namespace DLib.v2
 						}
 						if (!Info.Columns[j].IsFlat)
 						{
-							uint key = (uint)(j * BitFieldEx.factor + pr.DynColValKeys[j]);
+							uint key = (uint)(j * Const.KEY_MULTIPLIER + pr.DynColValKeys[j]);
 							m_indexValues.Add(new KeyValuePair<uint, long>(key, r.Id));
 						}
 					}
@@ -1330,7 +1330,7 @@ namespace DLib.v2
 					{
 						foreach (uint k in Columns[colNo].StdColData.Values.Keys)
 						{
-							uint key = (uint)(colNo * BitFieldEx.factor + k);
+							uint key = (uint)(colNo * Const.KEY_MULTIPLIER + k);
 							string value = ByteConverter.ToString(Columns[colNo].StdColData.Values[k]);
 							long count = 0;
 							if (IndexFile.GetRecordsCountForKey(key, out count))

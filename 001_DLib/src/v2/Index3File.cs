@@ -986,7 +986,7 @@ namespace DLib.v2
                 for (int k = 0; k < currentChain.Count - 1; k++)
                 {
                     foreach (var rawBlockPointer in currentChain[k].m_rawDataBlockIndexList) // for the good blocks we get complete counts
-                        IntersectRawBlockWithBitField2(key, rawBlockPointer, REC_IDS_PER_BLOCK, ref bitField, index3Stream, ref valuesToInsert, false, pseudoRowSize, ref insertedRecords);
+                        IntersectRawBlockWithBitField(key, rawBlockPointer, REC_IDS_PER_BLOCK, ref bitField, index3Stream, ref valuesToInsert, false, pseudoRowSize, ref insertedRecords);
                     crtProcessedRecords += currentChain[k].m_rawDataBlockIndexList.Count * REC_IDS_PER_BLOCK;
                     string progressText = crtProcessedRecords.ToString() + " out of " + totalRowCount.ToString() + " records ID were processed.";
                     recordsProcessedProgress.SetProgress(((totalRowCount > 0) ? (double)crtProcessedRecords / totalRowCount : 0.0d), progressText);
@@ -999,10 +999,10 @@ namespace DLib.v2
                     {
                         int i = 0;
                         for (i = 0; i < lastRawDataBlockIndexList.Count - 1; i++) // for the good blocks we get complete counts
-                            IntersectRawBlockWithBitField2(key, lastRawDataBlockIndexList[i], REC_IDS_PER_BLOCK, ref bitField, index3Stream, ref valuesToInsert, false, pseudoRowSize, ref insertedRecords);
+                            IntersectRawBlockWithBitField(key, lastRawDataBlockIndexList[i], REC_IDS_PER_BLOCK, ref bitField, index3Stream, ref valuesToInsert, false, pseudoRowSize, ref insertedRecords);
                         // Only the final raw block of the chain flushes the pending buffer into
                         // the target index.
-                        IntersectRawBlockWithBitField2(key, lastRawDataBlockIndexList[lastRawDataBlockIndexList.Count - 1], lastLvl2Block.m_lastRawBlockCount, ref bitField, index3Stream, ref valuesToInsert, true, pseudoRowSize, ref insertedRecords);
+                        IntersectRawBlockWithBitField(key, lastRawDataBlockIndexList[lastRawDataBlockIndexList.Count - 1], lastLvl2Block.m_lastRawBlockCount, ref bitField, index3Stream, ref valuesToInsert, true, pseudoRowSize, ref insertedRecords);
                         crtProcessedRecords += (lastRawDataBlockIndexList.Count - 1) * REC_IDS_PER_BLOCK + lastLvl2Block.m_lastRawBlockCount;
                         string progressText = crtProcessedRecords.ToString() + " out of " + totalRowCount.ToString() + " records ID were processed.";
                         recordsProcessedProgress.SetProgress(((totalRowCount > 0) ? (double)crtProcessedRecords / totalRowCount : 0.0d), progressText);
@@ -1299,7 +1299,7 @@ namespace DLib.v2
         /// Reads a raw block and queues the records whose row (ID divided by pseudoRowSize) is set
         /// in bitField, clearing that bit so the row is taken once.
         /// </summary>
-        private void IntersectRawBlockWithBitField2(uint key, Int64 rawBlockFilePointer, Int32 recFromRawBlockCount, ref DLib.v2.Filter.BitFieldEx bitField, Index3File index3Stream, ref List<KeyValuePair<uint, long>> valuesToInsert, bool emptyBufOnExit, int pseudoRowSize, ref Int64 insertedRecords)
+        private void IntersectRawBlockWithBitField(uint key, Int64 rawBlockFilePointer, Int32 recFromRawBlockCount, ref DLib.v2.Filter.BitFieldEx bitField, Index3File index3Stream, ref List<KeyValuePair<uint, long>> valuesToInsert, bool emptyBufOnExit, int pseudoRowSize, ref Int64 insertedRecords)
         {
             if (recFromRawBlockCount <= 0)
                 return;

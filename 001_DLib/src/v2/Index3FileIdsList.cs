@@ -1006,7 +1006,7 @@ namespace DLib.v2
                             return;
                         foreach (long rawBlockIndex in lvl2BlockList[i].m_rawDataBlockIndexList)
                         {
-                            IntersectRawBlockWithBitField2(key, rawBlockIndex,
+                            IntersectRawBlockWithBitField(key, rawBlockIndex,
                                                            REC_IDS_PER_BLOCK, ref bitField, index3Stream,
                                                            ref valuesToInsert, false,
                                                            pseudoRowSize, ref insertedRecords);
@@ -1027,10 +1027,10 @@ namespace DLib.v2
                     List<long> lastLvl2BlockRawDataBlockIndexList = lastLvl2Block.m_rawDataBlockIndexList;
                     for (int i = 0; i < lastLvl2BlockRawDataBlockIndexList.Count - 1; ++i)
                     {
-                        IntersectRawBlockWithBitField2(key, lastLvl2BlockRawDataBlockIndexList[i], REC_IDS_PER_BLOCK, ref bitField, index3Stream, ref valuesToInsert, false, 
+                        IntersectRawBlockWithBitField(key, lastLvl2BlockRawDataBlockIndexList[i], REC_IDS_PER_BLOCK, ref bitField, index3Stream, ref valuesToInsert, false, 
                                                              pseudoRowSize, ref insertedRecords);
                     }
-                    IntersectRawBlockWithBitField2(key, lastLvl2BlockRawDataBlockIndexList[lastLvl2BlockRawDataBlockIndexList.Count - 1], lastLvl2Block.m_lastRawBlockCount, ref bitField, index3Stream, ref valuesToInsert, true, 
+                    IntersectRawBlockWithBitField(key, lastLvl2BlockRawDataBlockIndexList[lastLvl2BlockRawDataBlockIndexList.Count - 1], lastLvl2Block.m_lastRawBlockCount, ref bitField, index3Stream, ref valuesToInsert, true, 
                                                          pseudoRowSize, ref insertedRecords);
 
                     crtProcessedRecords += ((lastLvl2BlockRawDataBlockIndexList.Count - 1) * REC_IDS_PER_BLOCK + lastLvl2Block.m_lastRawBlockCount);
@@ -1214,7 +1214,7 @@ namespace DLib.v2
             return true;
         }
 
-        private void IntersectRawBlockWithBitField2(uint key, long rawBlockFilePointer, int recFromRawBlockCount,
+        private void IntersectRawBlockWithBitField(uint key, long rawBlockFilePointer, int recFromRawBlockCount,
                                                     ref BitFieldEx bitField, Index3File index3Stream,
                                                     ref List<KeyValuePair<uint, long>> valuesToInsert,
                                                     bool emptyBufOnExit, int pseudoRowSize, ref long insertedRecords)

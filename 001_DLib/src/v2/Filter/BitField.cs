@@ -180,10 +180,10 @@ namespace DLib.v2.Filter
 				if (leadEffectiveLen > 0)
 					lead = new BitArray(lastIf);
 				ArrayList shiftBitArrays = BitField.ShiftBitArrays(lead, leadEffectiveLen, appended);
-				BitField shitBitArraysBitField = new BitField(0, false);
+				BitField shiftBitArraysBitField = new BitField(0, false);
 
 				// The temporary BitField only serves to reuse SaveBits on the rebuilt blocks.
-				shitBitArraysBitField.m_data = shiftBitArrays;
+				shiftBitArraysBitField.m_data = shiftBitArrays;
 
 				using (Stream bitFieldStream = new FileStream(bitFieldFileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
 				{
@@ -217,7 +217,7 @@ namespace DLib.v2.Filter
 					}
 					LANDETROLog.LogInfo("Save bits - at file pos {0}.", new object[] {bitFieldWriter.BaseStream.Position});
 
-					shitBitArraysBitField.SaveBits(bitFieldWriter);
+					shiftBitArraysBitField.SaveBits(bitFieldWriter);
 					bitFieldStream.Close();
 				}
 			}

@@ -16,11 +16,6 @@ namespace DLib.v2.Filter
 	internal class BitFieldEx
 	{
 		/// <summary>
-		/// The multiplier of the index keys: column number * factor + value key.
-		/// </summary>
-		internal const uint factor = Const.KEY_MULTIPLIER;
-
-		/// <summary>
 		/// Threshold on length per set element. With 4096, a length of 1,000,000 stays sparse up to
 		/// 244 elements and goes dense at 245 (1,000,000 / 245 = 4081).
 		/// </summary>

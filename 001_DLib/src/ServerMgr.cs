@@ -112,7 +112,7 @@ namespace DLib
             ChannelServices.RegisterChannel(channel, false);
 
             LANDETROLog.LogInfo("Registering service");
-            RemotingConfiguration.RegisterWellKnownServiceType(typeof(ServerInt), SERVER_NAME, WellKnownObjectMode.Singleton);
+            RemotingConfiguration.RegisterWellKnownServiceType(typeof(ServerInt), SERVER_URI, WellKnownObjectMode.Singleton);
 
             KeepRunning = true;
         }
@@ -154,7 +154,7 @@ namespace DLib
             props["rejectRemoteRequests"] = true;
             TcpChannel channel = new TcpChannel(props, clientProvider, serverProvider);
             ChannelServices.RegisterChannel(channel, false);
-            m_serverInterface = (ServerInt)Activator.GetObject(typeof(ServerInt), @"tcp://localhost:12345/" + SERVER_URI);
+            m_serverInterface = (ServerInt)Activator.GetObject(typeof(ServerInt), "tcp://localhost:" + SERVER_PORT + "/" + SERVER_URI);
             return m_serverInterface;
         }
 

@@ -406,15 +406,15 @@ namespace DLib.v2
 
             if (!retVal.HasTable("descriptions"))
             {
-                DTable containerTable = retVal.CreateTable("descriptions", 7);
+                DTable descriptionsTable = retVal.CreateTable("descriptions", 7);
 
-                containerTable.SetColParams(0, "description id", false, TypeCode.Int32, DColInfo.SubTypeCode.None, true);
-                containerTable.SetColParams(1, "event id", false, TypeCode.Int32, DColInfo.SubTypeCode.None, true);
-                containerTable.SetColParams(2, "description", false, TypeCode.String, DColInfo.SubTypeCode.None, true);
-                containerTable.SetColParams(3, "source hash", false, TypeCode.String, DColInfo.SubTypeCode.None, true);
-                containerTable.SetColParams(4, "template", false, TypeCode.String, DColInfo.SubTypeCode.None, true);
-                containerTable.SetColParams(5, "flags", false, TypeCode.Int32, DColInfo.SubTypeCode.None, true);
-                containerTable.SetColParams(6, "os version", false, TypeCode.String, DColInfo.SubTypeCode.None, true);
+                descriptionsTable.SetColParams(0, "description id", false, TypeCode.Int32, DColInfo.SubTypeCode.None, true);
+                descriptionsTable.SetColParams(1, "event id", false, TypeCode.Int32, DColInfo.SubTypeCode.None, true);
+                descriptionsTable.SetColParams(2, "description", false, TypeCode.String, DColInfo.SubTypeCode.None, true);
+                descriptionsTable.SetColParams(3, "source hash", false, TypeCode.String, DColInfo.SubTypeCode.None, true);
+                descriptionsTable.SetColParams(4, "template", false, TypeCode.String, DColInfo.SubTypeCode.None, true);
+                descriptionsTable.SetColParams(5, "flags", false, TypeCode.Int32, DColInfo.SubTypeCode.None, true);
+                descriptionsTable.SetColParams(6, "os version", false, TypeCode.String, DColInfo.SubTypeCode.None, true);
             }
 
             return retVal;

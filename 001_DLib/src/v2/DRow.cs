@@ -260,7 +260,7 @@ namespace DLib.v2
                             // A missing real value is filled with 0 (in the column's size) in the
                             // row itself.
                             if(Values[i] == null) Values[i] = new byte[ByteConverter.GetTypeSize(colInfo.Type)];
-                            dataRow.AddValue((double)TypeUtils.ToReal(colInfo.Type, Values[i]), i, colInfo.Name);
+                            dataRow.AddValue(TypeUtils.ToReal(colInfo.Type, Values[i]), i, colInfo.Name);
                         }
                         else if(TypeCode.DateTime == colInfo.Type)
                         {
@@ -287,7 +287,7 @@ namespace DLib.v2
                                 }
                                 else if(TypeUtils.IsReal(colInfo.Type))
                                 {
-                                    dataRow.AddValue((double)TypeUtils.ToReal(colInfo.Type, DynValues[key]), key, colInfo.Name);
+                                    dataRow.AddValue(TypeUtils.ToReal(colInfo.Type, DynValues[key]), key, colInfo.Name);
                                 }
                                 else if(TypeCode.DateTime == colInfo.Type)
                                 {
@@ -336,7 +336,7 @@ namespace DLib.v2
                             }
                             else if (TypeUtils.IsReal(colInfo.Type))
                             {
-                                dataRow.AddValue((double)TypeUtils.ToReal(colInfo.Type, DynValues[key]), key, colInfo.Name);
+                                dataRow.AddValue(TypeUtils.ToReal(colInfo.Type, DynValues[key]), key, colInfo.Name);
                             }
                             else if (TypeCode.DateTime == colInfo.Type)
                             {

@@ -68,7 +68,7 @@ namespace DLib.v2
                 {
                     // A length of 0 marks null. An empty array is written the same way, so it
                     // reads back as null.
-                    writer.Write((int) 0);
+                    writer.Write(0);
                     // length of data - value is null
                 }
                 else

@@ -790,9 +790,7 @@ namespace DLib.v2
         /// </summary>
         internal long GetFreeSpace()
 		{
-			long free;
-			free = new DriveInfo(System.IO.Path.GetDirectoryName(m_path)).AvailableFreeSpace;
-			return free;
+			return new DriveInfo(System.IO.Path.GetDirectoryName(m_path)).AvailableFreeSpace;
 		}
 
         public long GetSize()
@@ -816,7 +814,7 @@ namespace DLib.v2
         public bool CanInsert()
         {
             bool result = true;
-            if (GetFreeSpace() <= 1024 * 1024 * 1024)
+            if (GetFreeSpace() <= Const.LIMIT_DISK_SPACE)
             {
                 LANDETROLog.LogError("Insufficient disk space!");
                 result = false;

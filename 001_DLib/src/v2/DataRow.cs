@@ -20,7 +20,7 @@ namespace DLib
 
             public bool HasCol(int colNo)
             {
-                return m_colNoToValuesMap.ContainsKey((Int64)colNo);
+                return m_colNoToValuesMap.ContainsKey(colNo);
             }
 
             public void AddValue(DataValue val, Int64 colNo, string colName)

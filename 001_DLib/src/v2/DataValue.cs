@@ -105,8 +105,8 @@ namespace DLib.v2
         public static implicit operator UInt32(DataValue val) { return (uint)val.m_integerVal; }
         public static implicit operator DataValue(UInt32 val) { return new DataValue((long)val); }
 
-        public static implicit operator Int64(DataValue val) { return (long)val.m_integerVal; }
-        public static implicit operator DataValue(Int64 val) { return new DataValue((long)val); }
+        public static implicit operator Int64(DataValue val) { return val.m_integerVal; }
+        public static implicit operator DataValue(Int64 val) { return new DataValue(val); }
 
         public static implicit operator UInt64(DataValue val) { return val.IsReal ? (ulong)val.m_realVal : (ulong)val.m_integerVal; }
         /// <summary>
@@ -250,12 +250,12 @@ namespace DLib.v2
             if (m_isInteger)
             {
                 writer.Write((int)TypeCode.Int64);
-                writer.Write((Int64)m_integerVal);
+                writer.Write(m_integerVal);
             }
             if (m_isReal)
             {
                 writer.Write((int)TypeCode.Double);
-                writer.Write((double)m_realVal);
+                writer.Write(m_realVal);
             }
             if (m_isString)
             {
@@ -277,7 +277,7 @@ namespace DLib.v2
                     break;
                 case TypeCode.Int64:
                     m_isInteger = true;
-                    m_integerVal = (long)reader.ReadInt64();
+                    m_integerVal = reader.ReadInt64();
                     break;
                 case TypeCode.String:
                     m_isString = true;

@@ -141,7 +141,7 @@ namespace DLib
 
             public void GrowFile()
             {
-                GrowFile((long)m_reservedZoneSize);
+                GrowFile(m_reservedZoneSize);
             }
 
             private void GrowFile(long growthSize)

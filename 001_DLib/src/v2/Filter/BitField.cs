@@ -409,7 +409,7 @@ namespace DLib.v2.Filter
 			int maxArrayIncrement = (int)BIT_FIELD_PART_SIZE;
 			// Bits that still fit into the partial last block: with mod 60000 and increment 10000
 			// this is 5536, leaving 4464 for new blocks.
-			int arrayIncrement = (mod == 0) ? 0 : ((mod + increment <= maxArrayIncrement) ? ((int)increment) : (int)(maxArrayIncrement - mod));
+			int arrayIncrement = (mod == 0) ? 0 : ((mod + increment <= maxArrayIncrement) ? ((int)increment) : (maxArrayIncrement - mod));
 			long newIncrement = increment - arrayIncrement;
 
 			int arraysIncrement = (int)(newIncrement / BIT_FIELD_PART_SIZE);
@@ -426,7 +426,7 @@ namespace DLib.v2.Filter
 					// A uniform block filled with its own value only needs a longer length;
 					// otherwise it becomes a mixed BitArray.
 					if (fillValue == cba.Value)
-						cba.Length += (int)arrayIncrement;
+						cba.Length += arrayIncrement;
 					else
 						ba = CBA2BA(cba);
 				}
@@ -434,7 +434,7 @@ namespace DLib.v2.Filter
 				{
 					BitArray bitArray = (BitArray)ba;
 					int oldLen = bitArray.Length;
-					bitArray.Length = oldLen + (int)arrayIncrement;
+					bitArray.Length = oldLen + arrayIncrement;
 					// Growing a BitArray leaves the new bits false, so only true needs setting.
 					if (fillValue)
 						for (int i = oldLen; i < bitArray.Length; i++)
@@ -446,7 +446,7 @@ namespace DLib.v2.Filter
 			for (int i = 0; i < arraysIncrement; i++)
 				m_data.Add(new CBitArray(BIT_FIELD_PART_SIZE, fillValue));
 
-			m_length += (long)increment;
+			m_length += increment;
 			if (newArrayLength > 0)
 				((CBitArray)m_data[m_data.Count - 1]).Length = this.Length % BIT_FIELD_PART_SIZE;
 

@@ -373,7 +373,7 @@ namespace DLib.v2.Filter
         /// <returns>true if the query must be re-evaluated, otherwise the cache can be loaded</returns>
         private bool LoadFromCacheLimitExceeded(long crtTableCount)
         {
-            if (m_tableRecordCountWhenLastCached < 1000)
+            if (m_tableRecordCountWhenLastCached < Const.MIN_TOTAL_RECORDS_TO_APPLY_CACHE_FILL)
                 return true;
 
             double logCount = Math.Log10(m_tableRecordCountWhenLastCached) + 1;
@@ -1557,7 +1557,7 @@ namespace DLib.v2.Filter
                 for (int j = 0; j < Const.REC_ID_SIZE; j++)
                 {
                     byte val = readBuff[i * Const.REC_ID_SIZE + j];
-                    long valAux = (long)val;
+                    long valAux = val;
                     // Byte j is shifted left by 8 * j bits, which undoes the little-endian 5-byte
                     // layout written by AppendChunkToFilterNotSortedQueryCache.
                     recId += (valAux << 8 * j);

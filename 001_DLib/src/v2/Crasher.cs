@@ -76,8 +76,8 @@ namespace DLib.v2
         {
             if (ThreadsToAbort.Count > 0)
             {
-                KeyValuePair<String, Thread> triplet = ThreadsToAbort[0];
-                if (triplet.Value.IsAlive)
+                KeyValuePair<String, Thread> threadEntry = ThreadsToAbort[0];
+                if (threadEntry.Value.IsAlive)
                 {
                     // The thread is suspended before the stack trace is taken, because StackTrace
                     // on another thread needs that thread suspended.
@@ -147,28 +147,28 @@ namespace DLib.v2
                         // Only a thread that is currently Running is picked; if none qualifies,
                         // FirstOrDefault gives a default pair whose Value is null, which the next
                         // check skips.
-                        KeyValuePair<String, Thread> triplet =
+                        KeyValuePair<String, Thread> threadEntry =
                                 ThreadsToAbort.Where(p => {
                                     return p.Value.ThreadState == ThreadState.Running;
                                 }).FirstOrDefault();
-                            if (ThreadsToAbort.Count > 0 && !triplet.Equals(null) && triplet.Value != null)
+                            if (ThreadsToAbort.Count > 0 && !threadEntry.Equals(null) && threadEntry.Value != null)
                             {
-                                triplet.Value.Suspend();
+                                threadEntry.Value.Suspend();
                                 LANDETROLog.LogInfo("CRASHER - ThreadsToAbort_CollectionChanged ------ Thread SUSPENDED");
 
-                                var stackTrace = new StackTrace(triplet.Value, true);
+                                var stackTrace = new StackTrace(threadEntry.Value, true);
                                 LANDETROLog.LogInfo("CRASHER ------ CRASHING POINT =>>>>" + stackTrace);
                                 try
                                 {
                                     LANDETROLog.LogInfo("CRASHER---- Aborting thread");
-                                    triplet.Value.Abort();
+                                    threadEntry.Value.Abort();
                                     LANDETROLog.LogInfo("CRASHER---- Killing service");
                                     var sc = new ServiceController(serviceName);
                                     sc.Stop();
                                 }
                                 catch (System.Threading.ThreadStateException)
                                 {
-                                    triplet.Value.Resume();
+                                    threadEntry.Value.Resume();
                                     LANDETROLog.LogInfo("CRASHER---- Aborting thread");
                                     LANDETROLog.LogInfo("CRASHER---- Killing service");
 

@@ -157,7 +157,7 @@ namespace EvtMgrs
         /// </summary>
         protected string GetComputerGroupForComputer(string _computer)
         {
-            string aux = "";
+            string groupName = "";
             try
             {
                 // When the interval has passed, the computers already in the cache are looked up
@@ -182,30 +182,30 @@ namespace EvtMgrs
                             }
                             if (computer == _computer.ToUpper())
                             {
-                                aux = info;
-                                if (string.IsNullOrEmpty(aux))
+                                groupName = info;
+                                if (string.IsNullOrEmpty(groupName))
                                 {
-                                    aux = (string) cacheComputerGroupInfo[computer];
+                                    groupName = (string) cacheComputerGroupInfo[computer];
                                 }
                             }
                         }
                     }
                 }
-                if (string.IsNullOrEmpty(aux))
+                if (string.IsNullOrEmpty(groupName))
                 {
                     // Fast path between refreshes: a cached name is returned without asking
                     // ComputersManager.
                     if (cacheComputerGroupInfo.ContainsKey(_computer.ToUpper()))
                         return (string) cacheComputerGroupInfo[_computer.ToUpper()];
 
-                    aux = GetComputerInfoFromCRMI(_computer);
+                    groupName = GetComputerInfoFromCRMI(_computer);
                     // Empty results are not cached, so an unknown computer is looked up again on
                     // each call.
-                    if (!string.IsNullOrEmpty(aux))
+                    if (!string.IsNullOrEmpty(groupName))
                     {
                         lock (cacheComputerGroupInfo)
                         {
-                            cacheComputerGroupInfo[_computer.ToUpper()] = aux;
+                            cacheComputerGroupInfo[_computer.ToUpper()] = groupName;
                         }
                     }
                 }
@@ -214,7 +214,7 @@ namespace EvtMgrs
             {
                 LANDETROLog.LogException(ex);
             }
-            return aux;
+            return groupName;
         }
         /// <summary>
         /// Looks up the computer, then its group; returns an empty string if either is missing or
@@ -222,7 +222,6 @@ namespace EvtMgrs
         /// </summary>
         protected string GetComputerInfoFromCRMI(string computer)
         {
-            string crmInfo = "";
             try
             {
                 ComputerInfo theComputer = computerMgr.GetComputerByName(computer);
@@ -239,7 +238,7 @@ namespace EvtMgrs
             {
                 LANDETROLog.LogException(ex);
             }
-            return crmInfo;
+            return "";
         }
 
         /// <summary>
@@ -392,9 +391,9 @@ namespace EvtMgrs
                         }
                         else
                         {
-                            IPAddress ipAux;
+                            IPAddress ipAddress;
 
-                            if (IPAddress.TryParse(_computer, out ipAux))
+                            if (IPAddress.TryParse(_computer, out ipAddress))
                             {
                                 dataRow["COMPUTER_NAME"] = _computer;
                             }
@@ -682,7 +681,7 @@ namespace EvtMgrs
 
                             // All four deletes run in one transaction, so they commit or roll back
                             // together.
-                            SqlCeTransaction transa = conn.BeginTransaction(IsolationLevel.Serializable);
+                            SqlCeTransaction transaction = conn.BeginTransaction(IsolationLevel.Serializable);
                             try
                             {
                                 cmd.CommandText = string.Format(SQL_MAINTENANCE,
@@ -721,7 +720,7 @@ namespace EvtMgrs
                                     dateToCompare.Minute,
                                     dateToCompare.Second));
                                 cmd.ExecuteNonQuery();
-                                transa.Commit(CommitMode.Immediate);
+                                transaction.Commit(CommitMode.Immediate);
                                 LANDETROLog.LogInfo("Cache tables maintenance done.");
                             }
                             catch(Exception ex)
@@ -729,7 +728,7 @@ namespace EvtMgrs
                                 LANDETROLog.LogError("Could not perform maintenance on the cache database, error: {0}, {1}",
                                     ex.Message, ex.InnerException != null ? ex.InnerException.Message : "");
 
-                                transa.Rollback();
+                                transaction.Rollback();
                             }
                         }
                     }
@@ -737,17 +736,17 @@ namespace EvtMgrs
                     {
                         // Also reached when conn is null, which throws here; the outer catch logs
                         // it and the loop retries at once without sleeping.
-                        SqlCeTransaction transa = conn.BeginTransaction(IsolationLevel.Serializable);
+                        SqlCeTransaction transaction = conn.BeginTransaction(IsolationLevel.Serializable);
                         try
                         {
                             SaveEventsIntoDB();
-                            transa.Commit(CommitMode.Immediate);
+                            transaction.Commit(CommitMode.Immediate);
                         }
                         catch (Exception ex)
                         {
                             LANDETROLog.LogError("Could not save to cache database, error: {0}, {1}",
                                 ex.Message, ex.InnerException != null ? ex.InnerException.Message : "");
-                            transa.Rollback();
+                            transaction.Rollback();
                         }
                         // The sleep sets the 30-second save period.
                         GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);

@@ -631,7 +631,7 @@ namespace EvtMgrs
         // class members 
         protected LANguardMgr languardEventMgr;
         protected CheckEventMgr checkEventMgr;
-        protected bool isIinitialized = false;
+        protected bool isInitialized = false;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="LANDETROEventsMgr"/> class.
@@ -649,10 +649,10 @@ namespace EvtMgrs
         {
             // Only the check manager needs a separate start, and it is started once per instance.
             // The flag is not thread-guarded.
-            if (!isIinitialized)
+            if (!isInitialized)
             {
                 checkEventMgr.Initialize();
-                isIinitialized = true;
+                isInitialized = true;
             }
         }
 

@@ -53,7 +53,7 @@ namespace DLib.v2
 		/// Cleared after the first failed insert, so the alert mail goes out once per table
 		/// instance and not on every later refused insert.
 		/// </summary>
-		private bool SendEmail = true;
+		private bool m_sendEmail = true;
 		/// <summary>
 		/// Index entries gathered by StoreAllColumnValues during one Insert and written to the
 		/// index in a single InsertValues call; it is replaced at the start of each insert.
@@ -840,11 +840,11 @@ namespace DLib.v2
             if (!CanInsert())
             {
                 LANDETROLog.LogError("Unable to insert records");
-                if (SendEmail)
+                if (m_sendEmail)
                 {
                     AlertUtils alerter = new AlertUtils ();
                     alerter.SendMail("Unable to insert records into database.", "Please see logs for details", false);
-                    SendEmail = false;
+                    m_sendEmail = false;
                 }
 				return false;
             }

@@ -148,7 +148,7 @@ namespace DLib.v2.Filter
 				// header is followed by block data at offset 17.
 				const int HEADER_SIZE = 17; // 8 + 8 + 1
 				int BUFFER_SIZE = (int)(BIT_FIELD_PART_SIZE / 8);
-				byte[] lastIf = new byte[BUFFER_SIZE];
+				byte[] lastBlockBytes = new byte[BUFFER_SIZE];
 
 				long len, count;
 				//Read header
@@ -164,7 +164,7 @@ namespace DLib.v2.Filter
 						// Reads the last 8192 bytes of the file, which are the data of the partial
 						// last block when that block was stored as mixed.
 						bitFieldStream.Seek(-BUFFER_SIZE, SeekOrigin.End);
-						bitFieldStream.Read(lastIf, 0, BUFFER_SIZE);
+						bitFieldStream.Read(lastBlockBytes, 0, BUFFER_SIZE);
 					}
 					bitFieldStream.Close();
 				}
@@ -178,7 +178,7 @@ namespace DLib.v2.Filter
 
 				BitArray lead = null;
 				if (leadEffectiveLen > 0)
-					lead = new BitArray(lastIf);
+					lead = new BitArray(lastBlockBytes);
 				ArrayList shiftBitArrays = BitField.ShiftBitArrays(lead, leadEffectiveLen, appended);
 				BitField shiftBitArraysBitField = new BitField(0, false);
 

@@ -8,8 +8,6 @@ namespace DLib
         [Serializable]
         public class PseudoRow
         {
-            private const uint MULTIPLIER_FOR_VAL_KEY = Const.KEY_MULTIPLIER;
-
             public PseudoRow(int numFixedCols)
             {
                 m_fixedColsValKeys = new uint[numFixedCols];
@@ -40,11 +38,11 @@ namespace DLib
             public UInt32 GetMultipliedKeyForColumn(UInt32 colNo)
             {
                 if (colNo < m_fixedColsValKeys.Length)
-                    return (colNo * MULTIPLIER_FOR_VAL_KEY) + m_fixedColsValKeys[colNo];
+                    return (colNo * Const.KEY_MULTIPLIER) + m_fixedColsValKeys[colNo];
 
                 uint valKey;
                 if (m_dynColValKeys.TryGetValue((Int16)colNo, out valKey))
-                    return (colNo * MULTIPLIER_FOR_VAL_KEY) + valKey;
+                    return (colNo * Const.KEY_MULTIPLIER) + valKey;
                 return UInt32.MaxValue;
             }
 
